@@ -86,7 +86,7 @@ namespace BelriLia.Sdk.Ui
             cardStack.Row(SdkUi.Field(AuthUiText.T(IsPhone ? "label.phone" : "label.email"), _accountField));
 
             // 密码可选填，不强制设密码
-            _passwordField = new SdkFieldBox(AuthUiText.T("hint.set_password_optional"), password: true);
+            _passwordField = new SdkFieldBox(AuthUiText.T("hint.set_password_optional"), isPassword: true);
             cardStack.Row(SdkUi.Field(AuthUiText.T("label.password"), _passwordField));
 
             _codeField = new SdkFieldBox(AuthUiText.T("hint.code"));

@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BelriLia.Sdk.Ui.Cmp;
-using BelriLia.Sdk.Ui.Rtl;
-using BelriLia.Sdk.Ui.Wv;
 
 namespace BelriLia.Sdk.Ui
 {
