@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 namespace BelriLia.Sdk
 {
+public enum ApiErrorCode { ServerError, NetworkError, ServerOffline }
 public class ElsaZaClient
 {
     public static string ClientOsName { get; set; }

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 namespace BelriLia.Sdk
 {
-public enum ApiErrorCode { NetworkError, ServerOffline }
 public static class ApiErrorText
 {
     public static string Format(ApiResult result) { throw new System.NotImplementedException(); }
