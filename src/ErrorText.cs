@@ -1,0 +1,463 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace BelriLia.Sdk
+{
+    /// <summary>
+    /// The core zh-CN / en-US text table behind AuthUiText: the current language, the UI texts
+    /// AuthUiText's own table lacks, and the texts for server and store error codes.
+    /// </summary>
+    public static class ErrorText
+    {
+        private static string _language;
+
+        /// <summary>zh-CN text at index 0, en-US text at index 1.</summary>
+        private static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]>
+        {
+            { "acct.anonymous_notice", new[] { "当前为游客账号，数据仅保存在本设备，更换设备或重装后可能丢失。请绑定手机号或邮箱升级为正式账号。", "You are using a guest account. Its data lives on this device only and may be lost if you reinstall or switch devices. Bind a phone number or email to upgrade." } },
+            { "acct.empty_nickname", new[] { "未设置昵称", "No nickname" } },
+            { "acct.no_purchase_channel", new[] { "暂无可用的购买渠道", "No purchase channel is available" } },
+            { "acct.title", new[] { "账号中心", "Account Center" } },
+            { "action.anonymous_login", new[] { "游客登录", "Guest sign-in" } },
+            { "action.back_login", new[] { "返回登录", "Back to sign in" } },
+            { "action.bind_email", new[] { "绑定邮箱", "Bind email" } },
+            { "action.bind_phone", new[] { "绑定手机号", "Bind phone" } },
+            { "action.buy_now", new[] { "立即购买", "Buy now" } },
+            { "action.change_password", new[] { "修改密码", "Change password" } },
+            { "action.clear_logs", new[] { "清除日志", "Clear logs" } },
+            { "action.contact_developer", new[] { "联系开发者", "Contact developer" } },
+            { "action.deduct_records", new[] { "扣除记录", "Deduction records" } },
+            { "action.delete_account", new[] { "注销账号", "Delete account" } },
+            { "action.delete_device", new[] { "移除", "Remove" } },
+            { "action.edit_nickname", new[] { "修改昵称", "Edit nickname" } },
+            { "action.forgot_password", new[] { "忘记密码？", "Forgot password?" } },
+            { "action.free_trial", new[] { "免费试用", "Free trial" } },
+            { "action.login_devices", new[] { "登录设备", "Signed-in devices" } },
+            { "action.logout", new[] { "退出登录", "Log out" } },
+            { "action.my_messages", new[] { "我的留言", "My messages" } },
+            { "action.my_orders", new[] { "我的订单", "My orders" } },
+            { "action.notices", new[] { "通知", "Notices" } },
+            { "action.privacy_policy", new[] { "隐私政策", "Privacy Policy" } },
+            { "action.recharge", new[] { "充值", "Top up" } },
+            { "action.recharge_records", new[] { "充值记录", "Recharge records" } },
+            { "action.redeem_code", new[] { "兑换码", "Redeem code" } },
+            { "action.refund", new[] { "申请退款", "Request refund" } },
+            { "action.register_now", new[] { "立即注册", "Register now" } },
+            { "action.rename_device", new[] { "重命名", "Rename" } },
+            { "action.report_problem", new[] { "问题反馈", "Report a problem" } },
+            { "action.restore", new[] { "恢复购买", "Restore purchase" } },
+            { "action.send_code", new[] { "发送验证码", "Send code" } },
+            { "action.set_password", new[] { "设置密码", "Set password" } },
+            { "action.unbind", new[] { "解绑", "Unbind" } },
+            { "action.upgrade_account", new[] { "升级账号", "Upgrade account" } },
+            { "action.upload_logs", new[] { "上传日志", "Upload logs" } },
+            { "action.user_agreement", new[] { "用户协议", "User Agreement" } },
+            { "anonymous.upgraded_hint", new[] { "该游客账号已升级", "This guest account has been upgraded" } },
+            { "avatar.choose", new[] { "选择头像图片", "Choose avatar image" } },
+            { "avatar.delete", new[] { "移除头像", "Remove avatar" } },
+            { "avatar.delete_confirm", new[] { "确定移除头像吗？", "Remove your avatar?" } },
+            { "avatar.edit_hint", new[] { "拖动调整位置，滚轮或 -/+ 缩放", "Drag to move; scroll or use -/+ to zoom" } },
+            { "avatar.edit_title", new[] { "编辑头像", "Edit avatar" } },
+            { "avatar.filter", new[] { "图片", "Images" } },
+            { "avatar.invalid", new[] { "无法读取该图片，请换一张", "This image cannot be used, please choose another" } },
+            { "avatar.too_large", new[] { "图片不能超过 2 MB", "The image must be 2 MB or smaller" } },
+            { "balance.hint", new[] { "使用时从余额中扣除", "Usage is deducted from your balance" } },
+            { "balance.refundable", new[] { "可退款：¥{0}", "Refundable: ¥{0}" } },
+            { "balance.title", new[] { "账户余额", "Account balance" } },
+            { "balance.value", new[] { "余额：¥{0}", "Balance: ¥{0}" } },
+            { "bind.action", new[] { "确认绑定", "Bind" } },
+            { "bind.hint", new[] { "已绑定账号", "Linked accounts" } },
+            { "bind.merged", new[] { "账号合并：游客账号的数据将并入已有账号", "Account merge: the guest account's data goes into the existing account" } },
+            { "bind.subtitle", new[] { "绑定后可用手机号或邮箱登录，数据不会丢失", "Once bound, you can sign in with it and keep your data" } },
+            { "bind.title_email", new[] { "绑定邮箱", "Bind email" } },
+            { "bind.title_phone", new[] { "绑定手机号", "Bind phone number" } },
+            { "bind.title_upgrade", new[] { "升级账号", "Upgrade account" } },
+            { "bind.unbound", new[] { "未绑定", "Not bound" } },
+            { "clear_logs.confirm_message", new[] { "确定删除所有本地日志和崩溃日志吗？", "Delete all local logs and crash logs?" } },
+            { "clear_logs.done", new[] { "日志已清除", "Logs cleared" } },
+            { "common.cancel", new[] { "取消", "Cancel" } },
+            { "common.close", new[] { "关闭", "Close" } },
+            { "common.empty", new[] { "暂无数据", "No data" } },
+            { "common.loading", new[] { "加载中…", "Loading..." } },
+            { "common.notice", new[] { "提示", "Notice" } },
+            { "common.ok", new[] { "确定", "OK" } },
+            { "common.refresh", new[] { "刷新", "Refresh" } },
+            { "common.retry", new[] { "重试", "Retry" } },
+            { "common.submitting", new[] { "提交中…", "Submitting..." } },
+            { "contact.confirm_message", new[] { "开发者将通过 {0} 回复你", "The developer will reply to {0}" } },
+            { "contact.confirm_title", new[] { "发送留言？", "Send message?" } },
+            { "contact.contact_hint", new[] { "你的手机号或邮箱", "Your phone number or email" } },
+            { "contact.contact_label", new[] { "联系方式", "Contact" } },
+            { "contact.contact_required", new[] { "请填写联系方式", "Please enter your contact" } },
+            { "contact.content_hint", new[] { "描述你的问题（最多 2000 字）", "Describe your question (up to 2000 characters)" } },
+            { "contact.content_label", new[] { "留言内容", "Message" } },
+            { "contact.content_required", new[] { "请填写留言内容", "Please enter a message" } },
+            { "contact.invalid_contact", new[] { "请输入有效的手机号或邮箱", "Enter a valid phone number or email" } },
+            { "contact.send", new[] { "发送", "Send" } },
+            { "contact.sending", new[] { "发送中…", "Sending..." } },
+            { "contact.sent", new[] { "留言已发送给开发者", "Message sent to the developer" } },
+            { "contact.too_long", new[] { "内容过长", "Too long" } },
+            { "credits.hint", new[] { "使用时按次数扣除", "Each use deducts credits" } },
+            { "credits.title", new[] { "剩余次数", "Credits" } },
+            { "credits.value", new[] { "次数 {0}，可用 {1}", "Credits {0}, available {1}" } },
+            { "deduct.amount", new[] { "-¥{0}", "-¥{0}" } },
+            { "deduct.balance_after", new[] { "扣除后余额：¥{0}", "Balance after: ¥{0}" } },
+            { "deduct.default_title", new[] { "扣除", "Deduction" } },
+            { "deduct.item", new[] { "关联单号：{0}", "Reference: {0}" } },
+            { "deduct.time", new[] { "时间：{0}", "Time: {0}" } },
+            { "deducts.empty", new[] { "暂无扣除记录", "No deduction records" } },
+            { "deducts.subtitle", new[] { "余额与次数的扣除明细", "Deductions from your balance and credits" } },
+            { "delete.blocked_refundable_fmt", new[] { "你还有 ¥{0} 可退款，请先申请退款再注销账号", "You still have ¥{0} refundable. Request a refund before deleting your account." } },
+            { "delete.channel_fmt", new[] { "验证码将发送至 {0}", "A verification code will be sent to {0}" } },
+            { "delete.need_identity", new[] { "请先绑定手机号或邮箱，注销时需要验证身份", "Bind a phone number or email first; it is needed to confirm the deletion" } },
+            { "delete.notice", new[] { "注销后，账号及其数据、会员权益将被永久删除且无法恢复。", "Deleting your account permanently removes it with its data and membership. This cannot be undone." } },
+            { "delete.success", new[] { "账号已注销", "Account deleted" } },
+            { "device.binding_notice", new[] { "会员权益与已登录的设备绑定", "Your licence is tied to the devices signed in to this account" } },
+            { "device.created_at", new[] { "首次登录：{0}", "First signed in: {0}" } },
+            { "device.current", new[] { "本机", "This device" } },
+            { "device.delete_confirm", new[] { "移除该设备？该设备将退出登录。", "Remove this device? It will be signed out." } },
+            { "device.delete_ok", new[] { "设备已移除", "Device removed" } },
+            { "device.delete_title", new[] { "移除设备", "Remove device" } },
+            { "device.last_active", new[] { "最近活跃：{0}", "Last active: {0}" } },
+            { "device.rename_ok", new[] { "设备已重命名", "Device renamed" } },
+            { "device.rename_title", new[] { "重命名设备", "Rename device" } },
+            { "device.tail", new[] { "设备 ID …{0}", "Device ID ...{0}" } },
+            { "device.unknown_name", new[] { "未知设备", "Unknown device" } },
+            { "devices.empty", new[] { "暂无登录设备", "No signed-in devices" } },
+            { "devices.subtitle", new[] { "管理登录此账号的设备", "Manage the devices signed in to this account" } },
+            { "err.account_required", new[] { "请输入手机号或邮箱", "Please enter a phone number or email" } },
+            { "err.anonymous_upgraded", new[] { "该游客账号已升级或无法升级，请使用手机号或邮箱登录", "This guest account has already been upgraded or cannot be upgraded. Sign in with your phone number or email." } },
+            { "err.captcha_not_loaded", new[] { "图形验证码未加载，点击图片刷新", "Captcha not loaded, click the image to refresh" } },
+            { "err.captcha_required", new[] { "请输入图形验证码", "Please enter the captcha" } },
+            { "err.code_format", new[] { "验证码为 6 位数字", "The code must be 6 digits" } },
+            { "err.code_required", new[] { "请输入验证码", "Please enter the verification code" } },
+            { "err.device_name_required", new[] { "请输入设备名称（1-64 个字符）", "Enter a device name (1-64 characters)" } },
+            { "err.email_required", new[] { "请输入邮箱", "Please enter an email address" } },
+            { "err.invalid_account", new[] { "请输入有效的手机号或邮箱", "Enter a valid phone number or email" } },
+            { "err.invalid_email", new[] { "邮箱格式不正确", "Invalid email address" } },
+            { "err.invalid_phone", new[] { "手机号格式不正确", "Invalid phone number" } },
+            { "err.invalid_user_token", new[] { "未登录或登录已过期，请重新登录", "Not signed in or session expired, please sign in again" } },
+            { "err.microsoft_product_mismatch", new[] { "订单与商品不匹配", "The order does not match the product" } },
+            { "err.microsoft_store_cancelled", new[] { "已取消购买", "Purchase cancelled" } },
+            { "err.microsoft_store_not_configured", new[] { "未配置 Microsoft Store 商品", "No Microsoft Store product is configured" } },
+            { "err.microsoft_store_product_id_invalid", new[] { "Microsoft Store 商品 ID 无效", "The Microsoft Store product id is invalid" } },
+            { "err.microsoft_store_purchase_failed", new[] { "Microsoft Store 购买失败", "Microsoft Store purchase failed" } },
+            { "err.microsoft_token_failed", new[] { "无法获取商店凭据", "Could not get a Store ticket" } },
+            { "err.microsoft_verify_failed", new[] { "无法通过 Microsoft Store 验证购买", "Could not verify the purchase with Microsoft Store" } },
+            { "err.network_error", new[] { "网络异常，请稍后重试", "Network error, please try again" } },
+            { "err.nickname_required", new[] { "请输入昵称（1-32 个字符）", "Enter a nickname (1-32 characters)" } },
+            { "err.password_max_64", new[] { "密码最多 64 个字符", "Password must be at most 64 characters" } },
+            { "err.password_min_6", new[] { "密码至少 6 个字符", "Password must be at least 6 characters" } },
+            { "err.password_mismatch", new[] { "两次输入的密码不一致", "The two passwords do not match" } },
+            { "err.password_required", new[] { "请输入密码", "Please enter a password" } },
+            { "err.phone_required", new[] { "请输入手机号", "Please enter a phone number" } },
+            { "err.sdk_not_initialized", new[] { "SDK 未初始化", "SDK not initialized" } },
+            { "err.unauthorized", new[] { "请先登录", "Please sign in first" } },
+            { "err.upload_cancelled", new[] { "已取消上传", "Upload cancelled" } },
+            { "hint.account", new[] { "手机号或邮箱", "Phone number or email" } },
+            { "hint.captcha", new[] { "输入图中字符", "Enter the characters shown" } },
+            { "hint.code", new[] { "请输入 6 位验证码", "Enter the 6-digit code" } },
+            { "hint.code_sent", new[] { "验证码已发送", "Verification code sent" } },
+            { "hint.device_name", new[] { "设备名称（1-64 个字符）", "Device name (1-64 characters)" } },
+            { "hint.email", new[] { "请输入邮箱", "Enter email address" } },
+            { "hint.new_password", new[] { "请输入新密码（6-64 个字符）", "Enter a new password (6-64 characters)" } },
+            { "hint.nickname", new[] { "请输入昵称（1-32 个字符）", "Enter a nickname (1-32 characters)" } },
+            { "hint.password", new[] { "请输入密码（6-64 个字符）", "Enter password (6-64 characters)" } },
+            { "hint.password_again", new[] { "请再次输入密码", "Enter the password again" } },
+            { "hint.phone", new[] { "请输入手机号", "Enter phone number" } },
+            { "hint.set_password_optional", new[] { "设置密码（选填）", "Set a password (optional)" } },
+            { "identity.exists_guide", new[] { "该手机号或邮箱已属于另一个账号。你可以用验证码登录该账号，或将当前游客账号合并进去。", "This phone number or email already belongs to another account. Sign in to it with a verification code, or merge this guest account into it." } },
+            { "identity.exists_title", new[] { "账号已存在", "Account already exists" } },
+            { "identity_exists_hint", new[] { "该账号已存在，请用验证码直接登录", "This account already exists; sign in with a verification code" } },
+            { "label.account", new[] { "账号", "Account" } },
+            { "label.captcha", new[] { "图形验证码", "Captcha" } },
+            { "label.code", new[] { "验证码", "Verification code" } },
+            { "label.confirm_password", new[] { "确认密码", "Confirm password" } },
+            { "label.device_name", new[] { "本机", "This device" } },
+            { "label.email", new[] { "邮箱", "Email" } },
+            { "label.new_password", new[] { "新密码", "New password" } },
+            { "label.password", new[] { "密码", "Password" } },
+            { "label.phone", new[] { "手机号", "Phone" } },
+            { "license.chip_expired", new[] { "已过期", "Expired" } },
+            { "license.expire_at", new[] { "到期时间：{0}", "Expires: {0}" } },
+            { "license.hint", new[] { "购买套餐即可解锁全部功能", "Buy a plan to unlock all features" } },
+            { "license.lifetime", new[] { "永不过期", "Never expires" } },
+            { "license.no_license", new[] { "暂无授权信息", "No licence information" } },
+            { "license.not_opened", new[] { "未开通", "Not activated" } },
+            { "license.permanent_fmt", new[] { "{0}（永久）", "{0} (permanent)" } },
+            { "license.restore_done", new[] { "购买已恢复", "Purchase restored" } },
+            { "license.restore_none", new[] { "没有可恢复的购买", "No purchase to restore" } },
+            { "license.status_title", new[] { "会员状态", "Membership status" } },
+            { "license.valid", new[] { "有效", "Valid" } },
+            { "login.action_code", new[] { "登录 / 注册", "Sign in / Register" } },
+            { "login.action_password", new[] { "登录", "Sign in" } },
+            { "login.agree_prefix", new[] { "我已阅读并同意", "I have read and agree to the " } },
+            { "login.agree_required", new[] { "请先阅读并同意用户协议和隐私政策", "Please agree to the User Agreement and Privacy Policy first" } },
+            { "login.agreement", new[] { "《用户协议》", "User Agreement" } },
+            { "login.agreement_and", new[] { "和", " and " } },
+            { "login.anonymous_notice", new[] { "游客账号的数据仅保存在本设备，更换设备或重装后可能丢失。之后可绑定手机号或邮箱升级为正式账号。是否继续？", "Guest data is kept on this device only and may be lost if you reinstall or switch devices. You can bind a phone number or email later. Continue?" } },
+            { "login.auto_registered", new[] { "已为你创建新账号", "New account created" } },
+            { "login.method_code", new[] { "验证码登录", "Code sign-in" } },
+            { "login.method_password", new[] { "密码登录", "Password sign-in" } },
+            { "login.no_account", new[] { "还没有账号？", "No account yet?" } },
+            { "login.other_login", new[] { "其他登录方式", "Other sign-in methods" } },
+            { "login.privacy", new[] { "《隐私政策》", "Privacy Policy" } },
+            { "login.subtitle", new[] { "使用手机号或邮箱登录", "Sign in with your phone number or email" } },
+            { "login.subtitle_register", new[] { "使用手机号或邮箱注册新账号", "Create an account with your phone number or email" } },
+            { "login.subtitle_reset", new[] { "通过验证码设置新密码", "Set a new password with a verification code" } },
+            { "login.title", new[] { "登录", "Sign in" } },
+            { "message.admin", new[] { "开发者", "Developer" } },
+            { "message.empty", new[] { "暂无留言", "No messages yet" } },
+            { "message.hint", new[] { "最多 200 字，最多 3 张图片", "Up to 200 characters and 3 images" } },
+            { "message.image", new[] { "图片", "Image" } },
+            { "message.image_limit", new[] { "最多添加 3 张图片", "Up to 3 images" } },
+            { "message.image_rejected", new[] { "该图片无法使用（仅支持 jpg/png/webp）", "This image cannot be used (jpg, png or webp only)" } },
+            { "message.content_required", new[] { "请输入留言内容或添加图片", "Enter a message or add an image" } },
+            { "message.too_long", new[] { "留言最多 200 字", "Messages can be up to 200 characters" } },
+            { "message.image_too_large", new[] { "图片过大", "The image is too large" } },
+            { "message.send", new[] { "发送", "Send" } },
+            { "message.sending", new[] { "发送中…", "Sending..." } },
+            { "message.sent", new[] { "留言已发送", "Message sent" } },
+            { "message.service_failed", new[] { "留言服务暂不可用", "The message service is unavailable" } },
+            { "message.subtitle", new[] { "与开发者沟通", "Chat with the developer" } },
+            { "message.title", new[] { "留言", "Messages" } },
+            { "message.you", new[] { "我", "You" } },
+            { "notices.count", new[] { "共 {0} 条通知", "{0} notices" } },
+            { "notices.empty", new[] { "暂无通知", "No notices" } },
+            { "notices.mark_all", new[] { "全部已读", "Mark all as read" } },
+            { "notices.marked", new[] { "已全部标为已读", "All marked as read" } },
+            { "notices.subtitle", new[] { "来自开发者的公告", "Announcements from the developer" } },
+            { "notices.subtitle.general", new[] { "应用公告与更新", "App announcements and updates" } },
+            { "notices.subtitle.refund", new[] { "公告、订单与退款通知", "Announcements, order and refund notices" } },
+            { "notices.tap_hint", new[] { "点击通知标为已读", "Click a notice to mark it read" } },
+            { "order.created_at", new[] { "创建时间：{0}", "Created: {0}" } },
+            { "order.kind_recharge", new[] { "充值", "Recharge" } },
+            { "order.no", new[] { "订单号：{0}", "Order no.: {0}" } },
+            { "order.paid_at", new[] { "支付时间：{0}", "Paid: {0}" } },
+            { "orders.empty", new[] { "暂无订单", "No orders" } },
+            { "orders.recharge_subtitle", new[] { "余额充值明细", "Your balance top-ups" } },
+            { "orders.subtitle", new[] { "你的购买记录", "Your purchase history" } },
+            { "password.not_set_guide", new[] { "该账号尚未设置密码。请先用验证码登录，再在账号中心设置密码。", "This account has no password yet. Sign in with a verification code, then set a password in the account center." } },
+            { "password.not_set_title", new[] { "未设置密码", "Password not set" } },
+            { "problem.description", new[] { "问题描述", "Description" } },
+            { "problem.description_hint", new[] { "发生了什么？如何复现？", "What happened? How can we reproduce it?" } },
+            { "problem.description_required", new[] { "请描述遇到的问题", "Please describe the problem" } },
+            { "problem.email", new[] { "邮箱（选填）", "Email (optional)" } },
+            { "problem.email_bound", new[] { "我们会回复到你绑定的邮箱", "We will reply to your bound email" } },
+            { "problem.email_hint", new[] { "如需回复，请留下邮箱", "Leave an email if you want a reply" } },
+            { "problem.email_invalid", new[] { "邮箱格式不正确", "Invalid email address" } },
+            { "problem.file_notice", new[] { "将上传附件 {0}（{1}）", "Attachment {0} ({1}) will be uploaded" } },
+            { "problem.intro", new[] { "请描述你遇到的问题，我们会附上诊断信息一并提交。", "Describe the problem you ran into; diagnostic information is sent with it." } },
+            { "problem.progress", new[] { "上传中… {0}%", "Uploading... {0}%" } },
+            { "problem.sending", new[] { "正在提交反馈…", "Uploading report..." } },
+            { "problem.success_email", new[] { "反馈已提交。若留下了邮箱，我们会通过邮件回复你。", "Report sent. If you left an email, we will reply there." } },
+            { "problem.success_no_email", new[] { "反馈已提交，我们会回复到你绑定的邮箱。", "Report sent. We will reply to your bound email." } },
+            { "problem.title", new[] { "问题反馈", "Report a problem" } },
+            { "problem.upload", new[] { "提交", "Submit" } },
+            { "purchase.balance_label", new[] { "余额充值", "Balance top-up" } },
+            { "purchase.credits_label", new[] { "{0} 次", "{0} credits" } },
+            { "purchase.credits_label_plain", new[] { "次数", "Credits" } },
+            { "purchase.duration_label", new[] { "{0} {1}", "{0} {1}" } },
+            { "purchase.microsoft_already_owned_success", new[] { "你已拥有该商品，已为你生效", "You already own this product; it is now active" } },
+            { "purchase.microsoft_checking", new[] { "正在验证购买…", "Verifying your purchase..." } },
+            { "purchase.microsoft_choose_confirm", new[] { "继续", "Continue" } },
+            { "purchase.microsoft_choose_hint", new[] { "请选择商品，将在 Microsoft Store 中完成支付", "Choose a product; payment happens in Microsoft Store" } },
+            { "purchase.microsoft_choose_title", new[] { "选择商品", "Choose a product" } },
+            { "purchase.microsoft_close", new[] { "关闭", "Close" } },
+            { "purchase.microsoft_contact_developer", new[] { "联系开发者", "Contact the developer" } },
+            { "purchase.microsoft_failed_body", new[] { "购买未能完成。如已付款，请稍后点击“恢复购买”，或联系开发者。", "The purchase could not be completed. If you were charged, try Restore purchase later or contact the developer." } },
+            { "purchase.microsoft_failed_title", new[] { "购买未完成", "Purchase not completed" } },
+            { "purchase.microsoft_open_uac", new[] { "打开用户账户控制设置", "Open User Account Control settings" } },
+            { "purchase.microsoft_opening", new[] { "正在打开 Microsoft Store…", "Opening Microsoft Store..." } },
+            { "purchase.microsoft_refreshing", new[] { "正在刷新授权…", "Refreshing your licence..." } },
+            { "purchase.microsoft_restored_body", new[] { "已恢复你之前在 Microsoft Store 的购买，未产生新的付款。", "Your earlier Microsoft Store purchase was restored; no new payment was made." } },
+            { "purchase.microsoft_restored_title", new[] { "购买已恢复", "Purchase restored" } },
+            { "purchase.microsoft_success", new[] { "购买成功", "Purchase successful" } },
+            { "purchase.perpetual", new[] { "永久授权", "Lifetime licence" } },
+            { "purchase.recommended", new[] { "推荐", "Recommended" } },
+            { "purchase.session_failed", new[] { "无法创建购买会话", "Could not create a purchase session" } },
+            { "purchase.time_label", new[] { "限时", "Time-limited" } },
+            { "purchase.unit_day", new[] { "天", "day(s)" } },
+            { "purchase.unit_month", new[] { "个月", "month(s)" } },
+            { "purchase.unit_week", new[] { "周", "week(s)" } },
+            { "purchase.unit_year", new[] { "年", "year(s)" } },
+            { "redeem.failed", new[] { "兑换失败", "Redeem failed" } },
+            { "redeem.hint", new[] { "请输入兑换码", "Enter your redeem code" } },
+            { "redeem.in_progress", new[] { "兑换中", "Redeeming" } },
+            { "redeem.ok", new[] { "兑换成功：{0}", "Redeemed: {0}" } },
+            { "redeem.ok_generic", new[] { "兑换成功", "Redeemed successfully" } },
+            { "redeem.placeholder", new[] { "兑换码", "Redeem code" } },
+            { "redeem.subtitle", new[] { "兑换优惠券或激活码", "Redeem a coupon or activation code" } },
+            { "refund.dialog_message", new[] { "将 ¥{0} 原路退回？", "Refund ¥{0} to your original payment method?" } },
+            { "refund.dialog_title", new[] { "申请退款", "Request refund" } },
+            { "refund.no_balance", new[] { "没有可退款的金额", "Nothing to refund" } },
+            { "refund.pending", new[] { "已有退款申请正在处理", "A refund request is in progress" } },
+            { "refund.submitted", new[] { "退款申请已提交", "Refund request submitted" } },
+            { "register.action", new[] { "注册", "Register" } },
+            { "register.title", new[] { "注册", "Register" } },
+            { "reset.action", new[] { "重置密码", "Reset password" } },
+            { "reset.ok", new[] { "密码已重置，请重新登录", "Password reset, please sign in" } },
+            { "reset.title", new[] { "重置密码", "Reset password" } },
+            { "set_password.channel", new[] { "请输入发送到你{0}的验证码", "Enter the code sent to your {0}" } },
+            { "set_password.no_identity", new[] { "请先绑定该手机号或邮箱", "Bind this phone number or email first" } },
+            { "set_password.notice", new[] { "设置密码需要验证身份，验证码将发送到你绑定的手机号或邮箱。", "To set a password, a verification code is sent to your bound phone number or email." } },
+            { "set_password.title", new[] { "设置密码", "Set password" } },
+            { "toast.avatar_deleted", new[] { "头像已移除", "Avatar removed" } },
+            { "toast.avatar_saved", new[] { "头像已更新", "Avatar updated" } },
+            { "toast.bind_ok", new[] { "绑定成功", "Bound successfully" } },
+            { "toast.nickname_ok", new[] { "昵称已更新", "Nickname updated" } },
+            { "toast.password_set_ok", new[] { "密码已设置", "Password set" } },
+            { "toast.unbind_ok", new[] { "已解绑", "Unbound" } },
+            { "toast.upgrade_ok", new[] { "账号已升级", "Account upgraded" } },
+            { "trial.failed", new[] { "无法开始试用", "Could not start the trial" } },
+            { "trial.later", new[] { "稍后", "Later" } },
+            { "trial.points_message", new[] { "领取 {0} 次免费试用？", "Claim {0} free trial credits?" } },
+            { "trial.prompt_message", new[] { "现在开始 {0} 天免费试用？", "Start your {0}-day free trial now?" } },
+            { "trial.prompt_title", new[] { "免费试用", "Free trial" } },
+            { "trial.start", new[] { "开始试用", "Start trial" } },
+            { "trial.started", new[] { "试用已开始，有效期至 {0}", "Trial started, valid until {0}" } },
+            { "trial.started_generic", new[] { "试用已开始", "Trial started" } },
+            { "unbind.confirm", new[] { "确定解绑{0} {1}？", "Unbind {0} {1}?" } },
+            { "unbind.title", new[] { "解绑", "Unbind" } },
+            { "upload.cancelling", new[] { "正在取消…", "Cancelling..." } },
+            { "upload.compressing", new[] { "正在压缩日志…", "Compressing logs..." } },
+            { "upload.failed", new[] { "日志上传失败", "Log upload failed" } },
+            { "upload.failed_title", new[] { "上传失败", "Upload failed" } },
+            { "upload.label_error_code", new[] { "错误码：", "Error code: " } },
+            { "upload.label_file", new[] { "文件：", "File: " } },
+            { "upload.label_log_id", new[] { "日志 ID：", "Log ID: " } },
+            { "upload.label_reason", new[] { "原因：", "Reason: " } },
+            { "upload.label_size", new[] { "大小：", "Size: " } },
+            { "upload.progress", new[] { "上传中… {0}%", "Uploading... {0}%" } },
+            { "upload.success", new[] { "日志已上传", "Logs uploaded" } },
+            { "upload.success_title", new[] { "上传完成", "Upload complete" } },
+            { "upload.title", new[] { "上传日志", "Upload logs" } },
+            { "web.load_failed", new[] { "页面加载失败", "Page failed to load" } },
+            { "web.loading", new[] { "页面加载中…", "Loading page..." } },
+            { "web.retry", new[] { "重试", "Retry" } },
+
+            { "err.request_failed", new[] { "请求失败，请稍后重试", "Request failed, please try again" } },
+            { "err.invalid_request", new[] { "请求参数有误", "Invalid request" } },
+            { "err.not_found", new[] { "内容不存在", "Not found" } },
+            { "err.account_not_found", new[] { "账号不存在", "Account not found" } },
+            { "err.too_many_requests", new[] { "操作太频繁，请稍后再试", "Too many attempts, please try again later" } },
+            { "err.invalid_captcha", new[] { "图形验证码错误", "Incorrect captcha" } },
+            { "err.invalid_credentials", new[] { "账号或密码错误", "Incorrect account or password" } },
+            { "err.invalid_code", new[] { "验证码错误或已过期", "The verification code is wrong or has expired" } },
+            { "err.identity_exists", new[] { "该手机号或邮箱已被其他账号使用", "This phone number or email is already used by another account" } },
+            { "err.trial_not_available", new[] { "当前没有可用的试用", "No trial is available" } },
+            { "err.redeem_code_invalid", new[] { "兑换码无效或已被使用", "The redeem code is invalid or already used" } },
+            { "err.entitlement_not_found", new[] { "未找到该商品的 Microsoft Store 购买记录", "No Microsoft Store purchase was found for this product" } },
+            { "err.entitlement_not_active", new[] { "Microsoft Store 购买尚未生效", "The Microsoft Store purchase is not active yet" } },
+            { "err.store_order_failed", new[] { "无法创建订单", "Could not create the order" } },
+            { "store.unsupported_os", new[] { "当前系统不支持 Microsoft Store 购买，需要 Windows 10 或更高版本", "Microsoft Store purchases need Windows 10 or later" } },
+            { "store.no_package_identity", new[] { "当前安装版本不支持 Microsoft Store 购买，请从 Microsoft Store 安装应用", "This installation cannot buy through Microsoft Store; install the app from Microsoft Store" } },
+            { "store.dependency_missing", new[] { "Microsoft Store 不可用，请确认已安装并登录 Microsoft Store", "Microsoft Store is not available; make sure it is installed and signed in" } },
+            { "store.elevated", new[] { "应用以管理员身份运行时无法使用 Microsoft Store，请以普通权限重新启动应用", "Microsoft Store cannot be used while the app runs as administrator; restart it without elevation" } },
+            { "store.unavailable", new[] { "Microsoft Store 暂不可用", "Microsoft Store is not available right now" } }
+        };
+
+        /// <summary>Server and client error codes mapped to their text keys.</summary>
+        private static readonly Dictionary<string, string> Codes = new Dictionary<string, string>
+        {
+            { "CAPTCHA_REQUIRED", "err.captcha_required" },
+            { "INVALID_CAPTCHA", "err.invalid_captcha" },
+            { "PASSWORD_NOT_SET", "password.not_set_guide" },
+            { "INVALID_CREDENTIALS", "err.invalid_credentials" },
+            { "INVALID_CODE", "err.invalid_code" },
+            { "IDENTITY_ALREADY_EXISTS", "err.identity_exists" },
+            { "ANONYMOUS_UPGRADED", "err.anonymous_upgraded" },
+            { "NOT_UPGRADABLE_USER", "err.anonymous_upgraded" },
+            { "INVALID_USER_TOKEN", "err.invalid_user_token" },
+            { "UNAUTHORIZED", "err.unauthorized" },
+            { "INVALID_REQUEST", "err.invalid_request" },
+            { "NOT_FOUND", "err.not_found" },
+            { "ACCOUNT_NOT_FOUND", "err.account_not_found" },
+            { "TOO_MANY_REQUESTS", "err.too_many_requests" },
+            { "INVALID_PHONE", "err.invalid_phone" },
+            { "INVALID_EMAIL", "err.invalid_email" },
+            { "UPLOAD_CANCELLED", "err.upload_cancelled" },
+            { "TRIAL_NOT_AVAILABLE", "err.trial_not_available" },
+            { "REDEEM_CODE_INVALID", "err.redeem_code_invalid" },
+            { "NOTHING_TO_REFUND", "refund.no_balance" },
+            { "MICROSOFT_ENTITLEMENT_NOT_FOUND", "err.entitlement_not_found" },
+            { "MICROSOFT_ENTITLEMENT_NOT_ACTIVE", "err.entitlement_not_active" },
+            { "MICROSOFT_PRODUCT_MISMATCH", "err.microsoft_product_mismatch" },
+            { "MICROSOFT_VERIFY_FAILED", "err.microsoft_verify_failed" },
+            { "STORE_VERIFY_FAILED", "err.microsoft_verify_failed" },
+            { "STORE_TICKET_FAILED", "err.microsoft_token_failed" },
+            { "STORE_ORDER_FAILED", "err.store_order_failed" },
+            { "STORE_NOT_CONFIGURED", "err.microsoft_store_not_configured" },
+            { "STORE_PRODUCT_ID_INVALID", "err.microsoft_store_product_id_invalid" },
+            { "STORE_PURCHASE_CANCELLED", "err.microsoft_store_cancelled" }
+        };
+
+        /// <summary>"zh-CN" or "en-US"; defaults to the system UI language.</summary>
+        public static string Language
+        {
+            get { return _language ?? (_language = ResolveSystemLanguage()); }
+            set { _language = NormalizeLanguage(value); }
+        }
+
+        public static string ResolveSystemLanguage()
+        {
+            return NormalizeLanguage(CultureInfo.CurrentUICulture.Name);
+        }
+
+        /// <summary>Any Chinese tag (or "cn") gives "zh-CN"; everything else, null included, "en-US".</summary>
+        public static string NormalizeLanguage(string language)
+        {
+            string s = (language ?? string.Empty).Trim();
+            return s.StartsWith("zh", StringComparison.OrdinalIgnoreCase) || s.Equals("cn", StringComparison.OrdinalIgnoreCase) ? "zh-CN" : "en-US";
+        }
+
+        /// <summary>The value of the web checkout's lang= query parameter.</summary>
+        public static string ToWebLanguage(string language)
+        {
+            return NormalizeLanguage(language);
+        }
+
+        public static string Pick(string[] pair, string language)
+        {
+            return NormalizeLanguage(language) == "zh-CN" ? pair[0] : pair[1];
+        }
+
+        /// <summary>
+        /// The text of a key (or of a server error code) in the current language; formatted only
+        /// when args are passed. An unknown key comes back as itself.
+        /// </summary>
+        public static string T(string key, params object[] args)
+        {
+            if (key == null) { return string.Empty; }
+            string[] pair;
+            string alias;
+            if (!Texts.TryGetValue(key, out pair) && !(Codes.TryGetValue(key, out alias) && Texts.TryGetValue(alias, out pair)))
+            {
+                return key;
+            }
+            string template = Pick(pair, Language);
+            return args != null && args.Length > 0 ? string.Format(CultureInfo.InvariantCulture, template, args) : template;
+        }
+
+        /// <summary>Text for a known server error code; null for a blank or unknown one.</summary>
+        public static string ServerErrorText(string serverError)
+        {
+            string key;
+            return serverError != null && Codes.TryGetValue(serverError, out key) ? T(key) : null;
+        }
+
+        /// <summary>Why Microsoft Store cannot be used here; never empty.</summary>
+        public static string StoreUnavailableText(string code)
+        {
+            return T(code switch
+            {
+                "STORE_UNSUPPORTED_OS" => "store.unsupported_os",
+                "STORE_NO_PACKAGE_IDENTITY" => "store.no_package_identity",
+                "STORE_DEPENDENCY_MISSING" => "store.dependency_missing",
+                "STORE_ELEVATED" => "store.elevated",
+                _ => "store.unavailable"
+            });
+        }
+    }
+}
