@@ -86,7 +86,10 @@ namespace BelriLia.Sdk
             try
             {
                 var value = (token as JObject)?[key] as JValue;
-                return value == null || value.Type == JTokenType.Null ? default(T) : value.ToObject<T>();
+                if (value == null || value.Type == JTokenType.Null) { return default(T); }
+                // A date parsed by another reader is handed back as UTC ISO text, as the server sent it.
+                if (value.Value is DateTime date && typeof(T) == typeof(string)) { return (T)(object)date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"); }
+                return value.ToObject<T>();
             }
             catch (Exception)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -272,10 +273,11 @@ namespace BelriLia.Sdk
         /// <summary>Posts a message as multipart: content and images[] parts with their file names and types.</summary>
         public Task<ApiResponse> SendMessageAsync(string sessionToken, string content, IEnumerable<MessageImageUpload> images)
         {
-            var form = new MultipartFormDataContent { { new StringContent(content ?? string.Empty, Encoding.UTF8), "content" } };
+            var form = new MultipartFormDataContent();
+            Part(form, Text(content), "content");
             foreach (var image in images ?? Enumerable.Empty<MessageImageUpload>())
             {
-                form.Add(FilePart(image.Data, image.MimeType), "images[]", image.FileName ?? "image");
+                Part(form, FilePart(image.Data, image.MimeType), "images[]", image.FileName ?? "image");
             }
             return _http.UploadAsync("/v1/messages", form, null, CancellationToken.None, sessionToken);
         }
@@ -294,16 +296,16 @@ namespace BelriLia.Sdk
         {
             return UploadAsync("/v1/support/problem-reports", progress, cancellationToken, form =>
             {
-                form.Add(Text(string.IsNullOrWhiteSpace(module) ? "user_report" : module), "module");
-                form.Add(Text(string.IsNullOrWhiteSpace(code) ? "manual_report" : code), "code");
-                form.Add(Text(description), "description");
-                form.Add(Text((context ?? new JObject()).ToString(Newtonsoft.Json.Formatting.None)), "context");
-                if (!string.IsNullOrWhiteSpace(email)) { form.Add(Text(email.Trim()), "email"); }
+                Part(form, Text(string.IsNullOrWhiteSpace(module) ? "user_report" : module), "module");
+                Part(form, Text(string.IsNullOrWhiteSpace(code) ? "manual_report" : code), "code");
+                Part(form, Text(description), "description");
+                Part(form, Text((context ?? new JObject()).ToString(Newtonsoft.Json.Formatting.None)), "context");
+                if (!string.IsNullOrWhiteSpace(email)) { Part(form, Text(email.Trim()), "email"); }
                 if (!string.IsNullOrWhiteSpace(filePath))
                 {
                     var name = string.IsNullOrWhiteSpace(originalFilename) ? Path.GetFileName(filePath) : originalFilename;
-                    form.Add(FilePart(File.ReadAllBytes(filePath), "application/octet-stream"), "file", name);
-                    form.Add(Text(name), "originalFilename");
+                    Part(form, FilePart(File.ReadAllBytes(filePath), "application/octet-stream"), "file", name);
+                    Part(form, Text(name), "originalFilename");
                 }
             });
         }
@@ -314,8 +316,8 @@ namespace BelriLia.Sdk
             return UploadAsync("/v1/logs", progress, cancellationToken, form =>
             {
                 LogChannel.AddLog("sdk", "log upload: " + reason);
-                form.Add(Text(reason ?? string.Empty), "reason");
-                form.Add(FilePart(LogChannel.Zip(), "application/zip"), "file", "logs-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".zip");
+                Part(form, Text(reason ?? string.Empty), "reason");
+                Part(form, FilePart(LogChannel.Zip(), "application/zip"), "file", "logs-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".zip");
             });
         }
 
@@ -396,12 +398,23 @@ namespace BelriLia.Sdk
 
         private static string OrderPath(string orderId) => "/v1/store/microsoft/orders/" + Uri.EscapeDataString(orderId ?? string.Empty);
 
+        /// <summary>Adds a form part with a quoted name (and file name), the form most servers parse.</summary>
+        private static void Part(MultipartFormDataContent form, HttpContent content, string name, string fileName = null)
+        {
+            content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data")
+            {
+                Name = "\"" + name + "\"",
+                FileName = fileName == null ? null : "\"" + fileName.Replace("\"", string.Empty) + "\"",
+            };
+            form.Add(content);
+        }
+
         private static StringContent Text(string value) => new StringContent(value ?? string.Empty, Encoding.UTF8);
 
         private static ByteArrayContent FilePart(byte[] data, string mime)
         {
             var part = new ByteArrayContent(data ?? new byte[0]);
-            part.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(string.IsNullOrWhiteSpace(mime) ? "application/octet-stream" : mime);
+            part.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrWhiteSpace(mime) ? "application/octet-stream" : mime);
             return part;
         }
     }
