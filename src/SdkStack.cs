@@ -13,7 +13,7 @@ namespace BelriLia.Sdk.Ui
     public class SdkStack : Panel
     {
         private readonly List<Control> _rows = new List<Control>();
-        private bool _busy;
+        private bool _busy, _dirty;
         private int _lastWidth = -1;
         private float _scale = SdkTheme.Scale;
 
@@ -94,44 +94,59 @@ namespace BelriLia.Sdk.Ui
 
         private void OnRowChanged(object sender, EventArgs e)
         {
-            Relayout();
+            if (_busy) _dirty = true;
+            else Relayout();
         }
 
-        /// <summary>Stretches, places and measures every visible row, then sets the stack's height.</summary>
+        /// <summary>
+        /// Stretches, places and measures every visible row, then sets the stack's height (outside the
+        /// pass, so handlers of the height change may lay the stack out again).
+        /// </summary>
         internal void Relayout()
         {
             if (_busy || IsDisposed) return;
+            int y = 0;
             _busy = true;
             try
             {
-                _lastWidth = Width;
-                Padding pad = Padding;
-                int inner = Width - pad.Horizontal;
-                int y = pad.Top;
-                foreach (var c in _rows)
+                for (int pass = 0; pass < 3; pass++)
                 {
-                    if (!SdkUi.OwnVisible(c)) continue;
-                    Padding m = c.Margin;
-                    int avail = Math.Max(1, inner - m.Horizontal);
-                    int x = pad.Left + m.Left;
-                    var button = c as SdkButton;
-                    var label = c as SdkLabel;
-                    if (button != null && button.WidthSet) x += Math.Max(0, (avail - c.Width) / 2);
-                    else if (label != null && label.AutoSize) label.FitTo(avail);
-                    else if (button != null) button.SetSizeQuietly(avail, c.Height);
-                    else if (!c.AutoSize && c.Width != avail) c.Width = avail;
-                    (c as SdkStack)?.Relayout();
-                    (c as SdkCard)?.UpdateHeight();
-                    if (c.Location != new Point(x, y + m.Top)) c.Location = new Point(x, y + m.Top);
-                    y += m.Vertical + c.Height;
+                    _dirty = false;
+                    y = Pass();
+                    if (!_dirty) break;
                 }
-                y += BottomPaddingOverride ?? pad.Bottom;
-                if (Height != y) Height = y;
             }
             finally
             {
                 _busy = false;
             }
+            if (Height != y) Height = y;
+        }
+
+        private int Pass()
+        {
+            _lastWidth = Width;
+            Padding pad = Padding;
+            int inner = Width - pad.Horizontal;
+            int y = pad.Top;
+            foreach (var c in _rows)
+            {
+                if (!SdkUi.OwnVisible(c)) continue;
+                Padding m = c.Margin;
+                int avail = Math.Max(1, inner - m.Horizontal);
+                int x = pad.Left + m.Left;
+                var button = c as SdkButton;
+                var label = c as SdkLabel;
+                if (button != null && button.WidthSet) x += Math.Max(0, (avail - c.Width) / 2);
+                else if (label != null && label.AutoSize) label.FitTo(avail);
+                else if (button != null) button.SetSizeQuietly(avail, c.Height);
+                else if (!c.AutoSize && c.Width != avail) c.Width = avail;
+                (c as SdkStack)?.Relayout();
+                (c as SdkCard)?.UpdateHeight();
+                if (c.Location != new Point(x, y + m.Top)) c.Location = new Point(x, y + m.Top);
+                y += m.Vertical + c.Height;
+            }
+            return y + (BottomPaddingOverride ?? pad.Bottom);
         }
     }
 }

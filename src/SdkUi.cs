@@ -83,13 +83,19 @@ namespace BelriLia.Sdk.Ui
             host.Controls.Add(inner);
             EventHandler sync = delegate
             {
+                // Mono's ClientSize keeps the scroll bar's width, .NET's drops it once the bar shows.
                 int width = host.ClientSize.Width;
+                if (inner.Height > host.ClientSize.Height && width == host.Width) width -= SystemInformation.VerticalScrollBarWidth;
                 if (width > 0 && inner.Width != width) inner.Width = width;
             };
             host.Resize += sync;
             host.Layout += (s, e) => sync(s, e);
             // A taller or shorter page lets the form refit its height.
-            inner.SizeChanged += delegate { (host.FindForm() as SdkBaseForm)?.RequestRelayout(); };
+            inner.SizeChanged += (s, e) =>
+            {
+                sync(s, e);
+                (host.FindForm() as SdkBaseForm)?.RequestRelayout();
+            };
             stack = inner;
             return host;
         }
@@ -220,7 +226,7 @@ namespace BelriLia.Sdk.Ui
         /// <summary>A caption above a field box.</summary>
         public static Control Field(string label, Control field)
         {
-            var stack = new SdkStack { Padding = Padding.Empty, BackColor = SdkTheme.White, Margin = SdkTheme.Px(0, 2, 0, 6) };
+            var stack = new SdkStack { Padding = Padding.Empty, BackColor = SdkTheme.White, Margin = SdkTheme.Px(0, 2, 0, 2) };
             stack.Row(Text(label, "secondary"));
             if (field != null) stack.Row(field);
             return stack;
@@ -483,7 +489,7 @@ namespace BelriLia.Sdk.Ui
             int max = MaximumSize.Width > 0 ? MaximumSize.Width - Padding.Horizontal : int.MaxValue;
             Size size = TextRenderer.MeasureText(Text.Length == 0 ? " " : Text, Font, new Size(Math.Max(1, max), int.MaxValue),
                 TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl);
-            return new Size(Math.Min(max, size.Width + 1) + Padding.Horizontal, size.Height + Padding.Vertical);
+            return new Size(Math.Min(max, size.Width + 1) + Padding.Horizontal, size.Height + 2 + Padding.Vertical);
         }
 
         protected override void OnTextChanged(EventArgs e)
