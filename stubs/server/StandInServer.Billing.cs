@@ -68,14 +68,10 @@ namespace BelriLia.StandIn
         private Reply GetTrialStatus(Req r) => Ok(new { active = (object)null, offers = _data["trialOffers"] });
 
         private Reply PostTrialClaim(Req r)
-        {
-            throw Fail(403, "TRIAL_NOT_AVAILABLE", "The trial '" + r.Field("lookupKey") + "' cannot be claimed: this licence server grants no trials.");
-        }
+            => throw Fail(403, "TRIAL_NOT_AVAILABLE", "The trial '" + r.Field("lookupKey") + "' cannot be claimed: this licence server grants no trials.");
 
         private Reply PostRedeem(Req r)
-        {
-            throw Fail(400, "REDEEM_CODE_INVALID", "The redeem code '" + r.Field("code") + "' is not valid.");
-        }
+            => throw Fail(400, "REDEEM_CODE_INVALID", "The redeem code '" + r.Field("code") + "' is not valid.");
 
         private Reply GetWallet(Req r) => Ok(new { balanceCents = 0, refundableCents = 0, total = 0, refundRequests = new object[0], transactions = new object[0] });
 
@@ -88,24 +84,14 @@ namespace BelriLia.StandIn
                 total = mine.Count,
                 items = mine.Skip((page - 1) * size).Take(size).Select(o => new
                 {
-                    orderId = o.Id,
-                    kind = o.Kind,
-                    plan = o.Plan,
-                    grantKind = o.GrantKind,
-                    lookupKey = o.LookupKey,
-                    market = o.Market,
-                    amountCents = o.AmountCents,
-                    status = o.Status,
-                    createdAt = o.CreatedAt,
-                    paidAt = o.PaidAt
+                    orderId = o.Id, kind = o.Kind, plan = o.Plan, grantKind = o.GrantKind, lookupKey = o.LookupKey, market = o.Market,
+                    amountCents = o.AmountCents, status = o.Status, createdAt = o.CreatedAt, paidAt = o.PaidAt
                 })
             });
         }
 
         private Reply PostRefund(Req r)
-        {
-            throw Fail(400, "NOTHING_TO_REFUND", "There is no refundable balance.");
-        }
+            => throw Fail(400, "NOTHING_TO_REFUND", "There is no refundable balance.");
 
         private Reply PostBuySession(Req r)
         {
@@ -151,10 +137,7 @@ namespace BelriLia.StandIn
         private Reply PostMicrosoftVerify(Req r)
         {
             var order = UserOrder(r);
-            if (order.ServiceTicket == null || r.Field("collectionsKey") != "mskey." + Sha256Hex(order.ServiceTicket + "|" + order.UserId))
-            {
-                throw Fail(400, "INVALID_COLLECTIONS_KEY", "The collections key does not match this order's ticket and user.");
-            }
+            Require(order.ServiceTicket != null && r.Field("collectionsKey") == "mskey." + Sha256Hex(order.ServiceTicket + "|" + order.UserId), 400, "INVALID_COLLECTIONS_KEY", "The collections key does not match this order's ticket and user.");
             if (order.Status != "PAID") throw Fail(404, "MICROSOFT_ENTITLEMENT_NOT_FOUND", "The Microsoft Store holds no purchase of this product for this order.");
             var restored = _orders.Take(_orders.IndexOf(order))
                 .Any(o => o.UserId == order.UserId && o.StoreProductId == order.StoreProductId && o.Status == "PAID");

@@ -81,10 +81,7 @@ namespace BelriLia.StandIn
         private Reply PostLogs(Req r)
         {
             var file = r.Parts.FirstOrDefault(p => p.FileName != null);
-            if (file == null || file.Data.Length < 4 || file.Data[0] != 'P' || file.Data[1] != 'K')
-            {
-                throw Fail(400, "INVALID_LOG_FILE", "The logs must be uploaded as a zip file.");
-            }
+            Require(file != null && file.Data.Length >= 4 && file.Data[0] == 'P' && file.Data[1] == 'K', 400, "INVALID_LOG_FILE", "The logs must be uploaded as a zip file.");
             var log = Submit("log", r, file, "reason");
             log.FileName = string.IsNullOrEmpty(file.FileName) ? log.Id + ".zip" : file.FileName;
             return Ok(new { filename = log.FileName, logId = log.Id, size = (long)file.Data.Length });
@@ -105,10 +102,7 @@ namespace BelriLia.StandIn
         {
             var contact = (r.Field("contact") ?? "").Trim();
             var content = (r.Field("content") ?? "").Trim();
-            if (contact.Length == 0 || contact.Length > 190 || NormalizeAccount(contact) == null)
-            {
-                throw Fail(400, "INVALID_CONTACT", "Leave a phone number or email address to be answered at.");
-            }
+            Require(contact.Length <= 190 && NormalizeAccount(contact) != null, 400, "INVALID_CONTACT", "Leave a phone number or email address to be answered at.");
             if (content.Length == 0 || content.Length > 2000) throw Fail(400, "INVALID_CONTENT", "The message must have 1 to 2000 characters.");
             return Ok(new { ok = true, contactId = Submit("contact", r, null, "contact", "content").Id });
         }
@@ -155,10 +149,7 @@ namespace BelriLia.StandIn
         {
             var messages = MessageUser(r).Messages.Select(m => new
             {
-                messageId = m.Id,
-                content = m.Content,
-                createdAt = m.CreatedAt,
-                images = m.ImageIds.Select(id => new { id }),
+                messageId = m.Id, content = m.Content, createdAt = m.CreatedAt, images = m.ImageIds.Select(id => new { id }),
                 replies = m.Replies.Select(x => new { content = x.Content, createdAt = x.CreatedAt, buyerReadAt = x.BuyerReadAt })
             });
             return Ok(new { thread = new { messages } });
@@ -171,10 +162,7 @@ namespace BelriLia.StandIn
             var images = r.ContentType.StartsWith("multipart/") ? r.Parts.Where(p => p.FileName != null).ToList() : new List<Part>();
             if (content.Length == 0 && images.Count == 0) throw Fail(400, "MESSAGE_EMPTY", "Write a message or add an image.");
             if (content.Length > 200 || images.Count > 3) throw Fail(400, "MESSAGE_TOO_LONG", "A message has at most 200 characters and 3 images.");
-            if (images.Any(p => ImageType(p.Data) == null || p.Data.Length > 5 * 1024 * 1024))
-            {
-                throw Fail(400, "INVALID_IMAGE", "Each image must be a PNG, JPEG, GIF, WebP or BMP file of at most 5 MiB.");
-            }
+            Require(images.All(p => ImageType(p.Data) != null && p.Data.Length <= 5 * 1024 * 1024), 400, "INVALID_IMAGE", "Each image must be a PNG, JPEG, GIF, WebP or BMP file of at most 5 MiB.");
             var message = new StandInMessage { Id = NewId("msg"), Content = content, CreatedAt = Now() };
             foreach (var image in images)
             {
