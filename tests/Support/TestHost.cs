@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using BelriLia.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BelriLia.Sdk.Ui.Tests
+{
+    /// <summary>The stand-in server on a free loopback port and a client with its own data folder.</summary>
+    internal sealed class TestHost : IDisposable
+    {
+        public readonly StandInServer Server;
+        public readonly string Url;
+        public ElsaZaClient Client;
+
+        public TestHost()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "elsaza-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            int port = FreePort();
+            Server = new StandInServer(port);
+            Server.Start();
+            Url = "http://127.0.0.1:" + port;
+            Client = NewClient();
+            TrialPromptStore.Reset();
+            AuthUiText.Language = "en-US";
+        }
+
+        /// <summary>A new client on the same data folder, as a restarted host would make it.</summary>
+        public ElsaZaClient NewClient()
+        {
+            return new ElsaZaClient(new ElsaZaConfig { AppId = "demo-app", AppDisplayName = "Demo", AppVersion = "1.0.0", ServerUrl = Url });
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Ui.CloseAll();
+            Server.Stop();
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace BelriLia.Sdk.Ui.Tests
+{
+    /// <summary>Drives the real forms as a user would: find, type, click, wait for what shows.</summary>
+    internal static class Ui
+    {
+        /// <summary>Runs <paramref name="show"/> (which may open a modal dialog) while the script drives it.</summary>
+        public static void Drive(Action show, Func<Task> script)
+        {
+            Exception failure = null;
+            Timer timer = new Timer { Interval = 30 };
+            timer.Tick += async delegate
+            {
+                timer.Stop();
+                try { await script(); }
+                catch (Exception ex) { failure = ex; CloseAll(); }
+            };
+            timer.Start();
+            show();
+            timer.Dispose();
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        /// <summary>Pumps messages until the probe answers non-null/true.</summary>
+        public static async Task<T> Until<T>(Func<T> probe, string what, int timeoutMs = 15000)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (true)
+            {
+                T value = probe();
+                if (value != null && !(value is bool b && !b)) return value;
+                if (DateTime.UtcNow > end) throw new TimeoutException("waited for: " + what + "\n" + Screen());
+                await Task.Delay(30);
+            }
+        }
+
+        /// <summary>Pumps messages without a modal loop until the probe is true.</summary>
+        public static void Pump(Func<bool> probe, string what, int timeoutMs = 15000)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!probe())
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("waited for: " + what + "\n" + Screen());
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        public static T Form<T>() where T : Form
+        {
+            return Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
+        }
+
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        public static SdkButton Button(Control root, string text)
+        {
+            return All(root).OfType<SdkButton>().FirstOrDefault(b => b.Visible && b.Text.StartsWith(text, StringComparison.Ordinal));
+        }
+
+        public static async Task Click(Control root, string text)
+        {
+            SdkButton button = await Until(() => Button(root, text), "button " + text);
+            button.PerformClick();
+        }
+
+        /// <summary>True when a visible control of the form shows the text.</summary>
+        public static bool Shows(Control root, string text)
+        {
+            return All(root).Any(c => c.Visible && (c.Text ?? "").Contains(text));
+        }
+
+        /// <summary>The texts of every open window, toasts and dialogs included.</summary>
+        public static string Screen()
+        {
+            return string.Join("\n", Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f =>
+                f.GetType().Name + ": " + string.Join(" | ", All(f).Where(c => c.Visible && !string.IsNullOrEmpty(c.Text)).Select(c => c.Text))));
+        }
+
+        public static bool OnScreen(string text)
+        {
+            return Screen().Contains(text);
+        }
+
+        public static T Field<T>(object owner, string name)
+        {
+            Type type = owner.GetType();
+            FieldInfo field = null;
+            for (; field == null && type != null; type = type.BaseType)
+                field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            return (T)field.GetValue(owner);
+        }
+
+        public static void CloseAll()
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
+            {
+                try { f.Close(); } catch { }
+            }
+        }
+    }
+}
