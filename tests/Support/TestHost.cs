@@ -22,7 +22,7 @@ namespace BelriLia.Sdk.Ui.Tests
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
             int port = FreePort();
-            Server = new StandInServer(port);
+            Server = new StandInServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.json"));
             Server.Start();
             Url = "http://127.0.0.1:" + port;
             Client = NewClient();
