@@ -501,6 +501,8 @@ namespace BelriLia.Sdk.Ui
 
         private string GetSubmitText()
         {
+            if (_page == "register") return AuthUiText.T("register.action");
+            if (_page == "reset") return AuthUiText.T("reset.action");
             if (!_useCodeLogin) return AuthUiText.T("login.action_password");
             return AuthUiText.T("login.action_code");
         }
