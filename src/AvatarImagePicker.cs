@@ -123,7 +123,7 @@ namespace BelriLia.Sdk.Ui
                 if (item != null && item.Value != null && item.Value.Length >= 2)
                     return BitConverter.ToUInt16(item.Value, 0);
             }
-            catch (ArgumentException) { }
+            catch (Exception) { }
             return 1;
         }
 
