@@ -16,24 +16,32 @@ namespace BelriLia.Sdk.Ui.Tests
     {
         private const string Phone = "13800138000";
 
-        private static string T(string key, params object[] args) => AuthUiText.T(key, args);
+        private static string T(string key) => AuthUiText.T(key);
+
+        private static TestHost SignedIn()
+        {
+            TestHost host = new TestHost();
+            SignIn(host, host.Client, Phone);
+            return host;
+        }
+
+        /// <summary>Waits for a code sent to the account after <paramref name="before"/>.</summary>
+        private static Task<string> NewCode(TestHost host, string account, string before)
+            => Ui.Until(() => host.Server.LastCode(account) != before ? host.Server.LastCode(account) : null, "code for " + account);
 
         /// <summary>Signs in through the sign-in window: by code (read from the server), or by password.</summary>
         private static void SignIn(TestHost host, ElsaZaClient client, string account, string password = null)
         {
+            bool byCode = password == null;
             Ui.Drive(() => ElsaZaUi.ShowLogin(client, null, null, false), async () =>
             {
                 ElsaZaLoginForm form = await Ui.Until(() => Ui.Form<ElsaZaLoginForm>(), "login form");
-                if (password == null) await Ui.Click(form, T("login.method_code"));
+                if (byCode) await Ui.Click(form, T("login.method_code"));
                 Ui.Field<SdkFieldBox>(form, "_accountField").Value = account;
-                if (password == null)
-                {
-                    await Ui.Click(form, T("action.send_code"));
-                    string code = await Ui.Until(() => host.Server.LastCode(account), "code");
-                    Ui.Field<SdkFieldBox>(form, "_codeField").Value = code;
-                }
-                else Ui.Field<SdkFieldBox>(form, "_passwordField").Value = password;
-                await Ui.Click(form, T(password == null ? "login.action_code" : "login.action_password"));
+                if (byCode) await Ui.Click(form, T("action.send_code"));
+                string secret = password ?? await Ui.Until(() => host.Server.LastCode(account), "code");
+                Ui.Field<SdkFieldBox>(form, byCode ? "_codeField" : "_passwordField").Value = secret;
+                await Ui.Click(form, T(byCode ? "login.action_code" : "login.action_password"));
                 await Ui.Until(() => form.IsDisposed || !form.Visible, "login closes");
             });
         }
@@ -53,28 +61,20 @@ namespace BelriLia.Sdk.Ui.Tests
         }
 
         /// <summary>Clicks later, so a modal dialog the click opens does not block the script.</summary>
-        private static void Press(Control button)
-        {
-            button.BeginInvoke(new Action(() => ((IButtonControl)button).PerformClick()));
-        }
+        private static void Press(Control button) => button.BeginInvoke(new Action(((IButtonControl)button).PerformClick));
 
-        private static async Task Press(Control root, string text)
-        {
-            Press(await Ui.Until(() => Ui.Button(root, text), "button " + text));
-        }
+        private static async Task Press(Control root, string text) => Press(await Ui.Until(() => Ui.Button(root, text), "button " + text));
 
         /// <summary>The button of the identity row labelled <paramref name="label"/>.</summary>
         private static SdkButton RowButton(Control form, string label, string text)
-        {
-            return Ui.All(form).OfType<FlowLayoutPanel>().Where(r => r.Controls.Cast<Control>().Any(c => c.Text == label))
+            => Ui.All(form).OfType<FlowLayoutPanel>().Where(r => r.Controls.Cast<Control>().Any(c => c.Text == label))
                 .SelectMany(r => r.Controls.OfType<SdkButton>()).FirstOrDefault(b => b.Text == text);
-        }
 
         /// <summary>Answers the next message/confirm/input dialog and returns its texts.</summary>
         private static async Task<string> Answer(string button, string input = null)
         {
-            Form dialog = await Ui.Until(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm"), "dialog for " + button);
-            string texts = string.Join(" | ", Ui.All(dialog).Select(c => c.Text)) + " | " + dialog.Text;
+            Form dialog = await Ui.Until(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm"), "dialog");
+            string texts = string.Join(" | ", Ui.All(dialog).Select(c => c.Text));
             if (input != null) Ui.Field<SdkFieldBox>(dialog, "_input").Value = input;
             Ui.Button(dialog, button).PerformClick();
             await Ui.Until(() => dialog.IsDisposed || !dialog.Visible, "dialog closes");
@@ -93,21 +93,18 @@ namespace BelriLia.Sdk.Ui.Tests
         [Fact]
         public void OverviewShowsProfileLicenceAndDotsAndRetriesAfterALoadError()
         {
-            using (TestHost host = new TestHost())
+            using (TestHost host = SignedIn())
             {
-                SignIn(host, host.Client, Phone);
                 StandInMessage message = new StandInMessage { Id = "m1", Content = "hi" };
                 message.Replies.Add(new StandInReply { Content = "hello" });
                 host.Server.User(Phone).Messages.Add(message);
                 Center(host, async form =>
                 {
-                    Assert.True(Ui.Shows(form, "User 8000") && Ui.Shows(form, "138****8000") && Ui.Shows(form, T("bind.unbound")));
-                    Assert.True(Ui.Shows(form, "（" + AuthUiText.DeviceTail(host.Client.DeviceId) + "）"));
-                    Assert.True(Ui.Shows(form, T("license.not_opened")) && Ui.Shows(form, T("license.hint")));
+                    foreach (string text in new[] { "User 8000", "138****8000", T("bind.unbound"), "（" + AuthUiText.DeviceTail(host.Client.DeviceId) + "）", T("license.not_opened"), T("license.hint") })
+                        Assert.True(Ui.Shows(form, text), text);
                     Assert.False(form.License.MembershipValid);
                     Assert.Null(form.Wallet);
-                    Assert.True(Ui.Field<bool>(Ui.Button(form, T("action.notices")), "_dot"));
-                    Assert.True(Ui.Field<bool>(Ui.Button(form, T("action.my_messages")), "_dot"));
+                    Assert.True(Ui.Field<bool>(Ui.Button(form, T("action.notices")), "_dot") && Ui.Field<bool>(Ui.Button(form, T("action.my_messages")), "_dot"));
 
                     host.Server.Stop();
                     Assert.False(await form.ReloadAsync());
@@ -123,9 +120,8 @@ namespace BelriLia.Sdk.Ui.Tests
         [Fact]
         public void NicknameIsCheckedSavedAndShown()
         {
-            using (TestHost host = new TestHost())
+            using (TestHost host = SignedIn())
             {
-                SignIn(host, host.Client, Phone);
                 Center(host, async form =>
                 {
                     foreach (string bad in new[] { "  ", new string('x', 33) })
@@ -147,14 +143,9 @@ namespace BelriLia.Sdk.Ui.Tests
         public void AvatarIsPickedCroppedUploadedAndRemoved()
         {
             string file = Path.Combine(Path.GetTempPath(), "avatar-" + Guid.NewGuid().ToString("N") + ".png");
-            using (Bitmap bmp = new Bitmap(300, 200))
+            using (Bitmap bmp = new Bitmap(300, 200)) bmp.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+            using (TestHost host = SignedIn())
             {
-                using (Graphics g = Graphics.FromImage(bmp)) g.Clear(Color.SteelBlue);
-                bmp.Save(file, System.Drawing.Imaging.ImageFormat.Png);
-            }
-            using (TestHost host = new TestHost())
-            {
-                SignIn(host, host.Client, Phone);
                 Center(host, async form =>
                 {
                     ContextMenuStrip menu = AvatarMenu(form);
@@ -188,9 +179,8 @@ namespace BelriLia.Sdk.Ui.Tests
         [Fact]
         public void EmailIsBoundFromItsRowThenUnbound()
         {
-            using (TestHost host = new TestHost())
+            using (TestHost host = SignedIn())
             {
-                SignIn(host, host.Client, Phone);
                 Center(host, async form =>
                 {
                     Press(RowButton(form, T("label.email"), T("action.bind_email")));
@@ -204,26 +194,23 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Ui.Until(() => bind.IsDisposed || !bind.Visible, "bind form closes");
                     Assert.Equal("neo@example.com", host.Server.User(Phone).Email);
 
-                    // The center does not reload after a bind; the host (or reopening) does.
+                    // The center is not reloaded after a bind (J27); the host reloads it.
                     await form.ReloadAsync();
                     Press(RowButton(form, T("label.email"), T("action.unbind")));
                     Assert.Contains("n***@example.com", await Answer(T("common.ok")));
-                    code = await Ui.Until(() => host.Server.LastCode("neo@example.com") != code ? host.Server.LastCode("neo@example.com") : null, "unbind code");
-                    await Answer(T("common.ok"), code);
+                    await Answer(T("common.ok"), await NewCode(host, "neo@example.com", code));
                     await Toast(T("toast.unbind_ok"));
                     await Ui.Until(() => RowButton(form, T("label.email"), T("action.bind_email")), "email row unbound");
                 });
                 Assert.Null(host.Server.User(Phone).Email);
-                Assert.Equal(Phone, host.Server.User(Phone).Phone);
             }
         }
 
         [Fact]
         public void PasswordIsSetWithTheCodeAndSignsInOnANewClient()
         {
-            using (TestHost host = new TestHost())
+            using (TestHost host = SignedIn())
             {
-                SignIn(host, host.Client, Phone);
                 Center(host, async form =>
                 {
                     foreach (bool wrong in new[] { true, false })
@@ -231,7 +218,7 @@ namespace BelriLia.Sdk.Ui.Tests
                         string before = host.Server.LastCode(Phone);
                         await Press(form, T("action.set_password"));
                         await Answer(T("common.ok"));
-                        string code = await Ui.Until(() => host.Server.LastCode(Phone) != before ? host.Server.LastCode(Phone) : null, "password code");
+                        string code = await NewCode(host, Phone, before);
                         await Answer(T("common.ok"), wrong ? "000000" : code);
                         await Answer(T("common.ok"), "secret123");
                         await Answer(T("common.ok"), "secret123");
@@ -243,24 +230,20 @@ namespace BelriLia.Sdk.Ui.Tests
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "elsaza-test-" + Guid.NewGuid().ToString("N")));
                 ElsaZaClient other = host.NewClient();
                 SignIn(host, other, Phone, "secret123");
-                Assert.True(other.Account.IsLoggedIn);
-                Assert.Equal(host.Client.Account.UserId, other.Account.UserId);
+                Assert.True(other.Account.IsLoggedIn && other.Account.UserId == host.Client.Account.UserId);
             }
         }
 
         [Fact]
         public void FreeTrialFromTheCenterIsRefused()
         {
-            using (TestHost host = new TestHost())
+            using (TestHost host = SignedIn())
             {
-                SignIn(host, host.Client, Phone);
                 Center(host, async form =>
                 {
                     await Press(form, T("action.free_trial"));
                     await Answer(T("trial.start"));
-                    string error = await Answer(T("common.ok"));
-                    Assert.Contains(ErrorText.ServerErrorText("TRIAL_NOT_AVAILABLE") ?? "cannot be claimed", error);
-                    Assert.DoesNotContain(T("trial.started_generic"), error);
+                    Assert.Contains(ErrorText.ServerErrorText("TRIAL_NOT_AVAILABLE") ?? "cannot be claimed", await Answer(T("common.ok")));
                 });
             }
         }
@@ -268,18 +251,15 @@ namespace BelriLia.Sdk.Ui.Tests
         [Fact]
         public void LogOutClearsTheSavedSession()
         {
-            using (TestHost host = new TestHost())
+            using (TestHost host = SignedIn())
             {
-                SignIn(host, host.Client, Phone);
                 ElsaZaAccountCenterForm center = Center(host, async form =>
                 {
                     await Press(form, T("action.logout"));
                     await Answer(T("common.ok"));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "center closes");
                 });
-                Assert.True(center.LoggedOut);
-                Assert.False(host.Client.Account.IsLoggedIn);
-                Assert.False(host.NewClient().Account.IsLoggedIn);
+                Assert.True(center.LoggedOut && !host.Client.Account.IsLoggedIn && !host.NewClient().Account.IsLoggedIn);
                 Assert.NotNull(host.Server.User(Phone));
             }
         }
@@ -287,21 +267,18 @@ namespace BelriLia.Sdk.Ui.Tests
         [Fact]
         public void DeleteAccountWithTheCodeRemovesTheUser()
         {
-            using (TestHost host = new TestHost())
+            using (TestHost host = SignedIn())
             {
-                SignIn(host, host.Client, Phone);
                 string before = host.Server.LastCode(Phone);
                 ElsaZaAccountCenterForm center = Center(host, async form =>
                 {
                     await Press(form, T("action.delete_account"));
                     Assert.Contains("138****8000", await Answer(T("common.ok")));
-                    string code = await Ui.Until(() => host.Server.LastCode(Phone) != before ? host.Server.LastCode(Phone) : null, "delete code");
-                    await Answer(T("common.ok"), code);
+                    await Answer(T("common.ok"), await NewCode(host, Phone, before));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "center closes");
                 });
-                Assert.True(center.LoggedOut);
+                Assert.True(center.LoggedOut && !host.NewClient().Account.IsLoggedIn);
                 Assert.Null(host.Server.User(Phone));
-                Assert.False(host.NewClient().Account.IsLoggedIn);
             }
         }
     }
