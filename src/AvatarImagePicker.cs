@@ -117,8 +117,8 @@ namespace BelriLia.Sdk.Ui
         {
             try
             {
-                // A missing tag throws ArgumentException, which falls through to 1, meaning no
-                // transform.
+                // A missing tag throws (ArgumentException on Windows, a plain Exception under Mono),
+                // which falls through to 1, meaning no transform.
                 PropertyItem item = image.GetPropertyItem(0x0112); // PropertyTagOrientation
                 if (item != null && item.Value != null && item.Value.Length >= 2)
                     return BitConverter.ToUInt16(item.Value, 0);
