@@ -12,6 +12,12 @@ namespace BelriLia.StandIn
         private readonly List<StandInOrder> _orders = new List<StandInOrder>();
         private readonly Dictionary<string, (string UserId, string OrderId)> _buySessions = new Dictionary<string, (string, string)>();
 
+        /// <summary>How the app bills: "membership" (the default) or "balance", where verify reports a wallet and checkout recharges it.</summary>
+        public string BillingMode { get; set; } = "membership";
+
+        /// <summary>The web checkout session tokens handed out, oldest first.</summary>
+        public List<string> BuySessions() => Locked(() => _buySessions.Keys.ToList());
+
         private IEnumerable<JObject> Products(string market) => _data[market == "microsoft" ? "microsoftProducts" : "products"].Children<JObject>();
 
         private StandInOrder NewOrder(StandInUser user, string market, JObject product)
@@ -52,6 +58,11 @@ namespace BelriLia.StandIn
 
         private Reply PostLicenseVerify(Req r)
         {
+            if (BillingMode == "balance")
+            {
+                return Ok(new { valid = false, billing_mode = "balance", user_id = r.User.Id, device_id = r.Field("deviceId") ?? r.DeviceId,
+                    wallet = new { balance_cents = 0 }, capabilities = new { free = false }, purchase_url = BaseUrl + "/purchase" });
+            }
             return Ok(new
             {
                 valid = false,
@@ -108,7 +119,7 @@ namespace BelriLia.StandIn
                 return Html(401, "Checkout unavailable", "This checkout link has expired or is not valid. Start the purchase again from the app.");
             }
             var key = r.Query["lookupKey"];
-            var product = Products("web").FirstOrDefault(p => key == null || p.Value<string>("lookupKey") == key);
+            var product = Products("web").FirstOrDefault(p => key == null ? (p.Value<string>("grantKind") == "BALANCE") == (BillingMode == "balance") : p.Value<string>("lookupKey") == key);
             if (product == null) return Html(404, "Checkout unavailable", "There is no product '" + key + "'.");
             var order = _orders.FirstOrDefault(o => o.Id == session.OrderId) ?? NewOrder(user, "web", product);
             _buySessions[token] = (user.Id, order.Id);

@@ -1,0 +1,244 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using BelriLia.StandIn;
+using Xunit;
+
+namespace BelriLia.Sdk.Ui.Tests
+{
+    /// <summary>The account center's purchase, record, device and redeem jobs, and the host's Microsoft Store API.</summary>
+    public class PurchaseJobsTests
+    {
+        private const string Phone = "13900139000";
+
+        private static string T(string key, params object[] args) => AuthUiText.T(key, args);
+
+        private static void SignIn(TestHost host, ElsaZaClient client)
+        {
+            Task.Run(async () =>
+            {
+                Assert.True((await client.Account.SendCodeAsync(Phone, "login", null, null)).IsSuccessStatusCode);
+                Assert.True((await client.Account.LoginAsync("code", Phone, null, host.Server.LastCode(Phone), null, null, client.DeviceId, client.DeviceName)).IsSuccessStatusCode);
+            }).Wait();
+        }
+
+        private static ElsaZaClient MicrosoftClient(TestHost host)
+        {
+            return new ElsaZaClient(new ElsaZaConfig { AppId = "demo-app", AppDisplayName = "Demo", AppVersion = "1.0.0", ServerUrl = host.Url, Market = "microsoft" });
+        }
+
+        /// <summary>Opens the account center as ElsaZaUi does and runs the script once its licence card is drawn.</summary>
+        private static void Center(ElsaZaClient client, string button, Func<ElsaZaAccountCenterForm, Task> script)
+        {
+            Ui.Drive(() => ElsaZaUi.ShowAccountCenter(client, null), async () =>
+            {
+                ElsaZaAccountCenterForm form = await Ui.Until(() => Ui.Form<ElsaZaAccountCenterForm>(), "account center");
+                await Ui.Until(() => Ui.Button(form, button), button);
+                await script(form);
+                form.Close();
+            });
+        }
+
+        /// <summary>Clicks from the message loop, so a modal window the click opens does not block the script.</summary>
+        private static async Task Open(Control root, string text)
+        {
+            SdkButton button = await Ui.Until(() => Ui.Button(root, text), "button " + text);
+            root.BeginInvoke((Action)button.PerformClick);
+        }
+
+        private static async Task<ElsaZaRecordsForm> Records(Control root, string menu)
+        {
+            await Open(root, menu);
+            ElsaZaRecordsForm records = await Ui.Until(() => Ui.Form<ElsaZaRecordsForm>(), menu);
+            await Ui.Until(() => !Ui.Shows(records, T("common.loading")), "records loaded");
+            return records;
+        }
+
+        private static Form Dialog() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm");
+
+        private static async Task Answer(string value)
+        {
+            Form dialog = await Ui.Until(Dialog, "input dialog");
+            if (value != null) Ui.Field<SdkFieldBox>(dialog, "_input").Value = value;
+            await Ui.Click(dialog, T("common.ok"));
+        }
+
+        [Fact]
+        public void WebCheckoutLeavesAnUnpaidOrderThatMyOrdersLists()
+        {
+            using (TestHost host = new TestHost())
+            {
+                SignIn(host, host.Client);
+                Center(host.Client, T("action.buy_now"), async form =>
+                {
+                    await Ui.Click(form, T("action.buy_now"));
+                    // No browser here: Process.Start fails and the form toasts its message.
+                    await Ui.Until(() => Application.OpenForms.Cast<Form>().Any(f => f.Name == "SdkToast" && (string)f.Tag == "error"), "open failure toast");
+                    string token = host.Server.BuySessions().Single();
+                    PurchaseTracker tracker = host.Client.CurrentPurchaseTracker();
+                    string url = (string)typeof(ElsaZaAccountCenterForm).GetMethod("WithPurchasePlatform", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(form, new object[] { form.License.PurchaseUrl, token, tracker.FlowId, tracker.Attempt });
+                    Assert.True(url.StartsWith(host.Url + "/purchase?clientOs=windows&lang=en-US&sessionToken=" + token + "&purchaseFlowId=" + tracker.FlowId + "&purchaseAttempt=1&appName=Demo"), url);
+                    using (HttpClient http = new HttpClient())
+                    {
+                        Assert.Contains("This order is unpaid", await http.GetStringAsync(url));
+                    }
+                    StandInOrder order = host.Server.Orders().Single();
+                    Assert.Equal("PENDING", order.Status);
+                    ElsaZaRecordsForm records = await Records(form, T("action.my_orders"));
+                    Assert.True(Ui.Shows(records, T("order.no", order.Id)) && Ui.Shows(records, AuthUiText.OrderStatusLabel("PENDING")), Ui.Screen());
+                    records.Close();
+                    await Open(form, T("action.restore"));
+                    await Ui.Until(() => Ui.OnScreen(T("license.restore_none")), "restore none");
+                });
+            }
+        }
+
+        [Fact]
+        public void BalanceAccountRechargesButHasNothingToRefund()
+        {
+            using (TestHost host = new TestHost())
+            {
+                host.Server.BillingMode = "balance";
+                SignIn(host, host.Client);
+                Center(host.Client, T("action.recharge"), async form =>
+                {
+                    Assert.True(Ui.Shows(form, T("balance.refundable", AuthUiText.AmountText(0))));
+                    Assert.False(Ui.Button(form, T("action.refund")).Enabled);
+                    await Ui.Click(form, T("action.recharge"));
+                    string token = await Ui.Until(() => host.Server.BuySessions().SingleOrDefault(), "buy session");
+                    using (HttpClient http = new HttpClient())
+                    {
+                        Assert.Contains("unpaid", await http.GetStringAsync(host.Url + "/purchase?sessionToken=" + token));
+                    }
+                    Assert.Equal("RECHARGE", host.Server.Orders().Single().Kind);
+                    ElsaZaRecordsForm records = await Records(form, T("action.recharge_records"));
+                    Assert.True(Ui.Shows(records, T("order.kind_recharge")), Ui.Screen());
+                    records.Close();
+                    records = await Records(form, T("action.deduct_records"));
+                    Assert.True(Ui.Shows(records, T("deducts.empty")), Ui.Screen());
+                    records.Close();
+                });
+            }
+        }
+
+        [Fact]
+        public void RedeemIgnoresABlankCodeAndShowsTheRefusal()
+        {
+            using (TestHost host = new TestHost())
+            {
+                SignIn(host, host.Client);
+                Center(host.Client, T("action.redeem_code"), async form =>
+                {
+                    await Open(form, T("action.redeem_code"));
+                    await Answer("   ");
+                    await Task.Delay(300);
+                    Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Name == "SdkToast" || f.GetType().Name == "SdkProgressForm");
+                    await Open(form, T("action.redeem_code"));
+                    await Answer(" bad-code ");
+                    string refusal = ErrorText.ServerErrorText("REDEEM_CODE_INVALID") ?? "The redeem code 'bad-code' is not valid.";
+                    await Ui.Until(() => Ui.OnScreen(refusal), "redeem refusal");
+                });
+            }
+        }
+
+        [Fact]
+        public void MicrosoftCheckoutEndsNotPurchasedAndRestoreFindsNothing()
+        {
+            using (TestHost host = new TestHost())
+            {
+                SignIn(host, host.Client);
+                Center(MicrosoftClient(host), T("action.buy_now"), async form =>
+                {
+                    await Open(form, T("action.buy_now"));
+                    MicrosoftProductPickerForm picker = await Ui.Until(() => Ui.Form<MicrosoftProductPickerForm>(), "product picker");
+                    Assert.True(Ui.Shows(picker, T("purchase.microsoft_choose_hint")), Ui.Screen());
+                    MicrosoftProductOptionCard[] cards = Ui.All(picker).OfType<MicrosoftProductOptionCard>().ToArray();
+                    Assert.Equal("ms_pro_lifetime", cards.Single(c => c.Selected).LookupKey);
+                    MicrosoftProductOptionCard credits = cards.Single(c => c.LookupKey == "ms_credits_500");
+                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(credits, new object[] { EventArgs.Empty });
+                    await Ui.Click(picker, T("purchase.microsoft_choose_confirm"));
+                    await Ui.Until(() => Ui.OnScreen(T("err.microsoft_store_cancelled")), "not purchased");
+                    StandInOrder order = host.Server.Orders().Single();
+                    Assert.Equal("ms_credits_500", order.LookupKey);
+                    Assert.Equal("PENDING", order.Status);
+                    // Restore verifies the lifetime product: not found while unpaid, retried for about 17 s.
+                    await Open(form, T("action.restore"));
+                    await Ui.Until(() => Ui.OnScreen(T("license.restore_none")), "restore none", 30000);
+                    Assert.Equal("ms_pro_lifetime", host.Server.Orders().Last().LookupKey);
+                });
+            }
+        }
+
+        [Fact]
+        public void HostPurchaseApisReportTheOutcome()
+        {
+            using (TestHost host = new TestHost())
+            {
+                Task<MicrosoftPurchaseOutcome> cancelled = null;
+                Ui.Drive(() => cancelled = ElsaZaUi.PurchaseMicrosoftAsync(host.Client, null), async () =>
+                    (await Ui.Until(() => Ui.Form<ElsaZaLoginForm>(), "login form")).Close());
+                Assert.Null(cancelled.Result);
+
+                SignIn(host, host.Client);
+                using (Form owner = new Form())
+                {
+                    Ui.Drive(() => owner.ShowDialog(), async () =>
+                    {
+                        Task<MicrosoftPurchaseOutcome> purchase = ElsaZaUi.PurchaseMicrosoftAsync(host.Client, null);
+                        await Ui.Click(await Ui.Until(() => Ui.Form<MicrosoftProductPickerForm>(), "picker"), T("purchase.microsoft_choose_confirm"));
+                        MicrosoftPurchaseOutcome outcome = await purchase;
+                        Assert.False(outcome.Ok);
+                        Assert.Equal("NOT_PURCHASED", outcome.StoreStatus);
+
+                        MicrosoftPurchaseFlow flow = new MicrosoftPurchaseFlow(host.Client, host.Client.Account, owner);
+                        outcome = await flow.RunAsync();
+                        Assert.False(outcome.Ok);
+                        Assert.Equal("ms_pro_lifetime", host.Server.Orders().Last().LookupKey);
+
+                        MicrosoftStore.NextPurchaseStatus = "SUCCEEDED";
+                        flow.StageChanged += stage => { if (stage == "opening_store") host.Server.MarkOrderPaid(host.Server.Orders().Last().Id); };
+                        outcome = await flow.RunAsync();
+                        Assert.True(outcome.Ok, outcome.Message);
+                        Assert.Equal("PAID", host.Server.Orders().Single(o => o.Id == outcome.OrderId).Status);
+                        owner.Close();
+                    });
+                }
+            }
+        }
+
+        [Fact]
+        public void DevicesListRenameAndRemoveASecondDevice()
+        {
+            using (TestHost host = new TestHost())
+            {
+                SignIn(host, host.Client);
+                string home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), other = home + "-second";
+                Directory.CreateDirectory(other);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", other);
+                ElsaZaClient second = host.NewClient();
+                SignIn(host, second);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+                string tail = T("device.tail", AuthUiText.DeviceTail(second.DeviceId));
+                Center(host.Client, T("action.login_devices"), async form =>
+                {
+                    ElsaZaRecordsForm records = await Records(form, T("action.login_devices"));
+                    Assert.True(Ui.Shows(records, tail) && Ui.Shows(records, T("device.current")), Ui.Screen());
+                    await Open(records, T("action.rename_device"));
+                    await Answer("  Office PC ");
+                    await Ui.Until(() => Ui.Shows(records, "Office PC"), "renamed device");
+                    Assert.Equal("Office PC", host.Server.User(Phone).Devices[second.DeviceId].Name);
+                    await Open(records, T("action.delete_device"));
+                    await Answer(null);
+                    await Ui.Until(() => Ui.OnScreen(T("device.delete_ok")) && !Ui.Shows(records, tail), "device removed");
+                    Assert.False(host.Server.User(Phone).Devices.ContainsKey(second.DeviceId));
+                    records.Close();
+                });
+            }
+        }
+    }
+}
