@@ -19,11 +19,13 @@ namespace BelriLia.Sdk.Ui.Tests
 
         private static void SignIn(TestHost host, ElsaZaClient client)
         {
-            Task.Run(async () =>
+            Task signIn = Task.Run(async () =>
             {
                 Assert.True((await client.Account.SendCodeAsync(Phone, "login", null, null)).IsSuccessStatusCode);
                 Assert.True((await client.Account.LoginAsync("code", Phone, null, host.Server.LastCode(Phone), null, null, client.DeviceId, client.DeviceName)).IsSuccessStatusCode);
-            }).Wait();
+            });
+            Assert.True(signIn.Wait(20000), "sign-in timed out");
+            signIn.GetAwaiter().GetResult();
         }
 
         private static ElsaZaClient MicrosoftClient(TestHost host)
