@@ -63,8 +63,6 @@ namespace BelriLia.Sdk.Ui.Tests
         /// <summary>Clicks later, so a modal dialog the click opens does not block the script.</summary>
         private static void Press(Control button) => button.BeginInvoke(new Action(((IButtonControl)button).PerformClick));
 
-        private static async Task Press(Control root, string text) => Press(await Ui.Until(() => Ui.Button(root, text), "button " + text));
-
         /// <summary>The button of the identity row labelled <paramref name="label"/>.</summary>
         private static SdkButton RowButton(Control form, string label, string text)
             => Ui.All(form).OfType<FlowLayoutPanel>().Where(r => r.Controls.Cast<Control>().Any(c => c.Text == label))
@@ -110,7 +108,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.False(await form.ReloadAsync());
                     Assert.True(Ui.Shows(form, form.LoadError) && !Ui.Shows(form, T("action.logout")));
                     host.Server.Start();
-                    await Press(form, T("common.retry"));
+                    await Ui.Click(form, T("common.retry"));
                     await Ui.Until(() => Ui.Shows(form, T("action.logout")), "page after retry");
                     Assert.Null(form.LoadError);
                 });
@@ -126,11 +124,11 @@ namespace BelriLia.Sdk.Ui.Tests
                 {
                     foreach (string bad in new[] { "  ", new string('x', 33) })
                     {
-                        await Press(form, T("action.edit_nickname"));
+                        await Ui.Click(form, T("action.edit_nickname"));
                         Assert.Contains("User 8000", await Answer(T("common.ok"), bad));
                         await Toast(T("err.nickname_required"));
                     }
-                    await Press(form, T("action.edit_nickname"));
+                    await Ui.Click(form, T("action.edit_nickname"));
                     await Answer(T("common.ok"), "  Neo  ");
                     await Toast(T("toast.nickname_ok"));
                     await Ui.Until(() => Ui.Shows(form, "Neo"), "new nickname shown");
@@ -159,7 +157,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.True(Ui.Shows(editor, T("avatar.edit_hint")));
                     Ui.Button(editor, "+").PerformClick();
                     editor.CropView.PanBy(20, 10);
-                    await Press(editor, T("common.ok"));
+                    await Ui.Click(editor, T("common.ok"));
                     await Toast(T("toast.avatar_saved"));
                     await Ui.Until(() => Ui.All(form).OfType<SdkAvatar>().FirstOrDefault()?.AvatarImage, "avatar image shown");
                     Assert.NotNull(host.Server.User(Phone).AvatarId);
@@ -216,7 +214,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     foreach (bool wrong in new[] { true, false })
                     {
                         string before = host.Server.LastCode(Phone);
-                        await Press(form, T("action.set_password"));
+                        await Ui.Click(form, T("action.set_password"));
                         await Answer(T("common.ok"));
                         string code = await NewCode(host, Phone, before);
                         await Answer(T("common.ok"), wrong ? "000000" : code);
@@ -241,7 +239,7 @@ namespace BelriLia.Sdk.Ui.Tests
             {
                 Center(host, async form =>
                 {
-                    await Press(form, T("action.free_trial"));
+                    await Ui.Click(form, T("action.free_trial"));
                     await Answer(T("trial.start"));
                     Assert.Contains(ErrorText.ServerErrorText("TRIAL_NOT_AVAILABLE") ?? "cannot be claimed", await Answer(T("common.ok")));
                 });
@@ -255,7 +253,7 @@ namespace BelriLia.Sdk.Ui.Tests
             {
                 ElsaZaAccountCenterForm center = Center(host, async form =>
                 {
-                    await Press(form, T("action.logout"));
+                    await Ui.Click(form, T("action.logout"));
                     await Answer(T("common.ok"));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "center closes");
                 });
@@ -272,7 +270,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 string before = host.Server.LastCode(Phone);
                 ElsaZaAccountCenterForm center = Center(host, async form =>
                 {
-                    await Press(form, T("action.delete_account"));
+                    await Ui.Click(form, T("action.delete_account"));
                     Assert.Contains("138****8000", await Answer(T("common.ok")));
                     await Answer(T("common.ok"), await NewCode(host, Phone, before));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "center closes");

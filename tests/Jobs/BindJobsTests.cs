@@ -70,7 +70,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Run(host, a => a.AnonymousAsync());
                 WithHostForm(async owner =>
                 {
-                    ElsaZaUi.ShowTrialPromptIfAvailable(host.Client, owner);
+                    await Ui.Post(() => ElsaZaUi.ShowTrialPromptIfAvailable(host.Client, owner));
                     Form offer = await Ui.Until(() => Dialog(AuthUiText.T("trial.prompt_message", 7)), "trial offer");
                     await Ui.Click(offer, AuthUiText.T("trial.start"));
                     Form refused = await Ui.Until(() => Dialog(AuthUiText.T("err.trial_not_available")), "refusal dialog");
@@ -117,16 +117,16 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Toasted("err.invalid_phone");
                     Ui.Field<SdkFieldBox>(form, "_accountField").Value = "12345";
                     Ui.Field<SdkFieldBox>(form, "_codeField").Value = "123456";
-                    Ui.Field<SdkButton>(form, "_submitButton").PerformClick();
+                    await Ui.Post(Ui.Field<SdkButton>(form, "_submitButton").PerformClick);
                     await Toasted("err.invalid_phone");
                     await SendCode(form, "13900139000");
                     string code = host.Server.LastCode("13900139000");
                     Ui.Field<SdkFieldBox>(form, "_codeField").Value = code == "000000" ? "111111" : "000000";
-                    Ui.Field<SdkButton>(form, "_submitButton").PerformClick();
+                    await Ui.Post(Ui.Field<SdkButton>(form, "_submitButton").PerformClick);
                     await Ui.Until(() => callback.Error, "wrong code reported");
                     await Toasted("err.invalid_code");
                     Ui.Field<SdkFieldBox>(form, "_codeField").Value = code;
-                    Ui.Field<SdkButton>(form, "_submitButton").PerformClick();
+                    await Ui.Post(Ui.Field<SdkButton>(form, "_submitButton").PerformClick);
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "form closes");
                 });
                 Assert.Equal("INVALID_CODE", callback.Error);
@@ -152,7 +152,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.Null(Ui.Button(form, AuthUiText.T("action.bind_phone")));
                     await SendCode(form, "me@example.com");
                     Ui.Field<SdkFieldBox>(form, "_codeField").Value = host.Server.LastCode("me@example.com");
-                    Ui.Field<SdkButton>(form, "_submitButton").PerformClick();
+                    await Ui.Post(Ui.Field<SdkButton>(form, "_submitButton").PerformClick);
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "form closes");
                 });
                 Assert.NotNull(callback.UserId);
@@ -176,7 +176,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     ElsaZaBindForm form = await Ui.Until(() => Ui.Form<ElsaZaBindForm>(), "upgrade form");
                     await SendCode(form, "13600136000");
                     Ui.Field<SdkFieldBox>(form, "_codeField").Value = host.Server.LastCode("13600136000");
-                    Ui.Field<SdkButton>(form, "_submitButton").PerformClick();
+                    await Ui.Post(Ui.Field<SdkButton>(form, "_submitButton").PerformClick);
                     await Ui.Click(await Ui.Until(() => Dialog(AuthUiText.T("identity.exists_guide")), "exists guide"), AuthUiText.T("common.ok"));
                     await Ui.Click(await Ui.Until(() => Dialog(AuthUiText.T("bind.merged")), "merge confirm"), AuthUiText.T("common.ok"));
                     Form input = await Ui.Until(() => Dialog(""), "merge code input");

@@ -45,16 +45,9 @@ namespace BelriLia.Sdk.Ui.Tests
             });
         }
 
-        /// <summary>Clicks from the message loop, so a modal window the click opens does not block the script.</summary>
-        private static async Task Open(Control root, string text)
-        {
-            SdkButton button = await Ui.Until(() => Ui.Button(root, text), "button " + text);
-            root.BeginInvoke((Action)button.PerformClick);
-        }
-
         private static async Task<ElsaZaRecordsForm> Records(Control root, string menu)
         {
-            await Open(root, menu);
+            await Ui.Click(root, menu);
             ElsaZaRecordsForm records = await Ui.Until(() => Ui.Form<ElsaZaRecordsForm>(), menu);
             await Ui.Until(() => !Ui.Shows(records, T("common.loading")), "records loaded");
             return records;
@@ -94,7 +87,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     ElsaZaRecordsForm records = await Records(form, T("action.my_orders"));
                     Assert.True(Ui.Shows(records, T("order.no", order.Id)) && Ui.Shows(records, AuthUiText.OrderStatusLabel("PENDING")), Ui.Screen());
                     records.Close();
-                    await Open(form, T("action.restore"));
+                    await Ui.Click(form, T("action.restore"));
                     await Ui.Until(() => Ui.OnScreen(T("license.restore_none")), "restore none");
                 });
             }
@@ -136,11 +129,11 @@ namespace BelriLia.Sdk.Ui.Tests
                 SignIn(host, host.Client);
                 Center(host.Client, T("action.redeem_code"), async form =>
                 {
-                    await Open(form, T("action.redeem_code"));
+                    await Ui.Click(form, T("action.redeem_code"));
                     await Answer("   ");
                     await Task.Delay(300);
                     Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Name == "SdkToast" || f.GetType().Name == "SdkProgressForm");
-                    await Open(form, T("action.redeem_code"));
+                    await Ui.Click(form, T("action.redeem_code"));
                     await Answer(" bad-code ");
                     string refusal = ErrorText.ServerErrorText("REDEEM_CODE_INVALID") ?? "The redeem code 'bad-code' is not valid.";
                     await Ui.Until(() => Ui.OnScreen(refusal), "redeem refusal");
@@ -156,7 +149,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 SignIn(host, host.Client);
                 Center(MicrosoftClient(host), T("action.buy_now"), async form =>
                 {
-                    await Open(form, T("action.buy_now"));
+                    await Ui.Click(form, T("action.buy_now"));
                     MicrosoftProductPickerForm picker = await Ui.Until(() => Ui.Form<MicrosoftProductPickerForm>(), "product picker");
                     Assert.True(Ui.Shows(picker, T("purchase.microsoft_choose_hint")), Ui.Screen());
                     MicrosoftProductOptionCard[] cards = Ui.All(picker).OfType<MicrosoftProductOptionCard>().ToArray();
@@ -169,7 +162,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.Equal("ms_credits_500", order.LookupKey);
                     Assert.Equal("PENDING", order.Status);
                     // Restore verifies the lifetime product: not found while unpaid, retried for about 17 s.
-                    await Open(form, T("action.restore"));
+                    await Ui.Click(form, T("action.restore"));
                     await Ui.Until(() => Ui.OnScreen(T("license.restore_none")), "restore none", 30000);
                     Assert.Equal("ms_pro_lifetime", host.Server.Orders().Last().LookupKey);
                 });
@@ -191,9 +184,10 @@ namespace BelriLia.Sdk.Ui.Tests
                 {
                     Ui.Drive(() => owner.ShowDialog(), async () =>
                     {
-                        Task<MicrosoftPurchaseOutcome> purchase = ElsaZaUi.PurchaseMicrosoftAsync(host.Client, null);
+                        Task<MicrosoftPurchaseOutcome> purchase = null;
+                        await Ui.Post(() => purchase = ElsaZaUi.PurchaseMicrosoftAsync(host.Client, null));
                         await Ui.Click(await Ui.Until(() => Ui.Form<MicrosoftProductPickerForm>(), "picker"), T("purchase.microsoft_choose_confirm"));
-                        MicrosoftPurchaseOutcome outcome = await purchase;
+                        MicrosoftPurchaseOutcome outcome = await await Ui.Until(() => purchase, "purchase");
                         Assert.False(outcome.Ok);
                         Assert.Equal("NOT_PURCHASED", outcome.StoreStatus);
 
@@ -230,11 +224,11 @@ namespace BelriLia.Sdk.Ui.Tests
                 {
                     ElsaZaRecordsForm records = await Records(form, T("action.login_devices"));
                     Assert.True(Ui.Shows(records, tail) && Ui.Shows(records, T("device.current")), Ui.Screen());
-                    await Open(records, T("action.rename_device"));
+                    await Ui.Click(records, T("action.rename_device"));
                     await Answer("  Office PC ");
                     await Ui.Until(() => Ui.Shows(records, "Office PC"), "renamed device");
                     Assert.Equal("Office PC", host.Server.User(Phone).Devices[second.DeviceId].Name);
-                    await Open(records, T("action.delete_device"));
+                    await Ui.Click(records, T("action.delete_device"));
                     await Answer(null);
                     await Ui.Until(() => Ui.OnScreen(T("device.delete_ok")) && !Ui.Shows(records, tail), "device removed");
                     Assert.False(host.Server.User(Phone).Devices.ContainsKey(second.DeviceId));

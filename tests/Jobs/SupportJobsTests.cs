@@ -39,13 +39,6 @@ namespace BelriLia.Sdk.Ui.Tests
             });
         }
 
-        /// <summary>Clicks a button that opens a modal window without blocking the script.</summary>
-        private static async Task Open(Control root, string text)
-        {
-            SdkButton button = await Ui.Until(() => Ui.Button(root, text), "button " + text);
-            root.BeginInvoke(new Action(button.PerformClick));
-        }
-
         private static bool Dot(Control center, string menu) => Ui.Field<bool>(Ui.Button(center, T(menu)), "_dot");
 
         private static Form Dialog(string text) => Application.OpenForms.Cast<Form>()
@@ -66,7 +59,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Center(host, async center =>
                 {
                     Assert.True(Dot(center, "action.my_messages"));
-                    await Open(center, T("action.my_messages"));
+                    await Ui.Click(center, T("action.my_messages"));
                     ElsaZaMessagesForm form = await Ui.Until(() => Ui.Form<ElsaZaMessagesForm>(), "messages");
                     await Ui.Until(() => Ui.Shows(form, "Fixed in 1.0.1") && Ui.Shows(form, T("message.admin") + " · "), "reply");
                     Assert.True(Ui.Shows(form, "Sync fails"));
@@ -87,7 +80,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 using (Bitmap bitmap = new Bitmap(40, 30)) bitmap.Save(png, ImageFormat.Png);
                 Center(host, async center =>
                 {
-                    await Open(center, T("action.my_messages"));
+                    await Ui.Click(center, T("action.my_messages"));
                     ElsaZaMessagesForm form = await Ui.Until(() => Ui.Form<ElsaZaMessagesForm>(), "messages");
                     await Ui.Until(() => Ui.Field<string>(form, "_sessionToken") != null && Ui.Shows(form, T("message.empty")), "empty thread");
                     await Ui.Click(form, T("message.send"));
@@ -115,7 +108,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Center(host, async center =>
                 {
                     Assert.True(Dot(center, "action.notices"));
-                    await Open(center, T("action.notices"));
+                    await Ui.Click(center, T("action.notices"));
                     ElsaZaNoticesForm form = await Ui.Until(() => Ui.Form<ElsaZaNoticesForm>(), "notices");
                     await Ui.Until(() => Ui.Shows(form, T("notices.count", 3)), "three notices");
                     Assert.Equal(new[] { "Refund policy", "Maintenance window", "Welcome" }, form.Rows.Select(r => r.Title));
@@ -141,7 +134,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 SignIn(host);
                 Center(host, async center =>
                 {
-                    await Open(center, T("action.contact_developer"));
+                    await Ui.Click(center, T("action.contact_developer"));
                     ElsaZaContactForm form = await Ui.Until(() => Ui.Form<ElsaZaContactForm>(), "contact form");
                     Assert.Equal(Phone, Ui.Field<SdkFieldBox>(form, "_contact").Value);
                     await Ui.Click(form, T("contact.send"));
@@ -151,7 +144,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Ui.Click(form, T("contact.send"));
                     await Ui.Until(() => Ui.OnScreen(T("contact.too_long")), "too long refused");
                     content.Text = "Please add dark mode.";
-                    await Open(form, T("contact.send"));
+                    await Ui.Click(form, T("contact.send"));
                     Form confirm = await Ui.Until(() => Dialog(T("contact.confirm_message", Phone)), "confirm");
                     await Ui.Click(confirm, T("contact.send"));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "form closes");
@@ -179,7 +172,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Ui.Until(() => Ui.OnScreen(T("problem.description_required")), "empty refused");
                     Ui.Field<SdkTextArea>(form, "_description").Text = "Sync stops at 50%";
                     Ui.Field<SdkFieldBox>(form, "_email").Value = "me@example.com";
-                    await Open(form, T("problem.upload"));
+                    await Ui.Click(form, T("problem.upload"));
                     Form done = await Ui.Until(() => Dialog(T("problem.success_email")), "success dialog");
                     await Ui.Click(done, T("common.ok"));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "form closes");
@@ -203,7 +196,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 {
                     foreach (var page in new[] { ("action.privacy_policy", "Privacy Policy", "forgets them when it stops"), ("action.user_agreement", "User Agreement", "use this demo app fairly") })
                     {
-                        await Open(center, T(page.Item1));
+                        await Ui.Click(center, T(page.Item1));
                         ElsaZaWebForm web = await Ui.Until(() => Ui.Form<ElsaZaWebForm>(), "web window");
                         Assert.Equal(T(page.Item1), web.Text);
                         await Ui.Until(() => Ui.Shows(web, page.Item2) && Ui.Shows(web, page.Item3), "page text");
@@ -232,7 +225,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 string[] names = Directory.GetFiles(host.Client.LogDirectory).Select(Path.GetFileName).ToArray();
                 Center(host, async center =>
                 {
-                    await Open(center, T("action.upload_logs"));
+                    await Ui.Click(center, T("action.upload_logs"));
                     Form done = await Ui.Until(() => Dialog(T("upload.success")), "success dialog");
                     var log = host.Server.Submissions("log").Single();
                     Assert.True(Ui.Shows(done, T("upload.label_log_id") + log.Id));
@@ -246,14 +239,14 @@ namespace BelriLia.Sdk.Ui.Tests
                     byte[] noise = new byte[32 << 20];
                     new Random(1).NextBytes(noise);
                     File.WriteAllBytes(dump, noise);
-                    await Open(center, T("action.upload_logs"));
+                    await Ui.Click(center, T("action.upload_logs"));
                     await Ui.Click(await Ui.Until(() => Ui.Form<SdkDialog.SdkProgressForm>(), "progress"), T("common.cancel"));
                     await Ui.Until(() => Ui.OnScreen(T("err.upload_cancelled")), "cancelled toast");
                     Assert.Single(host.Server.Submissions("log"));
                     File.Delete(dump);
 
                     host.Server.Stop();
-                    await Open(center, T("action.upload_logs"));
+                    await Ui.Click(center, T("action.upload_logs"));
                     Form failed = await Ui.Until(() => Dialog(T("upload.failed")), "failure dialog");
                     Assert.Equal(T("upload.failed_title"), failed.Text);
                     await Ui.Click(failed, T("common.ok"));
@@ -273,7 +266,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 File.WriteAllText(Path.Combine(crash, "dump.txt"), "crash");
                 Center(host, async center =>
                 {
-                    await Open(center, T("action.clear_logs"));
+                    await Ui.Click(center, T("action.clear_logs"));
                     Form confirm = await Ui.Until(() => Dialog(T("clear_logs.confirm_message")), "confirm");
                     await Ui.Click(confirm, T("common.ok"));
                     await Ui.Until(() => Ui.OnScreen(T("clear_logs.done")), "done toast");

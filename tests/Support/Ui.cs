@@ -11,20 +11,53 @@ namespace BelriLia.Sdk.Ui.Tests
     /// <summary>Drives the real forms as a user would: find, type, click, wait for what shows.</summary>
     internal static class Ui
     {
-        /// <summary>Runs <paramref name="show"/> (which may open a modal dialog) while the script drives it.</summary>
+        private static readonly Control Marshal = StartUiThread();
+
+        /// <summary>One long-lived UI thread with its own message loop runs every form of every test.</summary>
+        private static Control StartUiThread()
+        {
+            Control marshal = null;
+            using (System.Threading.ManualResetEventSlim ready = new System.Threading.ManualResetEventSlim())
+            {
+                System.Threading.Thread thread = new System.Threading.Thread(() =>
+                {
+                    marshal = new Control();
+                    marshal.CreateControl();
+                    ready.Set();
+                    Application.Run();
+                }) { IsBackground = true, Name = "ui" };
+                thread.SetApartmentState(System.Threading.ApartmentState.STA);
+                thread.Start();
+                ready.Wait();
+            }
+            return marshal;
+        }
+
+        /// <summary>Runs the action on the UI thread and rethrows what it threw.</summary>
+        public static void OnUiThread(Action action)
+        {
+            Exception failure = null;
+            Marshal.Invoke(new Action(() => { try { action(); } catch (Exception ex) { failure = ex; } }));
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        /// <summary>Runs <paramref name="show"/> (which may open a modal dialog) on the UI thread while the script drives it.</summary>
         public static void Drive(Action show, Func<Task> script)
         {
             Exception failure = null;
-            Timer timer = new Timer { Interval = 30 };
-            timer.Tick += async delegate
+            OnUiThread(() =>
             {
-                timer.Stop();
-                try { await script(); }
-                catch (Exception ex) { failure = ex; CloseAll(); }
-            };
-            timer.Start();
-            show();
-            timer.Dispose();
+                Timer timer = new Timer { Interval = 30 };
+                timer.Tick += async delegate
+                {
+                    timer.Stop();
+                    try { await script(); }
+                    catch (Exception ex) { failure = ex; CloseAll(); }
+                };
+                timer.Start();
+                show();
+                timer.Dispose();
+            });
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
@@ -38,18 +71,6 @@ namespace BelriLia.Sdk.Ui.Tests
                 if (value != null && !(value is bool b && !b)) return value;
                 if (DateTime.UtcNow > end) throw new TimeoutException("waited for: " + what + "\n" + Screen());
                 await Task.Delay(30);
-            }
-        }
-
-        /// <summary>Pumps messages without a modal loop until the probe is true.</summary>
-        public static void Pump(Func<bool> probe, string what, int timeoutMs = 15000)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!probe())
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException("waited for: " + what + "\n" + Screen());
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
             }
         }
 
@@ -72,10 +93,18 @@ namespace BelriLia.Sdk.Ui.Tests
             return All(root).OfType<SdkButton>().FirstOrDefault(b => b.Visible && b.Text.StartsWith(text, StringComparison.Ordinal));
         }
 
+        /// <summary>Clicks as a user would: the click arrives through the message loop, so a modal dialog it opens does not block the script.</summary>
         public static async Task Click(Control root, string text)
         {
             SdkButton button = await Until(() => Button(root, text), "button " + text);
-            button.PerformClick();
+            await Post(button.PerformClick);
+        }
+
+        /// <summary>Queues the action on the UI thread and lets it start.</summary>
+        public static async Task Post(Action action)
+        {
+            Marshal.BeginInvoke(action);
+            await Task.Delay(1);
         }
 
         /// <summary>True when a visible control of the form shows the text.</summary>
@@ -107,6 +136,7 @@ namespace BelriLia.Sdk.Ui.Tests
 
         public static void CloseAll()
         {
+            if (Marshal.InvokeRequired) { OnUiThread(CloseAll); return; }
             foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
             {
                 try { f.Close(); } catch { }
