@@ -203,6 +203,9 @@ namespace BelriLia.StandIn
             try
             {
                 ctx.Response.StatusCode = reply.Status;
+                // One connection a request: a kept-alive connection that the listener drops while
+                // the client reuses it would lose that request.
+                ctx.Response.KeepAlive = false;
                 ctx.Response.ContentType = reply.Type;
                 ctx.Response.ContentLength64 = reply.Body.Length;
                 ctx.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);

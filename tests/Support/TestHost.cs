@@ -33,7 +33,10 @@ namespace BelriLia.Sdk.Ui.Tests
         /// <summary>A new client on the same data folder, as a restarted host would make it.</summary>
         public ElsaZaClient NewClient()
         {
-            return new ElsaZaClient(new ElsaZaConfig { AppId = "demo-app", AppDisplayName = "Demo", AppVersion = "1.0.0", ServerUrl = Url });
+            ElsaZaClient client = new ElsaZaClient(new ElsaZaConfig { AppId = "demo-app", AppDisplayName = "Demo", AppVersion = "1.0.0", ServerUrl = Url });
+            // The config is there before a form opens, so no late re-render clears what a test typed.
+            System.Threading.Tasks.Task.Run(() => client.FetchAppConfigAsync()).Wait();
+            return client;
         }
 
         public static int FreePort()

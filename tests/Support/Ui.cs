@@ -68,7 +68,11 @@ namespace BelriLia.Sdk.Ui.Tests
             while (true)
             {
                 T value = probe();
-                if (value != null && !(value is bool b && !b)) return value;
+                if (value != null && !(value is bool b && !b))
+                {
+                    await Task.Delay(1); // what was queued before, such as a form's Shown work, runs first
+                    return value;
+                }
                 if (DateTime.UtcNow > end) throw new TimeoutException("waited for: " + what + "\n" + Screen());
                 await Task.Delay(30);
             }
