@@ -71,7 +71,7 @@ namespace BelriLia.Sdk.Ui.Tests
         /// <summary>Answers the next message/confirm/input dialog and returns its texts.</summary>
         private static async Task<string> Answer(string button, string input = null)
         {
-            Form dialog = await Ui.Until(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm"), "dialog");
+            Form dialog = await Ui.Until(() => Ui.Dialog(), "dialog");
             string texts = string.Join(" | ", Ui.All(dialog).Select(c => c.Text));
             if (input != null) Ui.Field<SdkFieldBox>(dialog, "_input").Value = input;
             Ui.Button(dialog, button).PerformClick();

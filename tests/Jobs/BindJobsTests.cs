@@ -34,8 +34,8 @@ namespace BelriLia.Sdk.Ui.Tests
         /// <summary>The open SdkDialog showing the text; with "" the one asking for input.</summary>
         private static Form Dialog(string text)
         {
-            return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm"
-                && (text.Length > 0 ? Ui.Shows(f, text) : Ui.All(f).OfType<SdkFieldBox>().Any()));
+            Form dialog = Ui.Dialog(text.Length > 0 ? text : null);
+            return dialog != null && (text.Length > 0 || Ui.All(dialog).OfType<SdkFieldBox>().Any()) ? dialog : null;
         }
 
         /// <summary>Awaits a toast with the key's text and closes it, so a repeat can be told apart.</summary>

@@ -53,11 +53,10 @@ namespace BelriLia.Sdk.Ui.Tests
             return records;
         }
 
-        private static Form Dialog() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm");
 
         private static async Task Answer(string value)
         {
-            Form dialog = await Ui.Until(Dialog, "input dialog");
+            Form dialog = await Ui.Until(() => Ui.Dialog(), "input dialog");
             if (value != null) Ui.Field<SdkFieldBox>(dialog, "_input").Value = value;
             await Ui.Click(dialog, T("common.ok"));
         }

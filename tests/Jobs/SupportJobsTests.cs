@@ -41,9 +41,6 @@ namespace BelriLia.Sdk.Ui.Tests
 
         private static bool Dot(Control center, string menu) => Ui.Field<bool>(Ui.Button(center, T(menu)), "_dot");
 
-        private static Form Dialog(string text) => Application.OpenForms.Cast<Form>()
-            .LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm" && Ui.Shows(f, text));
-
         [Fact]
         public void MessagesShowTheDevelopersReplyAndMarkItRead()
         {
@@ -145,7 +142,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Ui.Until(() => Ui.OnScreen(T("contact.too_long")), "too long refused");
                     content.Text = "Please add dark mode.";
                     await Ui.Click(form, T("contact.send"));
-                    Form confirm = await Ui.Until(() => Dialog(T("contact.confirm_message", Phone)), "confirm");
+                    Form confirm = await Ui.Until(() => Ui.Dialog(T("contact.confirm_message", Phone)), "confirm");
                     await Ui.Click(confirm, T("contact.send"));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "form closes");
                     await Ui.Until(() => Ui.OnScreen(T("contact.sent")), "sent toast");
@@ -173,7 +170,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Ui.Field<SdkTextArea>(form, "_description").Text = "Sync stops at 50%";
                     Ui.Field<SdkFieldBox>(form, "_email").Value = "me@example.com";
                     await Ui.Click(form, T("problem.upload"));
-                    Form done = await Ui.Until(() => Dialog(T("problem.success_email")), "success dialog");
+                    Form done = await Ui.Until(() => Ui.Dialog(T("problem.success_email")), "success dialog");
                     await Ui.Click(done, T("common.ok"));
                     await Ui.Until(() => form.IsDisposed || !form.Visible, "form closes");
                 });
@@ -226,7 +223,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Center(host, async center =>
                 {
                     await Ui.Click(center, T("action.upload_logs"));
-                    Form done = await Ui.Until(() => Dialog(T("upload.success")), "success dialog");
+                    Form done = await Ui.Until(() => Ui.Dialog(T("upload.success")), "success dialog");
                     var log = host.Server.Submissions("log").Single();
                     Assert.True(Ui.Shows(done, T("upload.label_log_id") + log.Id));
                     using (ZipArchive zip = new ZipArchive(new MemoryStream(log.Data)))
@@ -247,7 +244,7 @@ namespace BelriLia.Sdk.Ui.Tests
 
                     host.Server.Stop();
                     await Ui.Click(center, T("action.upload_logs"));
-                    Form failed = await Ui.Until(() => Dialog(T("upload.failed")), "failure dialog");
+                    Form failed = await Ui.Until(() => Ui.Dialog(T("upload.failed")), "failure dialog");
                     Assert.Equal(T("upload.failed_title"), failed.Text);
                     await Ui.Click(failed, T("common.ok"));
                 });
@@ -267,7 +264,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Center(host, async center =>
                 {
                     await Ui.Click(center, T("action.clear_logs"));
-                    Form confirm = await Ui.Until(() => Dialog(T("clear_logs.confirm_message")), "confirm");
+                    Form confirm = await Ui.Until(() => Ui.Dialog(T("clear_logs.confirm_message")), "confirm");
                     await Ui.Click(confirm, T("common.ok"));
                     await Ui.Until(() => Ui.OnScreen(T("clear_logs.done")), "done toast");
                 });

@@ -83,6 +83,12 @@ namespace BelriLia.Sdk.Ui.Tests
             return Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
         }
 
+        /// <summary>The topmost open SdkDialog window, or the one showing the text.</summary>
+        public static Form Dialog(string text = null)
+        {
+            return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "SdkDialogForm" && (text == null || Shows(f, text)));
+        }
+
         public static IEnumerable<Control> All(Control root)
         {
             foreach (Control c in root.Controls)
