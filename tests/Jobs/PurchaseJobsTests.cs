@@ -17,17 +17,6 @@ namespace BelriLia.Sdk.Ui.Tests
 
         private static string T(string key, params object[] args) => AuthUiText.T(key, args);
 
-        private static void SignIn(TestHost host, ElsaZaClient client)
-        {
-            Task signIn = Task.Run(async () =>
-            {
-                Assert.True((await client.Account.SendCodeAsync(Phone, "login", null, null)).IsSuccessStatusCode);
-                Assert.True((await client.Account.LoginAsync("code", Phone, null, host.Server.LastCode(Phone), null, null, client.DeviceId, client.DeviceName)).IsSuccessStatusCode);
-            });
-            Assert.True(signIn.Wait(20000), "sign-in timed out");
-            signIn.GetAwaiter().GetResult();
-        }
-
         private static ElsaZaClient MicrosoftClient(TestHost host)
         {
             return new ElsaZaClient(new ElsaZaConfig { AppId = "demo-app", AppDisplayName = "Demo", AppVersion = "1.0.0", ServerUrl = host.Url, Market = "microsoft" });
@@ -66,7 +55,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host, host.Client);
+                host.SignIn(host.Client, Phone);
                 Center(host.Client, T("action.buy_now"), async form =>
                 {
                     await Ui.Click(form, T("action.buy_now"));
@@ -98,7 +87,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = new TestHost())
             {
                 host.Server.BillingMode = "balance";
-                SignIn(host, host.Client);
+                host.SignIn(host.Client, Phone);
                 Center(host.Client, T("action.recharge"), async form =>
                 {
                     Assert.True(Ui.Shows(form, T("balance.refundable", AuthUiText.AmountText(0))));
@@ -125,7 +114,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host, host.Client);
+                host.SignIn(host.Client, Phone);
                 Center(host.Client, T("action.redeem_code"), async form =>
                 {
                     await Ui.Click(form, T("action.redeem_code"));
@@ -145,7 +134,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host, host.Client);
+                host.SignIn(host.Client, Phone);
                 Center(MicrosoftClient(host), T("action.buy_now"), async form =>
                 {
                     await Ui.Click(form, T("action.buy_now"));
@@ -178,7 +167,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     (await Ui.Until(() => Ui.Form<ElsaZaLoginForm>(), "login form")).Close());
                 Assert.Null(cancelled.Result);
 
-                SignIn(host, host.Client);
+                host.SignIn(host.Client, Phone);
                 using (Form owner = new Form())
                 {
                     Ui.Drive(() => owner.ShowDialog(), async () =>
@@ -211,12 +200,12 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host, host.Client);
+                host.SignIn(host.Client, Phone);
                 string home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), other = home + "-second";
                 Directory.CreateDirectory(other);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", other);
                 ElsaZaClient second = host.NewClient();
-                SignIn(host, second);
+                host.SignIn(second, Phone);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
                 string tail = T("device.tail", AuthUiText.DeviceTail(second.DeviceId));
                 Center(host.Client, T("action.login_devices"), async form =>

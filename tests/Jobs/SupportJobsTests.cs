@@ -19,15 +19,6 @@ namespace BelriLia.Sdk.Ui.Tests
 
         private static string T(string key, params object[] args) => AuthUiText.T(key, args);
 
-        private static void SignIn(TestHost host)
-        {
-            Task.Run(async () =>
-            {
-                await host.Client.Account.SendCodeAsync(Phone, "login", null, null);
-                await host.Client.Account.LoginAsync("code", Phone, null, host.Server.LastCode(Phone), null, null, host.Client.DeviceId, "test");
-            }).Wait();
-        }
-
         private static void Center(TestHost host, Func<ElsaZaAccountCenterForm, Task> script)
         {
             Ui.Drive(() => ElsaZaUi.ShowAccountCenter(host.Client, null), async () =>
@@ -46,7 +37,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 Task.Run(async () =>
                 {
                     string token = (await host.Client.CreateMessageSessionAsync()).JsonBody.Value<string>("sessionToken");
@@ -72,7 +63,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
                 using (Bitmap bitmap = new Bitmap(40, 30)) bitmap.Save(png, ImageFormat.Png);
                 Center(host, async center =>
@@ -101,7 +92,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 Center(host, async center =>
                 {
                     Assert.True(Dot(center, "action.notices"));
@@ -128,7 +119,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 Center(host, async center =>
                 {
                     await Ui.Click(center, T("action.contact_developer"));
@@ -158,7 +149,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 string file = Path.GetTempFileName();
                 File.WriteAllText(file, "stack trace here");
                 ProblemReportForm form = new ProblemReportForm(host.Client, "sync", "E42", "", null, file, null, true);
@@ -188,7 +179,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 Center(host, async center =>
                 {
                     foreach (var page in new[] { ("action.privacy_policy", "Privacy Policy", "forgets them when it stops"), ("action.user_agreement", "User Agreement", "use this demo app fairly") })
@@ -217,7 +208,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 host.Client.LogChannel.AddLog("test", "marker line");
                 string[] names = Directory.GetFiles(host.Client.LogDirectory).Select(Path.GetFileName).ToArray();
                 Center(host, async center =>
@@ -256,7 +247,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignIn(host);
+                host.SignIn(host.Client, Phone);
                 host.Client.LogChannel.AddLog("test", "marker line");
                 string crash = Path.Combine(host.Client.LogDirectory, "crash");
                 Directory.CreateDirectory(crash);

@@ -39,6 +39,18 @@ namespace BelriLia.Sdk.Ui.Tests
             return client;
         }
 
+        /// <summary>Signs the client in by code through the client API, with the code the server sent.</summary>
+        public void SignIn(ElsaZaClient client, string account)
+        {
+            System.Threading.Tasks.Task signIn = System.Threading.Tasks.Task.Run(async () =>
+            {
+                Assert.True((await client.Account.SendCodeAsync(account, "login", null, null)).IsSuccessStatusCode);
+                Assert.True((await client.Account.LoginAsync("code", account, null, Server.LastCode(account), null, null, client.DeviceId, client.DeviceName)).IsSuccessStatusCode);
+            });
+            Assert.True(signIn.Wait(20000), "sign-in timed out");
+            signIn.GetAwaiter().GetResult();
+        }
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
