@@ -94,6 +94,14 @@ namespace BelriLia.Sdk.Ui
             base.OnFormClosed(e);
         }
 
+        /// <summary>Esc closes the form (a cancellation), unless it set its own <see cref="Form.CancelButton"/>.</summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData != Keys.Escape || CancelButton != null) return base.ProcessDialogKey(keyData);
+            Close();
+            return true;
+        }
+
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);

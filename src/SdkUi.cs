@@ -68,7 +68,15 @@ namespace BelriLia.Sdk.Ui
             foreach (var other in Toasts) bottom = Math.Min(bottom, other.Top - SdkTheme.Px(8));
             toast.Location = new Point(area.Left + (area.Width - toast.Width) / 2, bottom - toast.Height);
             var timer = new Timer { Interval = Math.Min(6000, 2500 + message.Length * 40) };
-            timer.Tick += delegate { timer.Dispose(); toast.Close(); };
+            timer.Tick += delegate
+            {
+                timer.Dispose();
+                toast.Close();
+                // Mono ignores Close on a toast disabled by a modal dialog: drop it directly.
+                if (toast.IsDisposed) return;
+                Toasts.Remove(toast);
+                toast.Dispose();
+            };
             toast.FormClosed += delegate { Toasts.Remove(toast); timer.Dispose(); toast.Dispose(); };
             Toasts.Add(toast);
             toast.Show();

@@ -57,7 +57,7 @@ namespace BelriLia.StandIn
 
         private static ApiException Taken(string account) => Fail(409, "IDENTITY_ALREADY_EXISTS", account + " already belongs to an account.");
 
-        private static ApiException NoUser(string account) => Fail(404, "USER_NOT_FOUND", "No account uses " + account + ".");
+        private static ApiException NoUser(string account) => Fail(404, "ACCOUNT_NOT_FOUND", "No account uses " + account + ".");
 
         private StandInUser ByAccount(string account) => _users.Values.FirstOrDefault(u => u.Phone == account || u.Email == account);
 

@@ -13,7 +13,7 @@ namespace BelriLia.Sdk
         private const string NotPurchased = "NOT_PURCHASED";
 
         /// <summary>Test hook: the status the next RequestPurchase completes with; reset to NOT_PURCHASED once used.</summary>
-        public static string NextPurchaseStatus { get; set; } = NotPurchased;
+        public static string NextPurchaseStatus { get; internal set; } = NotPurchased;
 
         public static bool IsWindows
         {

@@ -186,7 +186,8 @@ namespace BelriLia.Sdk.Ui.Tests
 
                         MicrosoftStore.NextPurchaseStatus = "SUCCEEDED";
                         flow.StageChanged += stage => { if (stage == "opening_store") host.Server.MarkOrderPaid(host.Server.Orders().Last().Id); };
-                        outcome = await flow.RunAsync();
+                        try { outcome = await flow.RunAsync(); }
+                        finally { MicrosoftStore.NextPurchaseStatus = "NOT_PURCHASED"; }
                         Assert.True(outcome.Ok, outcome.Message);
                         Assert.Equal("PAID", host.Server.Orders().Single(o => o.Id == outcome.OrderId).Status);
                         owner.Close();

@@ -109,7 +109,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Assert.False(windowShown);
                 Assert.Equal(callback.UserId, resumed.UserId);
 
-                // After logout the window opens again; a password sign-in meets PASSWORD_NOT_SET (J10), closing cancels (J8).
+                // After logout the window opens again; a password sign-in meets PASSWORD_NOT_SET (J10), Esc cancels (J8).
                 Logout(host);
                 Callback again = new Callback();
                 Ui.Drive(() => ElsaZaUi.ShowLoginIfNeeded(host.Client, null, again, false), async () =>
@@ -121,7 +121,10 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Answer(T("password.not_set_title"));
                     await Ui.Until(() => form.UseCodeLogin && F(form, "account").Value == "13800138000", "code sign-in page");
                     Assert.NotNull(Ui.Button(form, T("login.action_code")));
-                    form.Close();
+                    Control focused = form.ActiveControl ?? form;
+                    Message esc = Message.Create(focused.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero);
+                    focused.PreProcessMessage(ref esc);
+                    await Ui.Until(() => !form.Visible, "closed by Esc");
                 });
                 Assert.Equal(1, again.Cancelled);
                 Assert.Null(again.UserId);
