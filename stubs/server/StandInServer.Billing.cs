@@ -12,8 +12,8 @@ namespace BelriLia.StandIn
         private readonly List<StandInOrder> _orders = new List<StandInOrder>();
         private readonly Dictionary<string, (string UserId, string OrderId)> _buySessions = new Dictionary<string, (string, string)>();
 
-        /// <summary>How the app bills: "membership" (the default) or "balance", where verify reports a wallet and checkout recharges it.</summary>
-        public string BillingMode { get; set; } = "membership";
+        /// <summary>How the app bills: "membership" (the default) or "balance", where verify reports a wallet and checkout recharges it; the data file's "billingMode".</summary>
+        public string BillingMode { get; set; }
 
         /// <summary>The web checkout session tokens handed out, oldest first.</summary>
         public List<string> BuySessions() => Locked(() => _buySessions.Keys.ToList());
@@ -41,6 +41,10 @@ namespace BelriLia.StandIn
             return order;
         }
 
+        /// <summary>The wallet balance: the user's PAID recharge orders less the refunds requested; all of it is refundable.</summary>
+        private int BalanceCents(StandInUser user)
+            => _orders.Where(o => o.UserId == user.Id && o.Kind == "RECHARGE" && o.Status == "PAID").Sum(o => o.AmountCents) - user.RefundsCents.Sum();
+
         private StandInOrder UserOrder(Req r)
         {
             return _orders.FirstOrDefault(o => o.Id == r.Arg("id") && o.UserId == r.User.Id && o.Market == "microsoft")
@@ -61,7 +65,7 @@ namespace BelriLia.StandIn
             if (BillingMode == "balance")
             {
                 return Ok(new { valid = false, billing_mode = "balance", user_id = r.User.Id, device_id = r.Field("deviceId") ?? r.DeviceId,
-                    wallet = new { balance_cents = 0 }, capabilities = new { free = false }, purchase_url = BaseUrl + "/purchase" });
+                    wallet = new { balance_cents = BalanceCents(r.User) }, capabilities = new { free = false }, purchase_url = BaseUrl + "/purchase" });
             }
             return Ok(new
             {
@@ -84,7 +88,12 @@ namespace BelriLia.StandIn
         private Reply PostRedeem(Req r)
             => throw Fail(400, "REDEEM_CODE_INVALID", "The redeem code '" + r.Field("code") + "' is not valid.");
 
-        private Reply GetWallet(Req r) => Ok(new { balanceCents = 0, refundableCents = 0, total = 0, refundRequests = new object[0], transactions = new object[0] });
+        private Reply GetWallet(Req r)
+        {
+            var balance = BillingMode == "balance" ? BalanceCents(r.User) : 0;
+            return Ok(new { balanceCents = balance, refundableCents = balance, total = 0, transactions = new object[0],
+                refundRequests = r.User.RefundsCents.Select(c => new { status = "PENDING", amountCents = c }) });
+        }
 
         private Reply GetOrders(Req r)
         {
@@ -101,8 +110,14 @@ namespace BelriLia.StandIn
             });
         }
 
+        /// <summary>Records a pending refund of the requested amount, which must be above 0 and within the refundable balance.</summary>
         private Reply PostRefund(Req r)
-            => throw Fail(400, "NOTHING_TO_REFUND", "There is no refundable balance.");
+        {
+            var amount = r.Json.Value<int?>("amountCents") ?? 0;
+            Require(BillingMode == "balance" && amount > 0 && amount <= BalanceCents(r.User), 400, "NOTHING_TO_REFUND", "There is no refundable balance.");
+            r.User.RefundsCents.Add(amount);
+            return Ok(new { status = "PENDING", amountCents = amount });
+        }
 
         private Reply PostBuySession(Req r)
         {

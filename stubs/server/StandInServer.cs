@@ -35,6 +35,7 @@ namespace BelriLia.StandIn
             BaseUrl = "http://127.0.0.1:" + Port;
             dataFile = dataFile ?? Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "app.json");
             _data = JObject.Parse(File.ReadAllText(dataFile));
+            BillingMode = _data.Value<string>("billingMode") ?? "membership";
             _listener.Prefixes.Add(BaseUrl + "/");
             MapRoutes();
         }

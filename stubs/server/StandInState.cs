@@ -18,6 +18,8 @@ namespace BelriLia.StandIn
         public Dictionary<string, StandInDevice> Devices { get; } = new Dictionary<string, StandInDevice>();
         public HashSet<string> ReadNotices { get; } = new HashSet<string>();
         public List<StandInMessage> Messages { get; } = new List<StandInMessage>();
+        /// <summary>The wallet refunds requested, in cents; each stays pending.</summary>
+        public List<int> RefundsCents { get; } = new List<int>();
 
         public bool HasPassword => PasswordHash != null;
 
