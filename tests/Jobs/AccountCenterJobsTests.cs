@@ -21,44 +21,13 @@ namespace BelriLia.Sdk.Ui.Tests
         private static TestHost SignedIn()
         {
             TestHost host = new TestHost();
-            SignIn(host, host.Client, Phone);
+            host.SignIn(host.Client, Phone);
             return host;
         }
 
         /// <summary>Waits for a code sent to the account after <paramref name="before"/>.</summary>
         private static Task<string> NewCode(TestHost host, string account, string before)
             => Ui.Until(() => host.Server.LastCode(account) != before ? host.Server.LastCode(account) : null, "code for " + account);
-
-        /// <summary>Signs in through the sign-in window: by code (read from the server), or by password.</summary>
-        private static void SignIn(TestHost host, ElsaZaClient client, string account, string password = null)
-        {
-            bool byCode = password == null;
-            Ui.Drive(() => ElsaZaUi.ShowLogin(client, null, null, false), async () =>
-            {
-                ElsaZaLoginForm form = await Ui.Until(() => Ui.Form<ElsaZaLoginForm>(), "login form");
-                if (byCode) await Ui.Click(form, T("login.method_code"));
-                Ui.Field<SdkFieldBox>(form, "_accountField").Value = account;
-                if (byCode) await Ui.Click(form, T("action.send_code"));
-                string secret = password ?? await Ui.Until(() => host.Server.LastCode(account), "code");
-                Ui.Field<SdkFieldBox>(form, byCode ? "_codeField" : "_passwordField").Value = secret;
-                await Ui.Click(form, T(byCode ? "login.action_code" : "login.action_password"));
-                await Ui.Until(() => form.IsDisposed || !form.Visible, "login closes");
-            });
-        }
-
-        /// <summary>Opens the account center and runs the script once the page has loaded (or failed to).</summary>
-        private static ElsaZaAccountCenterForm Center(TestHost host, Func<ElsaZaAccountCenterForm, Task> script)
-        {
-            ElsaZaAccountCenterForm shown = null;
-            Ui.Drive(() => shown = ElsaZaUi.ShowAccountCenter(host.Client, null), async () =>
-            {
-                ElsaZaAccountCenterForm form = await Ui.Until(() => Ui.Form<ElsaZaAccountCenterForm>(), "account center");
-                await Ui.Until(() => form.LoadError != null || Ui.Shows(form, T("action.logout")), "page loaded");
-                await script(form);
-                if (!form.IsDisposed) form.Close();
-            });
-            return shown;
-        }
 
         /// <summary>Clicks later, so a modal dialog the click opens does not block the script.</summary>
         private static void Press(Control button) => button.BeginInvoke(new Action(((IButtonControl)button).PerformClick));
@@ -96,7 +65,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 StandInMessage message = new StandInMessage { Id = "m1", Content = "hi" };
                 message.Replies.Add(new StandInReply { Content = "hello" });
                 host.Server.User(Phone).Messages.Add(message);
-                Center(host, async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     foreach (string text in new[] { "User 8000", "138****8000", T("bind.unbound"), "（" + AuthUiText.DeviceTail(host.Client.DeviceId) + "）", T("license.not_opened"), T("license.hint") })
                         Assert.True(Ui.Shows(form, text), text);
@@ -120,7 +89,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = SignedIn())
             {
-                Center(host, async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     foreach (string bad in new[] { "  ", new string('x', 33) })
                     {
@@ -144,7 +113,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (Bitmap bmp = new Bitmap(300, 200)) bmp.Save(file, System.Drawing.Imaging.ImageFormat.Png);
             using (TestHost host = SignedIn())
             {
-                Center(host, async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     ContextMenuStrip menu = AvatarMenu(form);
                     Assert.Single(menu.Items);
@@ -184,7 +153,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = SignedIn())
             {
-                Center(host, async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     Press(RowButton(form, T("label.email"), T("action.bind_email")));
                     ElsaZaBindForm bind = await Ui.Until(() => Ui.Form<ElsaZaBindForm>(), "bind form");
@@ -214,7 +183,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = SignedIn())
             {
-                Center(host, async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     foreach (bool wrong in new[] { true, false })
                     {
@@ -232,7 +201,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 });
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "elsaza-test-" + Guid.NewGuid().ToString("N")));
                 ElsaZaClient other = host.NewClient();
-                SignIn(host, other, Phone, "secret123");
+                Assert.True(Task.Run(() => other.Account.LoginAsync("password", Phone, "secret123", null, null, null, other.DeviceId, other.DeviceName)).Result.IsSuccessStatusCode);
                 Assert.True(other.Account.IsLoggedIn && other.Account.UserId == host.Client.Account.UserId);
             }
         }
@@ -242,7 +211,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = SignedIn())
             {
-                Center(host, async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     await Ui.Click(form, T("action.free_trial"));
                     await Answer(T("trial.start"));
@@ -256,7 +225,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = SignedIn())
             {
-                ElsaZaAccountCenterForm center = Center(host, async form =>
+                ElsaZaAccountCenterForm center = Ui.Center(host.Client, async form =>
                 {
                     await Ui.Click(form, T("action.logout"));
                     await Answer(T("common.ok"));
@@ -273,7 +242,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = SignedIn())
             {
                 string before = host.Server.LastCode(Phone);
-                ElsaZaAccountCenterForm center = Center(host, async form =>
+                ElsaZaAccountCenterForm center = Ui.Center(host.Client, async form =>
                 {
                     await Ui.Click(form, T("action.delete_account"));
                     Assert.Contains("138****8000", await Answer(T("common.ok")));

@@ -25,12 +25,6 @@ namespace BelriLia.Sdk.Ui.Tests
             return result;
         }
 
-        private static void SignInByCode(TestHost host, string phone)
-        {
-            Run(host, a => a.SendCodeAsync(phone, "login", null, null));
-            Run(host, a => a.LoginAsync("code", phone, null, host.Server.LastCode(phone), null, null, host.Client.DeviceId, host.Client.DeviceName));
-        }
-
         /// <summary>The open SdkDialog showing the text; with "" the one asking for input.</summary>
         private static Form Dialog(string text)
         {
@@ -143,7 +137,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignInByCode(host, "13700137000");
+                host.SignIn(host.Client, "13700137000");
                 Callback callback = new Callback();
                 Ui.Drive(() => ElsaZaUi.ShowBind(host.Client, null, AuthMethod.Email, callback), async () =>
                 {
@@ -165,7 +159,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignInByCode(host, "13600136000");
+                host.SignIn(host.Client, "13600136000");
                 string ownerId = host.Client.Account.UserId;
                 Task.Run(() => host.Client.LogoutAsync()).GetAwaiter().GetResult();
                 Run(host, a => a.AnonymousAsync());

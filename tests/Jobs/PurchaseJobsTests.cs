@@ -22,18 +22,6 @@ namespace BelriLia.Sdk.Ui.Tests
             return new ElsaZaClient(new ElsaZaConfig { AppId = "demo-app", AppDisplayName = "Demo", AppVersion = "1.0.0", ServerUrl = host.Url, Market = "microsoft" });
         }
 
-        /// <summary>Opens the account center as ElsaZaUi does and runs the script once its licence card is drawn.</summary>
-        private static void Center(ElsaZaClient client, string button, Func<ElsaZaAccountCenterForm, Task> script)
-        {
-            Ui.Drive(() => ElsaZaUi.ShowAccountCenter(client, null), async () =>
-            {
-                ElsaZaAccountCenterForm form = await Ui.Until(() => Ui.Form<ElsaZaAccountCenterForm>(), "account center");
-                await Ui.Until(() => Ui.Button(form, button), button);
-                await script(form);
-                form.Close();
-            });
-        }
-
         private static async Task<ElsaZaRecordsForm> Records(Control root, string menu)
         {
             await Ui.Click(root, menu);
@@ -56,7 +44,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = new TestHost())
             {
                 host.SignIn(host.Client, Phone);
-                Center(host.Client, T("action.buy_now"), async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     await Ui.Click(form, T("action.buy_now"));
                     // No browser here: Process.Start fails and the form toasts its message.
@@ -88,7 +76,7 @@ namespace BelriLia.Sdk.Ui.Tests
             {
                 host.Server.BillingMode = "balance";
                 host.SignIn(host.Client, Phone);
-                Center(host.Client, T("action.recharge"), async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     Assert.True(Ui.Shows(form, T("balance.refundable", AuthUiText.AmountText(0))));
                     Assert.False(Ui.Button(form, T("action.refund")).Enabled);
@@ -115,7 +103,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = new TestHost())
             {
                 host.SignIn(host.Client, Phone);
-                Center(host.Client, T("action.redeem_code"), async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     await Ui.Click(form, T("action.redeem_code"));
                     await Answer("   ");
@@ -135,7 +123,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = new TestHost())
             {
                 host.SignIn(host.Client, Phone);
-                Center(MicrosoftClient(host), T("action.buy_now"), async form =>
+                Ui.Center(MicrosoftClient(host), async form =>
                 {
                     await Ui.Click(form, T("action.buy_now"));
                     MicrosoftProductPickerForm picker = await Ui.Until(() => Ui.Form<MicrosoftProductPickerForm>(), "product picker");
@@ -209,7 +197,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 host.SignIn(second, Phone);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
                 string tail = T("device.tail", AuthUiText.DeviceTail(second.DeviceId));
-                Center(host.Client, T("action.login_devices"), async form =>
+                Ui.Center(host.Client, async form =>
                 {
                     ElsaZaRecordsForm records = await Records(form, T("action.login_devices"));
                     Assert.True(Ui.Shows(records, tail) && Ui.Shows(records, T("device.current")), Ui.Screen());

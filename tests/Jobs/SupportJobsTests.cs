@@ -19,17 +19,6 @@ namespace BelriLia.Sdk.Ui.Tests
 
         private static string T(string key, params object[] args) => AuthUiText.T(key, args);
 
-        private static void Center(TestHost host, Func<ElsaZaAccountCenterForm, Task> script)
-        {
-            Ui.Drive(() => ElsaZaUi.ShowAccountCenter(host.Client, null), async () =>
-            {
-                ElsaZaAccountCenterForm center = await Ui.Until(() => Ui.Form<ElsaZaAccountCenterForm>(), "account center");
-                await Ui.Until(() => Ui.Button(center, T("action.clear_logs")), "menu");
-                await script(center);
-                center.Close();
-            });
-        }
-
         private static bool Dot(Control center, string menu) => Ui.Field<bool>(Ui.Button(center, T(menu)), "_dot");
 
         [Fact]
@@ -44,7 +33,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     string id = (await host.Client.SendMessageAsync(token, "Sync fails", null)).JsonBody.Value<string>("messageId");
                     host.Server.ReplyToMessage(id, "Fixed in 1.0.1");
                 }).Wait();
-                Center(host, async center =>
+                Ui.Center(host.Client, async center =>
                 {
                     Assert.True(Dot(center, "action.my_messages"));
                     await Ui.Click(center, T("action.my_messages"));
@@ -66,7 +55,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 host.SignIn(host.Client, Phone);
                 string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
                 using (Bitmap bitmap = new Bitmap(40, 30)) bitmap.Save(png, ImageFormat.Png);
-                Center(host, async center =>
+                Ui.Center(host.Client, async center =>
                 {
                     await Ui.Click(center, T("action.my_messages"));
                     ElsaZaMessagesForm form = await Ui.Until(() => Ui.Form<ElsaZaMessagesForm>(), "messages");
@@ -93,7 +82,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = new TestHost())
             {
                 host.SignIn(host.Client, Phone);
-                Center(host, async center =>
+                Ui.Center(host.Client, async center =>
                 {
                     Assert.True(Dot(center, "action.notices"));
                     await Ui.Click(center, T("action.notices"));
@@ -110,7 +99,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.Equal(3, host.Server.User(Phone).ReadNotices.Count);
                     form.Close();
                 });
-                Center(host, center => { Assert.False(Dot(center, "action.notices")); return Task.CompletedTask; });
+                Ui.Center(host.Client, center => { Assert.False(Dot(center, "action.notices")); return Task.CompletedTask; });
             }
         }
 
@@ -120,7 +109,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = new TestHost())
             {
                 host.SignIn(host.Client, Phone);
-                Center(host, async center =>
+                Ui.Center(host.Client, async center =>
                 {
                     await Ui.Click(center, T("action.contact_developer"));
                     ElsaZaContactForm form = await Ui.Until(() => Ui.Form<ElsaZaContactForm>(), "contact form");
@@ -180,7 +169,7 @@ namespace BelriLia.Sdk.Ui.Tests
             using (TestHost host = new TestHost())
             {
                 host.SignIn(host.Client, Phone);
-                Center(host, async center =>
+                Ui.Center(host.Client, async center =>
                 {
                     foreach (var page in new[] { ("action.privacy_policy", "Privacy Policy", "forgets them when it stops"), ("action.user_agreement", "User Agreement", "use this demo app fairly") })
                     {
@@ -211,7 +200,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 host.SignIn(host.Client, Phone);
                 host.Client.LogChannel.AddLog("test", "marker line");
                 string[] names = Directory.GetFiles(host.Client.LogDirectory).Select(Path.GetFileName).ToArray();
-                Center(host, async center =>
+                Ui.Center(host.Client, async center =>
                 {
                     await Ui.Click(center, T("action.upload_logs"));
                     Form done = await Ui.Until(() => Ui.Dialog(T("upload.success")), "success dialog");
@@ -252,7 +241,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 string crash = Path.Combine(host.Client.LogDirectory, "crash");
                 Directory.CreateDirectory(crash);
                 File.WriteAllText(Path.Combine(crash, "dump.txt"), "crash");
-                Center(host, async center =>
+                Ui.Center(host.Client, async center =>
                 {
                     await Ui.Click(center, T("action.clear_logs"));
                     Form confirm = await Ui.Until(() => Ui.Dialog(T("clear_logs.confirm_message")), "confirm");

@@ -1,14 +1,10 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BelriLia.Sdk.Ui.Tests
 {
-    [Collection("AppData")]
     public class CoreRulesTests
     {
         [Fact]
@@ -64,12 +60,9 @@ namespace BelriLia.Sdk.Ui.Tests
         [Fact]
         public async Task ExecuteAsyncFailsWithoutThrowingWhenNoServerAnswers()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "core-rules-" + Guid.NewGuid().ToString("N")));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var client = new ElsaZaClient(new ElsaZaConfig { ServerUrl = "http://127.0.0.1:" + port, AppId = "core-rules" });
+            using var host = new TestHost();
+            host.Server.Stop();
+            var client = host.Client;
             Assert.NotNull(client.Account);
             Assert.False(client.IsLoggedIn);
 

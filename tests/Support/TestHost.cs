@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using BelriLia.StandIn;
 using Xunit;
 
@@ -21,10 +19,9 @@ namespace BelriLia.Sdk.Ui.Tests
             string dir = Path.Combine(Path.GetTempPath(), "elsaza-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-            int port = FreePort();
-            Server = new StandInServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.json"));
+            Server = new StandInServer(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.json"));
             Server.Start();
-            Url = "http://127.0.0.1:" + port;
+            Url = Server.BaseUrl;
             Client = NewClient();
             TrialPromptStore.Reset();
             AuthUiText.Language = "en-US";
@@ -49,15 +46,6 @@ namespace BelriLia.Sdk.Ui.Tests
             });
             Assert.True(signIn.Wait(20000), "sign-in timed out");
             signIn.GetAwaiter().GetResult();
-        }
-
-        public static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()

@@ -78,6 +78,20 @@ namespace BelriLia.Sdk.Ui.Tests
             }
         }
 
+        /// <summary>Opens the account center as ElsaZaUi does and runs the script once the page has loaded (or failed to).</summary>
+        public static ElsaZaAccountCenterForm Center(ElsaZaClient client, Func<ElsaZaAccountCenterForm, Task> script)
+        {
+            ElsaZaAccountCenterForm shown = null;
+            Drive(() => shown = ElsaZaUi.ShowAccountCenter(client, null), async () =>
+            {
+                ElsaZaAccountCenterForm form = await Until(() => Form<ElsaZaAccountCenterForm>(), "account center");
+                await Until(() => form.LoadError != null || Shows(form, AuthUiText.T("action.logout")), "page loaded");
+                await script(form);
+                if (!form.IsDisposed) form.Close();
+            });
+            return shown;
+        }
+
         public static T Form<T>() where T : Form
         {
             return Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
