@@ -194,7 +194,7 @@ namespace BelriLia.Sdk.Ui.Tests
                         await Answer(T("common.ok"), wrong ? "000000" : code);
                         await Answer(T("common.ok"), "secret123");
                         await Answer(T("common.ok"), "secret123");
-                        await Toast(wrong ? ErrorText.ServerErrorText("INVALID_CODE") ?? "wrong" : T("toast.password_set_ok"));
+                        await Toast(wrong ? ErrorText.ServerErrorText("INVALID_CODE") : T("toast.password_set_ok"));
                         Assert.Equal(!wrong, host.Server.User(Phone).HasPassword);
                     }
                     await Ui.Until(() => Ui.Shows(form, T("action.change_password")), "change-password chip");
@@ -215,7 +215,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 {
                     await Ui.Click(form, T("action.free_trial"));
                     await Answer(T("trial.start"));
-                    Assert.Contains(ErrorText.ServerErrorText("TRIAL_NOT_AVAILABLE") ?? "cannot be claimed", await Answer(T("common.ok")));
+                    Assert.Contains(ErrorText.ServerErrorText("TRIAL_NOT_AVAILABLE"), await Answer(T("common.ok")));
                 });
             }
         }

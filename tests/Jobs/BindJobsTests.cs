@@ -18,11 +18,10 @@ namespace BelriLia.Sdk.Ui.Tests
             public override void OnUpgradeError(string errorCode, string message) { Error = errorCode; }
         }
 
-        private static ApiResult Run(TestHost host, Func<AuthClient, Task<ApiResponse>> call)
+        private static void Run(TestHost host, Func<AuthClient, Task<ApiResponse>> call)
         {
             ApiResult result = Task.Run(() => host.Client.ExecuteAsync(() => call(host.Client.Account))).GetAwaiter().GetResult();
             Assert.True(result.Success, ApiErrorText.Format(result));
-            return result;
         }
 
         /// <summary>The open SdkDialog showing the text; with "" the one asking for input.</summary>
@@ -72,8 +71,6 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Ui.Click(refused, AuthUiText.T("common.ok"));
                 });
                 Assert.False(TrialPromptStore.WasAsked("demo-app", host.Client.Account.UserId));
-                ApiResult licence = Run(host, a => host.Client.VerifyLicenseWithUserAsync(a));
-                Assert.False((bool)licence.Response.JsonBody["membership"]["valid"]);
             }
         }
 

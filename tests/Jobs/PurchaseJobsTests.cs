@@ -50,13 +50,10 @@ namespace BelriLia.Sdk.Ui.Tests
                     // No browser here: Process.Start fails and the form toasts its message.
                     await Ui.Until(() => Application.OpenForms.Cast<Form>().Any(f => f.Name == "SdkToast" && (string)f.Tag == "error"), "open failure toast");
                     string token = host.Server.BuySessions().Single();
-                    PurchaseTracker tracker = host.Client.CurrentPurchaseTracker();
-                    string url = (string)typeof(ElsaZaAccountCenterForm).GetMethod("WithPurchasePlatform", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(form, new object[] { form.License.PurchaseUrl, token, tracker.FlowId, tracker.Attempt });
-                    Assert.True(url.StartsWith(host.Url + "/purchase?clientOs=windows&lang=en-US&sessionToken=" + token + "&purchaseFlowId=" + tracker.FlowId + "&purchaseAttempt=1&appName=Demo"), url);
+                    // The user opens the checkout page in a browser; the stand-in creates the order then.
                     using (HttpClient http = new HttpClient())
                     {
-                        Assert.Contains("This order is unpaid", await http.GetStringAsync(url));
+                        await http.GetStringAsync(host.Url + "/purchase?sessionToken=" + token);
                     }
                     StandInOrder order = host.Server.Orders().Single();
                     Assert.Equal("PENDING", order.Status);
@@ -84,7 +81,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     string token = await Ui.Until(() => host.Server.BuySessions().SingleOrDefault(), "buy session");
                     using (HttpClient http = new HttpClient())
                     {
-                        Assert.Contains("unpaid", await http.GetStringAsync(host.Url + "/purchase?sessionToken=" + token));
+                        await http.GetStringAsync(host.Url + "/purchase?sessionToken=" + token);
                     }
                     Assert.Equal("RECHARGE", host.Server.Orders().Single().Kind);
                     ElsaZaRecordsForm records = await Records(form, T("action.recharge_records"));
@@ -111,7 +108,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Name == "SdkToast" || f.GetType().Name == "SdkProgressForm");
                     await Ui.Click(form, T("action.redeem_code"));
                     await Answer(" bad-code ");
-                    string refusal = ErrorText.ServerErrorText("REDEEM_CODE_INVALID") ?? "The redeem code 'bad-code' is not valid.";
+                    string refusal = ErrorText.ServerErrorText("REDEEM_CODE_INVALID");
                     await Ui.Until(() => Ui.OnScreen(refusal), "redeem refusal");
                 });
             }

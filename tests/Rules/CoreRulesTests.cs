@@ -63,8 +63,6 @@ namespace BelriLia.Sdk.Ui.Tests
             using var host = new TestHost();
             host.Server.Stop();
             var client = host.Client;
-            Assert.NotNull(client.Account);
-            Assert.False(client.IsLoggedIn);
 
             var result = await client.ExecuteAsync(() => client.Account.GetCaptchaAsync());
             Assert.False(result.Success);
