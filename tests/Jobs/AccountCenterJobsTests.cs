@@ -117,22 +117,20 @@ namespace BelriLia.Sdk.Ui.Tests
                 {
                     ContextMenuStrip menu = AvatarMenu(form);
                     Assert.Single(menu.Items);
-                    // The file dialog is the system's; the test starts where ChooseDataUrl goes on with the picked file.
-                    string dataUrl = null;
-                    await Ui.Post(() =>
-                    {
-                        using (Image picked = AvatarImagePicker.Load(file))
-                        using (SdkAvatarEditorForm crop = new SdkAvatarEditorForm(picked))
-                            if (crop.ShowDialog(form) == DialogResult.OK) using (Image result = crop.ResultImage) dataUrl = AvatarImagePicker.EncodeJpegDataUrl(result);
-                    });
+                    // Mono's file dialog opens in its last folder and thumbnails the images there on a thread that holds a lock
+                    // while it waits for the UI thread, the lock Open takes; so it opens in the test's output folder, which has none.
+                    typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", AppDomain.CurrentDomain.BaseDirectory });
+                    form.BeginInvoke(new Action(() => menu.Items[0].PerformClick()));
+                    // Mono's file dialog is a managed form: type the path and press Open.
+                    Form picker = await Ui.Until(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Text == T("avatar.choose")), "file dialog");
+                    Ui.All(picker).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                    Press(Ui.All(picker).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open"));
                     SdkAvatarEditorForm editor = await Ui.Until(() => Ui.Form<SdkAvatarEditorForm>(), "crop dialog");
                     Assert.True(Ui.Shows(editor, T("avatar.edit_hint")));
                     Ui.Button(editor, "+").PerformClick();
                     editor.CropView.PanBy(20, 10);
                     await Ui.Click(editor, T("common.ok"));
-                    await Ui.Until(() => dataUrl, "cropped image");
-                    Assert.True(Task.Run(() => host.Client.ExecuteAsync(() => host.Client.Account.UploadAvatarAsync(dataUrl))).Result.Success);
-                    await form.ReloadAsync();
+                    await Toast(T("toast.avatar_saved"));
                     await Ui.Until(() => Ui.All(form).OfType<SdkAvatar>().FirstOrDefault()?.AvatarImage, "avatar image shown");
                     Assert.NotNull(host.Server.User(Phone).AvatarId);
 
