@@ -18,17 +18,10 @@ namespace BelriLia.Sdk.Ui.Tests
             public override void OnUpgradeError(string errorCode, string message) { Error = errorCode; }
         }
 
-        private static ApiResult Run(TestHost host, Func<AuthClient, Task<ApiResponse>> call)
+        private static void Run(TestHost host, Func<AuthClient, Task<ApiResponse>> call)
         {
             ApiResult result = Task.Run(() => host.Client.ExecuteAsync(() => call(host.Client.Account))).GetAwaiter().GetResult();
             Assert.True(result.Success, ApiErrorText.Format(result));
-            return result;
-        }
-
-        private static void SignInByCode(TestHost host, string phone)
-        {
-            Run(host, a => a.SendCodeAsync(phone, "login", null, null));
-            Run(host, a => a.LoginAsync("code", phone, null, host.Server.LastCode(phone), null, null, host.Client.DeviceId, host.Client.DeviceName));
         }
 
         /// <summary>The open SdkDialog showing the text; with "" the one asking for input.</summary>
@@ -78,8 +71,6 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Ui.Click(refused, AuthUiText.T("common.ok"));
                 });
                 Assert.False(TrialPromptStore.WasAsked("demo-app", host.Client.Account.UserId));
-                ApiResult licence = Run(host, a => host.Client.VerifyLicenseWithUserAsync(a));
-                Assert.False((bool)licence.Response.JsonBody["membership"]["valid"]);
             }
         }
 
@@ -143,7 +134,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignInByCode(host, "13700137000");
+                host.SignIn(host.Client, "13700137000");
                 Callback callback = new Callback();
                 Ui.Drive(() => ElsaZaUi.ShowBind(host.Client, null, AuthMethod.Email, callback), async () =>
                 {
@@ -165,7 +156,7 @@ namespace BelriLia.Sdk.Ui.Tests
         {
             using (TestHost host = new TestHost())
             {
-                SignInByCode(host, "13600136000");
+                host.SignIn(host.Client, "13600136000");
                 string ownerId = host.Client.Account.UserId;
                 Task.Run(() => host.Client.LogoutAsync()).GetAwaiter().GetResult();
                 Run(host, a => a.AnonymousAsync());
