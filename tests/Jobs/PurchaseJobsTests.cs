@@ -67,7 +67,7 @@ namespace BelriLia.Sdk.Ui.Tests
         }
 
         [Fact]
-        public void BalanceAccountRechargesButHasNothingToRefund()
+        public void BalanceAccountRechargesAndRefundsOnlyWhatIsPaid()
         {
             using (TestHost host = new TestHost())
             {
@@ -91,6 +91,17 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.True(Ui.Shows(records, T("deducts.empty")), Ui.Screen());
                     records.Close();
                 });
+                // J32: once the top-up is paid, its whole amount can be refunded; the request stays pending.
+                host.Server.MarkOrderPaid(host.Server.Orders().Single().Id);
+                Ui.Center(host.Client, async form =>
+                {
+                    await Ui.Until(() => Ui.Button(form, T("action.refund")).Enabled, "refund enabled");
+                    await Ui.Click(form, T("action.refund"));
+                    await Answer(null);
+                    await Ui.Until(() => Ui.OnScreen(T("refund.submitted")) && Ui.Shows(form, T("refund.pending")), "refund pending");
+                    Assert.False(Ui.Button(form, T("action.refund")).Enabled);
+                });
+                Assert.Equal(new[] { 5000 }, host.Server.User(Phone).RefundsCents);
             }
         }
 
@@ -208,32 +219,6 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.False(host.Server.User(Phone).Devices.ContainsKey(second.DeviceId));
                     records.Close();
                 });
-            }
-        }
-
-        [Fact]
-        public void BalanceAccountRequestsARefundOfAPaidTopUp()
-        {
-            using (TestHost host = new TestHost())
-            {
-                host.Server.BillingMode = "balance";
-                host.SignIn(host.Client, Phone);
-                Center(host.Client, T("action.recharge"), async form =>
-                {
-                    await Ui.Click(form, T("action.recharge"));
-                    string token = await Ui.Until(() => host.Server.BuySessions().SingleOrDefault(), "buy session");
-                    using (HttpClient http = new HttpClient()) await http.GetStringAsync(host.Url + "/purchase?sessionToken=" + token);
-                });
-                host.Server.MarkOrderPaid(host.Server.Orders().Single().Id);
-                Center(host.Client, T("action.refund"), async form =>
-                {
-                    await Ui.Until(() => Ui.Button(form, T("action.refund")).Enabled, "refund enabled");
-                    await Ui.Click(form, T("action.refund"));
-                    await Answer(null);
-                    await Ui.Until(() => Ui.OnScreen(T("refund.submitted")) && Ui.Shows(form, T("refund.pending")), "refund pending");
-                    Assert.False(Ui.Button(form, T("action.refund")).Enabled);
-                });
-                Assert.Equal(new[] { 5000 }, host.Server.User(Phone).RefundsCents);
             }
         }
     }
