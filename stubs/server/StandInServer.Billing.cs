@@ -1,5 +1,5 @@
 // Stand-in for the ElsaZa server: licence, trial, redeem, wallet, orders, web checkout and Microsoft Store orders.
-// The licence side always refuses; orders are created PENDING and only MarkOrderPaid pays one.
+// The licence side always refuses; orders are created PENDING and only MarkOrderPaid pays one; only RecordDeduction deducts.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,9 +41,10 @@ namespace BelriLia.StandIn
             return order;
         }
 
-        /// <summary>The wallet balance: the user's PAID recharge orders less the refunds requested; all of it is refundable.</summary>
+        /// <summary>The wallet balance: the user's PAID recharge orders less the deductions and the refunds requested; all of it is refundable.</summary>
         private int BalanceCents(StandInUser user)
-            => _orders.Where(o => o.UserId == user.Id && o.Kind == "RECHARGE" && o.Status == "PAID").Sum(o => o.AmountCents) - user.RefundsCents.Sum();
+            => _orders.Where(o => o.UserId == user.Id && o.Kind == "RECHARGE" && o.Status == "PAID").Sum(o => o.AmountCents)
+                - user.Deductions.Sum(d => d.AmountCents) - user.RefundsCents.Sum();
 
         private StandInOrder UserOrder(Req r)
         {
@@ -91,7 +92,11 @@ namespace BelriLia.StandIn
         private Reply GetWallet(Req r)
         {
             var balance = BillingMode == "balance" ? BalanceCents(r.User) : 0;
-            return Ok(new { balanceCents = balance, refundableCents = balance, total = 0, transactions = new object[0],
+            return Ok(new { balanceCents = balance, refundableCents = balance, total = r.User.Deductions.Count,
+                transactions = r.User.Deductions.AsEnumerable().Reverse().Select(d => new
+                {
+                    refId = d.RefId, description = d.Description, amountCents = d.AmountCents, balanceAfterCents = d.BalanceAfterCents, createdAt = d.CreatedAt
+                }),
                 refundRequests = r.User.RefundsCents.Select(c => new { status = "PENDING", amountCents = c }) });
         }
 

@@ -76,6 +76,15 @@ namespace BelriLia.StandIn
             order.PaidAt = Now();
         });
 
+        /// <summary>Records a deduction from a user's balance, as the service does when the app's usage is billed: the only way one is made.</summary>
+        public void RecordDeduction(string accountOrId, int amountCents, string description, string refId) => Locked(() =>
+        {
+            var user = User(accountOrId) ?? throw new ArgumentException("No user " + accountOrId);
+            var balance = BalanceCents(user);
+            if (amountCents <= 0 || amountCents > balance) throw new ArgumentException("The balance of " + balance + " cents does not cover " + amountCents);
+            user.Deductions.Add(new StandInDeduction { RefId = refId, Description = description, AmountCents = amountCents, BalanceAfterCents = balance - amountCents, CreatedAt = Now() });
+        });
+
         /// <summary>Adds a developer reply to a user's message, as the service console would.</summary>
         public void ReplyToMessage(string messageId, string content) => Locked(() =>
         {

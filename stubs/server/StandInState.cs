@@ -20,6 +20,8 @@ namespace BelriLia.StandIn
         public List<StandInMessage> Messages { get; } = new List<StandInMessage>();
         /// <summary>The wallet refunds requested, in cents; each stays pending.</summary>
         public List<int> RefundsCents { get; } = new List<int>();
+        /// <summary>The deductions from the balance, oldest first; only a test's own call makes one.</summary>
+        public List<StandInDeduction> Deductions { get; } = new List<StandInDeduction>();
 
         public bool HasPassword => PasswordHash != null;
 
@@ -78,6 +80,16 @@ namespace BelriLia.StandIn
         public string CreatedAt { get; set; }
         public string PaidAt { get; set; }
         public string ServiceTicket { get; set; }
+    }
+
+    /// <summary>A deduction from a user's balance for billed usage.</summary>
+    public sealed class StandInDeduction
+    {
+        public string RefId { get; set; }
+        public string Description { get; set; }
+        public int AmountCents { get; set; }
+        public int BalanceAfterCents { get; set; }
+        public string CreatedAt { get; set; }
     }
 
     /// <summary>Something a client sent in: kind "log" (zip), "problem", "contact" or "event".</summary>

@@ -87,21 +87,23 @@ namespace BelriLia.Sdk.Ui.Tests
                     ElsaZaRecordsForm records = await Records(form, T("action.recharge_records"));
                     Assert.True(Ui.Shows(records, T("order.kind_recharge")), Ui.Screen());
                     records.Close();
-                    records = await Records(form, T("action.deduct_records"));
-                    Assert.True(Ui.Shows(records, T("deducts.empty")), Ui.Screen());
-                    records.Close();
                 });
-                // J32: once the top-up is paid, its whole amount can be refunded; the request stays pending.
+                // J32: once the top-up is paid and usage deducted, the rest can be refunded; the request stays pending.
                 host.Server.MarkOrderPaid(host.Server.Orders().Single().Id);
+                host.Server.RecordDeduction(Phone, 1200, "Export", "job_1");
                 Ui.Center(host.Client, async form =>
                 {
+                    ElsaZaRecordsForm records = await Records(form, T("action.deduct_records"));
+                    Assert.True(Ui.Shows(records, "Export") && Ui.Shows(records, T("deduct.amount", AuthUiText.AmountText(1200)))
+                        && Ui.Shows(records, T("deduct.balance_after", AuthUiText.AmountText(3800))), Ui.Screen());
+                    records.Close();
                     await Ui.Until(() => Ui.Button(form, T("action.refund")).Enabled, "refund enabled");
                     await Ui.Click(form, T("action.refund"));
                     await Answer(null);
                     await Ui.Until(() => Ui.OnScreen(T("refund.submitted")) && Ui.Shows(form, T("refund.pending")), "refund pending");
                     Assert.False(Ui.Button(form, T("action.refund")).Enabled);
                 });
-                Assert.Equal(new[] { 5000 }, host.Server.User(Phone).RefundsCents);
+                Assert.Equal(new[] { 3800 }, host.Server.User(Phone).RefundsCents);
             }
         }
 
