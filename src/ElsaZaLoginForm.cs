@@ -579,8 +579,9 @@ namespace BelriLia.Sdk.Ui
                     forgot.Location = new Point(rtl ? 0 : Math.Max(0, row.Width - forgot.Width),
                         Math.Max(0, (row.Height - forgot.Height) / 2));
                     // With a forgot-password link, the agreement text stops 8 px before the link
-                    // (on the left side in right-to-left layout).
-                    agreeRight = rtl ? forgot.Right + SdkTheme.Px(8) : forgot.Location.X - SdkTheme.Px(8);
+                    // (in right-to-left layout it starts 8 px after the link on the left).
+                    if (rtl) agreeX = forgot.Right + SdkTheme.Px(8);
+                    else agreeRight = forgot.Location.X - SdkTheme.Px(8);
                 }
                 // At least 1 px, so MeasureText never gets a zero or negative width on a narrow
                 // row.

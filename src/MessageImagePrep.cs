@@ -51,7 +51,7 @@ namespace BelriLia.Sdk.Ui
                     {
                         using (var ctx = Graphics.FromImage(target))
                         {
-                            ctx.CompositingMode = CompositingMode.SourceCopy;
+                            ctx.CompositingMode = CompositingMode.SourceOver;
                             ctx.InterpolationMode = InterpolationMode.HighQualityBicubic;
                             ctx.PixelOffsetMode = PixelOffsetMode.HighQuality;
                             ctx.Clear(Color.White);

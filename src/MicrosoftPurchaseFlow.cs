@@ -120,13 +120,11 @@ namespace BelriLia.Sdk.Ui
                 Stage("opening_store");
 
                 StoreAsyncOperation purchaseOperation;
-                // The handle is read here, on the calling thread, before the store call is
-                // marshalled to the UI thread.
-                var ownerHandle = _owner == null ? IntPtr.Zero : _owner.Handle;
                 try
                 {
-                    purchaseOperation = OnUiThread(() =>
-                        MicrosoftStore.RequestPurchase(orderStoreProductId, ownerHandle));
+                    // The owner's handle is read inside the marshalled call, on the UI thread.
+                    purchaseOperation = OnUiThread(() => MicrosoftStore.RequestPurchase(
+                        orderStoreProductId, _owner == null ? IntPtr.Zero : _owner.Handle));
                 }
                 catch (StoreUnavailableException e)
                 {
@@ -155,10 +153,11 @@ namespace BelriLia.Sdk.Ui
                     }
                     return Fail(e.Code, ErrorText.T("err.microsoft_store_purchase_failed"));
                 }
-                // Checked after the wait so that a cancel during the dialog is not followed by a
-                // verify.
-                cancellation.ThrowIfCancellationRequested();
                 var purchaseStatus = MicrosoftStore.PurchaseStatus(operationResult);
+                // A cancel during the dialog stops here only when nothing was bought; a completed
+                // purchase is still verified, so its entitlement is not lost.
+                if (purchaseStatus != "SUCCEEDED" && purchaseStatus != "ALREADY_PURCHASED")
+                    cancellation.ThrowIfCancellationRequested();
                 if (purchaseStatus == "NOT_PURCHASED")
                 {
                     return Fail("STORE_PURCHASE_CANCELLED",
@@ -177,7 +176,9 @@ namespace BelriLia.Sdk.Ui
 
                 Stage("verifying");
 
-                var verified = await VerifyWithRetryAsync(orderId, purchaseStatus, cancellation)
+                // A cancel that came during the dialog does not stop the verify of what was paid.
+                var verified = await VerifyWithRetryAsync(orderId, purchaseStatus, cancellation.IsCancellationRequested
+                        ? System.Threading.CancellationToken.None : cancellation)
                     .ConfigureAwait(false);
                 return verified;
             }

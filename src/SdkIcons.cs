@@ -124,9 +124,8 @@ namespace BelriLia.Sdk.Ui
                     // solid throughout.
                     path.FillMode = FillMode.Winding;
                     // An override color replaces both fill and stroke. A part with only a stroke
-                    // still gets filled when an override is given, because color ?? part.Fill is
-                    // then non-null.
-                    var fillColor = color ?? part.Fill;
+                    // stays unfilled, so outline icons keep their inner strokes.
+                    var fillColor = part.Fill.HasValue ? color ?? part.Fill : null;
                     // A fill with zero alpha is skipped, so a transparent override only draws the
                     // stroke.
                     if (fillColor.HasValue && fillColor.Value.A > 0)
@@ -253,11 +252,11 @@ namespace BelriLia.Sdk.Ui
                         case 'A': ArcTo(relative); break;
                     }
                 }
-                // An open figure at the end of the data is closed as a GDI+ figure, but no closing
-                // line segment is added the way Z adds one.
+                // An open figure at the end of the data is left open, as SVG leaves it: StartFigure,
+                // unlike CloseFigure, adds no line back to its start.
                 if (_figureOpen)
                 {
-                    Path.CloseFigure();
+                    Path.StartFigure();
                 }
             }
 

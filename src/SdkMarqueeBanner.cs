@@ -108,7 +108,8 @@ namespace BelriLia.Sdk.Ui
             LayoutLabel();
             // A new ad starts at the right edge. If the text was already scrolling, it keeps its
             // current position rather than jumping back.
-            _label.Left = Math.Max(_viewport.ClientSize.Width, _label.Left);
+            if (!_timer.Enabled)
+                _label.Left = _viewport.ClientSize.Width;
             if (!_timer.Enabled)
                 _timer.Start();
             MaybeReportImpression();
@@ -208,9 +209,11 @@ namespace BelriLia.Sdk.Ui
                 return;
             try
             {
-                // Before the handle exists InvokeRequired is false, so the action runs on the
-                // calling thread.
-                if (IsHandleCreated && InvokeRequired)
+                // Before the handle exists, the action waits for it and then runs on the UI
+                // thread.
+                if (!IsHandleCreated)
+                    HandleCreated += (s, e) => action();
+                else if (InvokeRequired)
                     BeginInvoke(action);
                 else
                     action();

@@ -82,10 +82,15 @@ namespace BelriLia.Sdk.Ui.Tests
                 const string adText = "Spring offer: the yearly plan is 30% off. Click for details.";
                 WithHostForm(async owner =>
                 {
-                    Control banner = ElsaZaUi.CreateTextMarqueeBanner(host.Client);
+                    SdkMarqueeBanner banner = (SdkMarqueeBanner)ElsaZaUi.CreateTextMarqueeBanner(host.Client);
+                    // The fetch ends before the banner has a window; the ad still shows and scrolls once it has one.
+                    await Ui.Until(() => host.Client.GetTextMarqueeAd(), "fetched ad");
+                    await Task.Delay(300);
                     banner.Dock = DockStyle.Top;
                     owner.Controls.Add(banner);
                     await Ui.Until(() => Ui.Shows(banner, adText), "ad text");
+                    int left = banner.LabelLeft;
+                    await Ui.Until(() => banner.LabelLeft != left, "scrolling");
                     await Ui.Until(() => host.Server.Submissions("event").Any(e => e.Fields["name"] == "ad_impression"), "impression event");
                 });
                 Assert.Single(host.Server.Submissions("event"), e => e.Fields["name"] == "ad_impression");

@@ -184,8 +184,10 @@ namespace BelriLia.Sdk.Ui.Tests
 
                         MicrosoftStore.NextPurchaseStatus = "SUCCEEDED";
                         flow.StageChanged += stage => { if (stage == "opening_store") host.Server.MarkOrderPaid(host.Server.Orders().Last().Id); };
+                        // The owner's handle may be read only on its own thread.
+                        Control.CheckForIllegalCrossThreadCalls = true;
                         try { outcome = await flow.RunAsync(); }
-                        finally { MicrosoftStore.NextPurchaseStatus = "NOT_PURCHASED"; }
+                        finally { MicrosoftStore.NextPurchaseStatus = "NOT_PURCHASED"; Control.CheckForIllegalCrossThreadCalls = false; }
                         Assert.True(outcome.Ok, outcome.Message);
                         Assert.Equal("PAID", host.Server.Orders().Single(o => o.Id == outcome.OrderId).Status);
                         owner.Close();

@@ -160,6 +160,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     F(form, "code").Value = "123456";
                     await Ui.Click(form, T("register.action"));
                     await Answer(T("identity.exists_title"));
+                    await Ui.Until(() => Ui.Button(form, T("register.action")), "register button text back");
                     form.Close();
                 });
                 Assert.False(host.Client.Account.IsLoggedIn);

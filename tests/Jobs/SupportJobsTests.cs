@@ -54,7 +54,8 @@ namespace BelriLia.Sdk.Ui.Tests
             {
                 host.SignIn(host.Client, Phone);
                 string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
-                using (Bitmap bitmap = new Bitmap(40, 30)) bitmap.Save(png, ImageFormat.Png);
+                // Transparent and wider than 800 px, so it is scaled and sent as JPEG on white.
+                using (Bitmap bitmap = new Bitmap(1000, 30)) bitmap.Save(png, ImageFormat.Png);
                 Ui.Center(host.Client, async center =>
                 {
                     await Ui.Click(center, T("action.my_messages"));
@@ -67,7 +68,8 @@ namespace BelriLia.Sdk.Ui.Tests
                     Ui.Field<SdkTextArea>(form, "_input").Text = "Here is the screen";
                     await Ui.Click(form, T("message.send"));
                     await Ui.Until(() => Ui.OnScreen(T("message.sent")), "sent toast");
-                    await Ui.Until(() => Ui.Shows(form, "Here is the screen") && Ui.All(form).OfType<PictureBox>().Any(p => p.Image != null), "thread with the image");
+                    PictureBox shown = await Ui.Until(() => Ui.Shows(form, "Here is the screen") ? Ui.All(form).OfType<PictureBox>().FirstOrDefault(p => p.Image != null) : null, "thread with the image");
+                    Assert.True(((Bitmap)shown.Image).GetPixel(0, 0).GetBrightness() > 0.9f, "white background");
                     form.Close();
                 });
                 var message = host.Server.User(Phone).Messages.Single();

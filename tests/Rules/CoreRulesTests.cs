@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -32,6 +33,21 @@ namespace BelriLia.Sdk.Ui.Tests
             Assert.Equal("2030-01-01T00:00:00Z", running.Active.ExpiresAt);
             Assert.Null(running.LaunchOffer(false));
             Assert.Null(TrialStatus.Parse(JObject.Parse("{offers:[{lookupKey:'d7',kind:'DAYS',days:7}]}")).LaunchOffer(true));
+        }
+
+        [Fact]
+        public void IconsLeaveOpenStrokesOpenAndOutlinesHollow()
+        {
+            using (var bitmap = new Bitmap(96, 48))
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                SdkIcons.Draw(g, "upload", new RectangleF(0, 0, 48, 48));
+                // Between the arrowhead's two ends, left of the shaft, nothing is drawn.
+                Assert.Equal(0, bitmap.GetPixel(20, 20).A);
+                SdkIcons.Draw(g, "star_outline", new RectangleF(48, 0, 48, 48), Color.Red);
+                Assert.Equal(0, bitmap.GetPixel(72, 26).A);
+                Assert.NotEqual(0, bitmap.GetPixel(72, 6).A);
+            }
         }
 
         [Fact]
