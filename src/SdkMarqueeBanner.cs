@@ -109,9 +109,10 @@ namespace BelriLia.Sdk.Ui
             // A new ad starts at the right edge. If the text was already scrolling, it keeps its
             // current position rather than jumping back.
             if (!_timer.Enabled)
+            {
                 _label.Left = _viewport.ClientSize.Width;
-            if (!_timer.Enabled)
                 _timer.Start();
+            }
             MaybeReportImpression();
         }
 
