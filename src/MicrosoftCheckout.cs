@@ -8,9 +8,9 @@ using Newtonsoft.Json.Linq;
 
 namespace BelriLia.Sdk.Ui
 {
-    /// <summary>Microsoft Store 原生结账编排（微软方案 §2.4/§9）。长流程在后台线程执行，
+    /// <summary>Microsoft Store 原生结账编排。长流程在后台线程执行，
     /// 购买成功的状态提交必须由宿主调度回 WinForms UI 线程。
-    /// 门控（不弹失败框）：Store 不可用或产品列表为空时以 toast 提示并返回失败。失败语义分流见方案 §9。</summary>
+    /// 门控（不弹失败框）：Store 不可用或产品列表为空时以 toast 提示并返回失败。</summary>
     public sealed class MicrosoftCheckout
     {
         private readonly ElsaZaClient _client;
@@ -134,7 +134,7 @@ namespace BelriLia.Sdk.Ui
                         switch (stage)
                         {
                             case "verifying":
-                                // 校验阶段才是真正的进度态：强制信息框（方案 §9「强制 SdkDialog，禁用 toast」）
+                                // 校验阶段才是真正的进度态：强制信息框（强制 SdkDialog，禁用 toast）
                                 if (progress == null)
                                     progress = SdkDialog.ShowProgress(_owner,
                                         AuthUiText.T("purchase.microsoft_checking"),
@@ -292,7 +292,7 @@ namespace BelriLia.Sdk.Ui
             return new MicrosoftPurchaseOutcome { Ok = false, ErrorCode = code, Message = message };
         }
 
-        /// <summary>运行期可用性门控（方案 §1.3/§1.4）。</summary>
+        /// <summary>运行期可用性门控。</summary>
         private static string UnavailableCode()
         {
             // The reasons are checked in order of precedence: OS, then package identity, and only

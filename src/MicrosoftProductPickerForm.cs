@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace BelriLia.Sdk.Ui
 {
-    /// <summary>Microsoft Store 商品选择对话框（微软方案 §7.3/§2.4）。由编排器
+    /// <summary>Microsoft Store 商品选择对话框。由编排器
     /// （<see cref="MicrosoftCheckout"/>）在购买前弹出；每个商品一张 <see cref="MicrosoftProductOptionCard"/>，
     /// 默认选中推荐项。视觉走 SdkTheme 令牌：对话框 PageBg、取消 Secondary / 继续 Primary。</summary>
     public sealed class MicrosoftProductPickerForm : SdkBaseForm
@@ -34,7 +34,7 @@ namespace BelriLia.Sdk.Ui
             MaximizeBox = false;
             MinimizeBox = false;
 
-            // 正文走滚动壳（客户区最高 560 内纵向滚动）；头行由正文首行撑起（方案 §7.3）
+            // 正文走滚动壳（客户区最高 560 内纵向滚动）；头行由正文首行撑起
             var scroll = SdkUi.ScrollHost(out _body);
             Controls.Add(scroll);
             scroll.BringToFront();
@@ -100,13 +100,13 @@ namespace BelriLia.Sdk.Ui
             Close();
         }
 
-        /// <summary>策略布局内容（方案 §11.4）：正文纵向滚动壳铺满头下方。</summary>
+        /// <summary>策略布局内容：正文纵向滚动壳铺满头下方。</summary>
         protected override void RelayoutContent()
         {
             LayoutDialog();
         }
 
-        /// <summary>监视器 DPI 变化后的内容重推（方案 §11.4）。</summary>
+        /// <summary>监视器 DPI 变化后的内容重推。</summary>
         protected override void RebuildForDpi()
         {
             LayoutDialog();

@@ -164,7 +164,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Ui.Until(() => bind.IsDisposed || !bind.Visible, "bind form closes");
                     Assert.Equal("neo@example.com", host.Server.User(Phone).Email);
 
-                    // The center is not reloaded after a bind (J27); the host reloads it.
+                    // The center is not reloaded after a bind; the host reloads it.
                     await form.ReloadAsync();
                     Press(RowButton(form, T("label.email"), T("action.unbind")));
                     Assert.Contains("n***@example.com", await Answer(T("common.ok")));

@@ -88,7 +88,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.True(Ui.Shows(records, T("order.kind_recharge")), Ui.Screen());
                     records.Close();
                 });
-                // J32: once the top-up is paid and usage deducted, the rest can be refunded; the request stays pending.
+                // Once the top-up is paid and usage deducted, the rest can be refunded; the request stays pending.
                 host.Server.MarkOrderPaid(host.Server.Orders().Single().Id);
                 host.Server.RecordDeduction(Phone, 1200, "Export", "job_1");
                 Ui.Center(host.Client, async form =>

@@ -97,7 +97,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Assert.Equal(host.Server.User("13800138000").Id, callback.UserId);
                 Assert.True(host.Client.Account.IsLoggedIn);
 
-                // J2: a restarted host is still signed in and gets OnLoginSuccess without a window.
+                // A restarted host is still signed in and gets OnLoginSuccess without a window.
                 Callback resumed = new Callback();
                 bool windowShown = false;
                 Ui.Drive(() => ElsaZaUi.ShowLoginIfNeeded(host.NewClient(), null, resumed, false), async () =>
@@ -109,7 +109,7 @@ namespace BelriLia.Sdk.Ui.Tests
                 Assert.False(windowShown);
                 Assert.Equal(callback.UserId, resumed.UserId);
 
-                // After logout the window opens again; a password sign-in meets PASSWORD_NOT_SET (J10), Esc cancels (J8).
+                // After logout the window opens again; a password sign-in meets PASSWORD_NOT_SET, Esc cancels.
                 Logout(host);
                 Callback again = new Callback();
                 Ui.Drive(() => ElsaZaUi.ShowLoginIfNeeded(host.Client, null, again, false), async () =>
@@ -195,7 +195,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     await Captcha(form, captcha);
                     Assert.Equal("INVALID_CAPTCHA", callback.Error);
 
-                    // J14: reset the password, then sign in with the new one.
+                    // Reset the password, then sign in with the new one.
                     await Ui.Click(form, T("action.forgot_password"));
                     Assert.Equal(Ann, F(form, "account").Value);
                     await Captcha(form);
@@ -255,7 +255,7 @@ namespace BelriLia.Sdk.Ui.Tests
                     Assert.True(form.PageName == "reset" && F(form, "account").Value == Ann);
                     await Ui.Click(form, T("action.back_login"));
 
-                    // J16: the agreement and privacy links open the served pages in the web form.
+                    // The agreement and privacy links open the served pages in the web form.
                     LinkLabel links = Ui.All(form).OfType<LinkLabel>().First(l => l.Visible);
                     MethodInfo click = typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance);
                     foreach (var page in new[] { new { Link = 0, Key = "login.agreement", Title = "User Agreement" }, new { Link = 1, Key = "login.privacy", Title = "Privacy Policy" } })

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace BelriLia.Sdk.Ui.Tests
 {
-    /// <summary>The account center's support jobs (J44-J54), signed in by code through the client.</summary>
+    /// <summary>The account center's support jobs, signed in by code through the client.</summary>
     public class SupportJobsTests
     {
         private const string Phone = "13800138001";
