@@ -464,7 +464,7 @@ namespace BelriLia.Sdk.Ui
                 {
                     body.Row(SdkUi.Text(AuthUiText.T("refund.pending"), "warn", SdkTheme.White));
                 }
-                var refundButton = new SdkButton(AuthUiText.T("action.refund"), SdkButtonKind.Secondary, async (s, e) => await RequestRefundAsync()) { Width = SdkTheme.Px(110), Height = SdkTheme.Px(32), AutoFitWidth = true };
+                var refundButton = new SdkButton(AuthUiText.T("action.refund"), SdkButtonKind.Secondary, async (s, e) => await RequestRefundAsync()) { Width = SdkTheme.Px(110), Height = SdkTheme.ButtonHeight, AutoFitWidth = true };
                 // Refund is enabled only while something is refundable and no refund is pending or
                 // approved, so one request cannot be submitted twice.
                 refundButton.Enabled = refundable > 0 && !(_wallet?.HasPendingRefund ?? false);
@@ -475,7 +475,7 @@ namespace BelriLia.Sdk.Ui
                 }
                 // When the trial button is present it takes the primary style, and recharge drops
                 // to secondary.
-                balanceActions.Add(new SdkButton(AuthUiText.T("action.recharge"), _trialAvailable ? SdkButtonKind.Secondary : SdkButtonKind.Primary, (s, e) => OpenPurchasePage()) { Width = SdkTheme.Px(100), Height = SdkTheme.Px(32), AutoFitWidth = true });
+                balanceActions.Add(new SdkButton(AuthUiText.T("action.recharge"), _trialAvailable ? SdkButtonKind.Secondary : SdkButtonKind.Primary, (s, e) => OpenPurchasePage()) { Width = SdkTheme.Px(100), Height = SdkTheme.ButtonHeight, AutoFitWidth = true });
                 balanceActions.Add(refundButton);
                 AddActionRows(body, balanceActions.ToArray());
                 if (license.ErrorText != null)
@@ -504,7 +504,7 @@ namespace BelriLia.Sdk.Ui
                 {
                     creditActions.Add(TrialActionButton(true));
                 }
-                creditActions.Add(new SdkButton(AuthUiText.T("action.buy_now"), _trialAvailable ? SdkButtonKind.Secondary : SdkButtonKind.Primary, (s, e) => OpenPurchasePage()) { Width = SdkTheme.Px(100), Height = SdkTheme.Px(32), AutoFitWidth = true });
+                creditActions.Add(new SdkButton(AuthUiText.T("action.buy_now"), _trialAvailable ? SdkButtonKind.Secondary : SdkButtonKind.Primary, (s, e) => OpenPurchasePage()) { Width = SdkTheme.Px(100), Height = SdkTheme.ButtonHeight, AutoFitWidth = true });
                 AddActionRows(body, creditActions.ToArray());
                 if (license.ErrorText != null)
                 {
@@ -596,8 +596,8 @@ namespace BelriLia.Sdk.Ui
             // Permanent licences get no buy or restore buttons. Only the trial button can remain.
             if (!license.IsPermanent)
             {
-                actions.Add(new SdkButton(AuthUiText.T("action.buy_now"), _trialAvailable ? SdkButtonKind.Secondary : SdkButtonKind.Primary, (s, e) => OpenPurchasePage()) { Width = SdkTheme.Px(100), Height = SdkTheme.Px(32), AutoFitWidth = true });
-                actions.Add(new SdkButton(AuthUiText.T("action.restore"), SdkButtonKind.Secondary, async (s, e) => await RestorePurchaseAsync()) { Width = SdkTheme.Px(110), Height = SdkTheme.Px(32), AutoFitWidth = true });
+                actions.Add(new SdkButton(AuthUiText.T("action.buy_now"), _trialAvailable ? SdkButtonKind.Secondary : SdkButtonKind.Primary, (s, e) => OpenPurchasePage()) { Width = SdkTheme.Px(100), Height = SdkTheme.ButtonHeight, AutoFitWidth = true });
+                actions.Add(new SdkButton(AuthUiText.T("action.restore"), SdkButtonKind.Secondary, async (s, e) => await RestorePurchaseAsync()) { Width = SdkTheme.Px(110), Height = SdkTheme.ButtonHeight, AutoFitWidth = true });
             }
             AddActionRows(body, actions.ToArray());
         }
@@ -1456,7 +1456,7 @@ namespace BelriLia.Sdk.Ui
                 AuthUiText.T("action.free_trial"),
                 primary ? SdkButtonKind.Primary : SdkButtonKind.Secondary,
                 (s, e) => OpenFreeTrial())
-            { Width = SdkTheme.Px(100), Height = SdkTheme.Px(32), AutoFitWidth = true };
+            { Width = SdkTheme.Px(100), Height = SdkTheme.ButtonHeight, AutoFitWidth = true };
         }
 
         // 按钮每两个排成一行。

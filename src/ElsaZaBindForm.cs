@@ -101,9 +101,9 @@ namespace BelriLia.Sdk.Ui
             {
                 var pick = SdkUi.WrapRow(
                     new SdkButton(AuthUiText.T("action.bind_phone"), SdkButtonKind.Secondary, (s, e) => SwitchKind("phone"))
-                        { Width = SdkTheme.Px(130), Height = SdkTheme.Px(32), Selected = IsPhone, AutoFitWidth = true },
+                        { Width = SdkTheme.Px(130), Height = SdkTheme.ButtonHeight, Selected = IsPhone, AutoFitWidth = true },
                     new SdkButton(AuthUiText.T("action.bind_email"), SdkButtonKind.Secondary, (s, e) => SwitchKind("email"))
-                        { Width = SdkTheme.Px(130), Height = SdkTheme.Px(32), Selected = !IsPhone, AutoFitWidth = true });
+                        { Width = SdkTheme.Px(130), Height = SdkTheme.ButtonHeight, Selected = !IsPhone, AutoFitWidth = true });
                 cardStack.Row(pick);
             }
 

@@ -95,7 +95,7 @@ public sealed class ElsaZaMessagesForm : SdkBaseForm
         if (paths == null) return;
         foreach (var p in paths)
         {
-            if (_pending.Count >= 3)
+            if (_pending.Count >= MessageRules.MaxImages)
             {
                 SdkUi.Toast(this, AuthUiText.T("message.image_limit"), "warn");
                 break;
@@ -193,7 +193,7 @@ public sealed class ElsaZaMessagesForm : SdkBaseForm
         var composer = new SdkStack { BackColor = SdkTheme.PageBg, Padding = new Padding(0) };
         composer.Row(SdkUi.Text(AuthUiText.T("message.hint"), "hint", SdkTheme.PageBg));
         var text = new SdkTextArea { Height = SdkTheme.Px(InputMinHeight) };
-        text.InnerTextBox.MaxLength = 200;
+        text.InnerTextBox.MaxLength = MessageRules.MaxContentLength;
         text.InnerTextBox.TextChanged += (s, e) => UpdateCounter();
         composer.Row(text);
         var flow = new FlowLayoutPanel
@@ -584,8 +584,8 @@ public sealed class ElsaZaMessagesForm : SdkBaseForm
         row.Height = side + SdkTheme.Px(6);
         // The image strip is re-anchored to the end edge whenever the row or the strip resizes, so
         // it stays aligned as thumbnails are added.
-        row.Resize += (s, e) => flow.Location = new Point(SdkUi.EndX(row.Width, flow.Width), SdkTheme.Px(0));
-        flow.SizeChanged += (s, e) => flow.Location = new Point(SdkUi.EndX(row.Width, flow.Width), SdkTheme.Px(0));
+        row.Resize += (s, e) => flow.Location = new Point(SdkUi.EndX(row.Width, flow.Width), 0);
+        flow.SizeChanged += (s, e) => flow.Location = new Point(SdkUi.EndX(row.Width, flow.Width), 0);
         return row;
     }
 
@@ -620,7 +620,7 @@ public sealed class ElsaZaMessagesForm : SdkBaseForm
     /// </summary>
     private void ChooseImages()
     {
-        var remaining = 3 - _pending.Count;
+        var remaining = MessageRules.MaxImages - _pending.Count;
         if (remaining <= 0)
         {
             SdkUi.Toast(this, AuthUiText.T("message.image_limit"), "warn");
@@ -767,7 +767,7 @@ public sealed class ElsaZaMessagesForm : SdkBaseForm
     /// The same applies to the null _counter check in UpdateCounter.
     /// </summary>
     private string CounterText()
-        => (_input?.Text.Length ?? 0) + "/" + 200;
+        => (_input?.Text.Length ?? 0) + "/" + MessageRules.MaxContentLength;
 
     private void UpdateCounter()
     {

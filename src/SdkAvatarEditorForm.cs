@@ -101,7 +101,7 @@ namespace BelriLia.Sdk.Ui
         {
             // Cropped at 200 on each read, so every access builds a new image and the caller owns
             // and disposes each one.
-            get { return _cropView != null ? _cropView.CroppedImage(200) : null; }
+            get { return _cropView != null ? _cropView.CroppedImage(SdkAvatarCropView.OutputSize) : null; }
         }
 
         private Control BuildZoomRow(string hintText)
@@ -119,13 +119,13 @@ namespace BelriLia.Sdk.Ui
             bar.Controls.Add(hint);
             // Zoom out uses the reciprocal of the zoom-in factor, so one press of each returns to
             // the same scale (1.25 times 0.8 is 1).
-            var zoomOut = new SdkButton("−", SdkButtonKind.Ghost, (s, e) => _cropView.ZoomBy(1f / 1.25f))
+            var zoomOut = new SdkButton("−", SdkButtonKind.Ghost, (s, e) => _cropView.ZoomBy(1f / SdkAvatarCropView.ZoomStep))
             {
                 Width = SdkTheme.Px(36),
                 Height = SdkTheme.Px(36),
                 Font = SdkTheme.Font(14f, bold: true)
             };
-            var zoomIn = new SdkButton("+", SdkButtonKind.Ghost, (s, e) => _cropView.ZoomBy(1.25f))
+            var zoomIn = new SdkButton("+", SdkButtonKind.Ghost, (s, e) => _cropView.ZoomBy(SdkAvatarCropView.ZoomStep))
             {
                 Width = SdkTheme.Px(36),
                 Height = SdkTheme.Px(36),

@@ -159,7 +159,7 @@ namespace BelriLia.StandIn
         {
             var user = MessageUser(r);
             var content = (r.Field("content") ?? "").Trim();
-            var images = r.ContentType.StartsWith("multipart/") ? r.Parts.Where(p => p.FileName != null).ToList() : new List<Part>();
+            var images = r.IsMultipart ? r.Parts.Where(p => p.FileName != null).ToList() : new List<Part>();
             if (content.Length == 0 && images.Count == 0) throw Fail(400, "MESSAGE_EMPTY", "Write a message or add an image.");
             if (content.Length > 200 || images.Count > 3) throw Fail(400, "MESSAGE_TOO_LONG", "A message has at most 200 characters and 3 images.");
             Require(images.All(p => ImageType(p.Data) != null && p.Data.Length <= 5 * 1024 * 1024), 400, "INVALID_IMAGE", "Each image must be a PNG, JPEG, GIF, WebP or BMP file of at most 5 MiB.");
