@@ -21,7 +21,7 @@ namespace BelriLia.Sdk.Ui
         {
             if (phone == null) { return false; }
             // Spaces and dashes are removed before matching, so "138-1234-5678" is accepted.
-            string normalized = System.Text.RegularExpressions.Regex.Replace(phone.Trim(), @"[\s-]", string.Empty);
+            string normalized = Regex.Replace(phone.Trim(), @"[\s-]", string.Empty);
             return PhoneRegex.IsMatch(normalized);
         }
 

@@ -468,7 +468,7 @@ namespace BelriLia.Sdk.Ui
                 // Refund is enabled only while something is refundable and no refund is pending or
                 // approved, so one request cannot be submitted twice.
                 refundButton.Enabled = refundable > 0 && !(_wallet?.HasPendingRefund ?? false);
-                var balanceActions = new List<SdkButton> { };
+                var balanceActions = new List<SdkButton>();
                 if (_trialAvailable)
                 {
                     balanceActions.Add(TrialActionButton(true));
@@ -499,7 +499,7 @@ namespace BelriLia.Sdk.Ui
                 {
                     body.Row(SdkUi.Text(trialPointsText, "secondary", SdkTheme.White));
                 }
-                var creditActions = new List<SdkButton> { };
+                var creditActions = new List<SdkButton>();
                 if (_trialAvailable)
                 {
                     creditActions.Add(TrialActionButton(true));
@@ -1267,14 +1267,7 @@ namespace BelriLia.Sdk.Ui
                 return;
             }
 
-            if (result.Success)
-            {
-                ShowUploadLogResult(true, result);
-            }
-            else
-            {
-                ShowUploadLogResult(false, result);
-            }
+            ShowUploadLogResult(result.Success, result);
         }
 
         private void ClearLogs()

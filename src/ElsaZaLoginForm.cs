@@ -465,10 +465,8 @@ namespace BelriLia.Sdk.Ui
                 SdkUi.Toast(this, ApiErrorText.Format(result), "error");
                 return;
             }
-            _captchaId = ((Newtonsoft.Json.Linq.JToken)result.Response.JsonBody)
-                ?.Value<string>("captchaId");
-            string image = ((Newtonsoft.Json.Linq.JToken)result.Response.JsonBody)
-                ?.Value<string>("image") ?? string.Empty;
+            _captchaId = result.Response.JsonBody?.Value<string>("captchaId");
+            string image = result.Response.JsonBody?.Value<string>("image") ?? string.Empty;
             int comma = image.IndexOf(',');
             string base64 = comma >= 0 ? image.Substring(comma + 1) : image;
             try
@@ -914,8 +912,7 @@ namespace BelriLia.Sdk.Ui
                     return;
                 default:
                 {
-                    var cb = _callback;
-                    if (cb != null) cb.OnLoginError(code, result.Error?.Message);
+                    _callback?.OnLoginError(code, result.Error?.Message);
 
                     SdkUi.Toast(this, ApiErrorText.Format(result), "error");
                     return;
@@ -933,8 +930,7 @@ namespace BelriLia.Sdk.Ui
 
             // The row is appended at the end of the whole stack, and a captcha starts loading
             // right away so that its id is ready before the next submit.
-            Control captchaRow = BuildCaptchaRow(required: false);
-            _stack.Row(captchaRow);
+            _stack.Row(BuildCaptchaRow(required: false));
             _stack.RecalculateHeight();
             RunWhenReady(async delegate { await LoadCaptchaAsync(); });
         }

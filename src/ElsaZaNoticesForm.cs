@@ -333,11 +333,9 @@ namespace BelriLia.Sdk.Ui
             {
                 body.Row(SdkUi.Text(row.Content, "secondary", SdkTheme.White));
             }
-            // The row is copied to a local so each card's click handler marks its own notice.
-            NoticeRow target = row;
             BindClick(card, async delegate
             {
-                await MarkReadAsync(target);
+                await MarkReadAsync(row);
             });
             return card;
         }

@@ -59,7 +59,7 @@ namespace BelriLia.Sdk.Ui
             // With no products nothing is selected, and confirming then ends the dialog as Cancel.
             if (_options.Count > 0) _options[defaultIndex].Selected = true;
 
-            var actions = SdkUi.HRow(SdkTheme.Px(40), new Control[0]);
+            var actions = SdkUi.HRow(SdkTheme.Px(40));
             // Right-to-left flow puts the first control added, the submit button, at the right
             // edge, with Cancel to its left.
             actions.FlowDirection = FlowDirection.RightToLeft;

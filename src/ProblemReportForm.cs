@@ -140,10 +140,7 @@ namespace BelriLia.Sdk.Ui
                     // is swallowed.
                     try { _cancelSource.Cancel(); } catch (Exception) { }
                 }, "problem.progress");
-                // Copied to a local so the progress callback captures this dialog instance rather
-                // than the variable later reassigned.
-                SdkDialog.ProgressDialog dialog = progressDialog;
-                System.IProgress<int> progress = new Progress<int>(delegate(int percent) { dialog.Report(percent); });
+                System.IProgress<int> progress = new Progress<int>(delegate(int percent) { progressDialog.Report(percent); });
                 ApiResult result = await _client.ReportProblemAsync(_module, _code, description, _context, _filePath, string.IsNullOrWhiteSpace(email) ? null : email, string.IsNullOrWhiteSpace(_fileName) ? null : _fileName, progress, _cancelSource.Token)
                     .ConfigureAwait(true);
                 // The form may have closed during the upload; nothing may touch it then.

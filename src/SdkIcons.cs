@@ -536,7 +536,7 @@ namespace BelriLia.Sdk.Ui
                 var dy = (y0 - y1) / 2.0;
                 var x1p = cos * dx + sin * dy;
                 var y1p = -sin * dx + cos * dy;
-                var lambda = (x1p * x1p) / ((double)rx * (double)rx) + (y1p * y1p) / ((double)ry * (double)ry);
+                var lambda = (x1p * x1p) / ((double)rx * rx) + (y1p * y1p) / ((double)ry * ry);
                 // Radii too small to reach the endpoint are scaled up evenly. A lambda of 4
                 // doubles both rx and ry.
                 if (lambda > 1.0)
