@@ -75,12 +75,12 @@ namespace BelriLia.Sdk
 
         /// <summary>Turns the anonymous account into a formal one; a blank password means none.</summary>
         public Task<ApiResponse> UpgradeAsync(string account, string code, string password, string deviceId, string deviceName)
-            => Session(Post("/v1/auth/upgrade", Json.Obj("account", account, "code", code, "password", Blank(password), "deviceId", deviceId, "deviceName", deviceName)));
+            => Session(Post("/v1/auth/upgrade", Json.Obj("account", account, "code", code, "password", NullIfEmpty(password), "deviceId", deviceId, "deviceName", deviceName)));
 
         public async Task<ApiResponse> BindAsync(string account, string code, string password)
         {
-            var reply = await Post("/v1/me/identities/bind", Json.Obj("account", account, "code", code, "password", Blank(password))).ConfigureAwait(false);
-            if (reply.IsSuccessStatusCode && Blank(password) != null) { Update("hasPassword", true); }
+            var reply = await Post("/v1/me/identities/bind", Json.Obj("account", account, "code", code, "password", NullIfEmpty(password))).ConfigureAwait(false);
+            if (reply.IsSuccessStatusCode && NullIfEmpty(password) != null) { Update("hasPassword", true); }
             return reply;
         }
 
@@ -227,7 +227,7 @@ namespace BelriLia.Sdk
             lock (_gate) { return Json.Get<T>(_session, key); }
         }
 
-        private static string Blank(string value) => string.IsNullOrEmpty(value) ? null : value;
+        private static string NullIfEmpty(string value) => string.IsNullOrEmpty(value) ? null : value;
 
         private static string DevicePath(string deviceId) => "/v1/me/devices/" + Uri.EscapeDataString(deviceId ?? string.Empty);
     }

@@ -140,12 +140,12 @@ namespace BelriLia.Sdk.Ui
                 // only to get a formatted error text. Loading still continues with the licence.
                 if (_me == null)
                 {
-                    var me = await _client.ExecuteAsync(account.GetMeAsync);
+                    var meResult = await _client.ExecuteAsync(account.GetMeAsync);
                     if (!IsAlive)
                     {
                         return false;
                     }
-                    _loadError = ApiErrorText.Format(me);
+                    _loadError = ApiErrorText.Format(meResult);
                 }
 
                 var result = await _client.ExecuteAsync(() => _client.VerifyLicenseWithUserAsync(account));
@@ -356,15 +356,15 @@ namespace BelriLia.Sdk.Ui
             var basicRow = SdkUi.HRow(Math.Max(SdkTheme.AvatarSize + SdkTheme.Px(4), nameColumn.Height), avatar, nameColumn);
             // The name column takes the row width minus the avatar and its margins, but never less
             // than 160 scaled px. It is assigned only on change so resizing does not loop.
-            EventHandler sizedRow = (s, e) =>
+            EventHandler sizeNameColumn = (s, e) =>
             {
                 var nameWidth = Math.Max(SdkTheme.Px(160), basicRow.Width - avatar.Width - avatar.Margin.Horizontal);
                 if (nameColumn.Width != nameWidth) nameColumn.Width = nameWidth;
             };
-            basicRow.SizeChanged += sizedRow;
+            basicRow.SizeChanged += sizeNameColumn;
             body.Row(basicRow);
             // Called once by hand because SizeChanged does not fire for the row's initial size.
-            sizedRow(basicRow, EventArgs.Empty);
+            sizeNameColumn(basicRow, EventArgs.Empty);
             // The anonymous warning appears only when there is some method to upgrade to.
             if ((_me?.UserType ?? 0) == UserTypeAnonymous && HasBindableMethods())
             {
@@ -556,7 +556,7 @@ namespace BelriLia.Sdk.Ui
                     body.Row(SdkUi.Text(expireText, "secondary", SdkTheme.White));
                 }
             }
-            var boundDetailShown = false;
+            var amountDetailShown = false;
             // An expired membership can still hold credits or a balance. Positive amounts are
             // listed here, and listing one suppresses the trial-points line below.
             if (license.HasMembership && !license.MembershipValid)
@@ -564,12 +564,12 @@ namespace BelriLia.Sdk.Ui
                 if (license.CreditsAvailable != null && license.CreditsAvailable > 0)
                 {
                     body.Row(SdkUi.Text(AuthUiText.T("credits.value", license.CreditsBalance ?? 0, license.CreditsAvailable.Value), "amount"));
-                    boundDetailShown = true;
+                    amountDetailShown = true;
                 }
                 if (license.BalanceCents != null && license.BalanceCents > 0)
                 {
                     body.Row(SdkUi.Text(AuthUiText.T("balance.value", AuthUiText.AmountText(license.BalanceCents.Value)), "amount"));
-                    boundDetailShown = true;
+                    amountDetailShown = true;
                 }
             }
             var trialFact = _trialStatus?.Active;
@@ -578,7 +578,7 @@ namespace BelriLia.Sdk.Ui
             {
                 body.Row(SdkUi.Text(AuthUiText.T("trial.prompt_title"), "warn", SdkTheme.White));
             }
-            var trialPointsRemainingText = license.MembershipValid || boundDetailShown ? null : ActiveTrialPointsText();
+            var trialPointsRemainingText = license.MembershipValid || amountDetailShown ? null : ActiveTrialPointsText();
             if (!string.IsNullOrEmpty(trialPointsRemainingText))
             {
                 body.Row(SdkUi.Text(trialPointsRemainingText, "secondary", SdkTheme.White));
@@ -761,15 +761,15 @@ namespace BelriLia.Sdk.Ui
             {
                 return;
             }
-            string key;
+            string errorKey;
             // A non-null key is a text key for a picker error. An empty data url with no key means
             // the user cancelled.
-            var dataUrl = AvatarImagePicker.ChooseDataUrl(this, out key);
-            if (key != null)
+            var dataUrl = AvatarImagePicker.ChooseDataUrl(this, out errorKey);
+            if (errorKey != null)
             {
                 // An oversized image is a warning, and every other picker error is shown as an
                 // error.
-                SdkUi.Toast(this, AuthUiText.T(key), key == "avatar.too_large" ? "warn" : "error");
+                SdkUi.Toast(this, AuthUiText.T(errorKey), errorKey == "avatar.too_large" ? "warn" : "error");
                 return;
             }
             if (string.IsNullOrEmpty(dataUrl))
@@ -925,10 +925,10 @@ namespace BelriLia.Sdk.Ui
             }
             // Deletion is blocked while anything is refundable. A wallet that was never loaded
             // counts as 0 and does not block.
-            var blocked = _wallet?.RefundableCents ?? 0;
-            if (blocked > 0)
+            var refundable = _wallet?.RefundableCents ?? 0;
+            if (refundable > 0)
             {
-                SdkDialog.Show(this, AuthUiText.T("action.delete_account"), AuthUiText.T("delete.blocked_refundable_fmt", AuthUiText.AmountText(blocked)));
+                SdkDialog.Show(this, AuthUiText.T("action.delete_account"), AuthUiText.T("delete.blocked_refundable_fmt", AuthUiText.AmountText(refundable)));
                 return;
             }
             var provider = BoundDeleteProvider();
@@ -1585,16 +1585,16 @@ namespace BelriLia.Sdk.Ui
             {
                 return string.Empty;
             }
-            var query = url.IndexOf('?');
-            if (query < 0)
+            var queryIndex = url.IndexOf('?');
+            if (queryIndex < 0)
             {
                 return string.Empty;
             }
-            var rest = url.Substring(query + 1);
-            var fragment = rest.IndexOf('#');
-            if (fragment >= 0)
+            var rest = url.Substring(queryIndex + 1);
+            var fragmentIndex = rest.IndexOf('#');
+            if (fragmentIndex >= 0)
             {
-                rest = rest.Substring(0, fragment);
+                rest = rest.Substring(0, fragmentIndex);
             }
             foreach (var pair in rest.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {

@@ -107,14 +107,14 @@ namespace BelriLia.Sdk.Ui
                 cardStack.Row(pick);
             }
 
-            var formatCard = SdkUi.Card(out SdkStack formatCardStack);
-            _stack.Row(formatCard);
+            var actionCard = SdkUi.Card(out SdkStack actionStack);
+            _stack.Row(actionCard);
 
             _submitButton = new SdkButton(AuthUiText.T("bind.action"), SdkButtonKind.Primary, async (s, e) => await SubmitAsync())
                 { Height = SdkTheme.ButtonHeightPill };
-            formatCardStack.Row(_submitButton);
+            actionStack.Row(_submitButton);
 
-            formatCardStack.Row(SdkUi.Text(AuthUiText.T("set_password.notice"), "hint", SdkTheme.White));
+            actionStack.Row(SdkUi.Text(AuthUiText.T("set_password.notice"), "hint", SdkTheme.White));
 
             _stack.RecalculateHeight();
         }

@@ -382,9 +382,9 @@ public sealed class ElsaZaMessagesForm : SdkBaseForm
         if (string.IsNullOrWhiteSpace(left) && string.IsNullOrWhiteSpace(right)) return 0;
         if (string.IsNullOrWhiteSpace(left)) return -1;
         if (string.IsNullOrWhiteSpace(right)) return 1;
-        var leftTime = DateTimeOffset.TryParse(left, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var leftValue);
-        var rightTime = DateTimeOffset.TryParse(right, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var rightValue);
-        if (leftTime && rightTime) return leftValue.CompareTo(rightValue);
+        var leftParsed = DateTimeOffset.TryParse(left, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var leftValue);
+        var rightParsed = DateTimeOffset.TryParse(right, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var rightValue);
+        if (leftParsed && rightParsed) return leftValue.CompareTo(rightValue);
         return string.Compare(left, right, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -542,8 +542,8 @@ public sealed class ElsaZaMessagesForm : SdkBaseForm
     /// </summary>
     private static void LayoutBubble(Panel row, SdkCard bubble, bool mine)
     {
-        var maxWidth = Math.Max(SdkTheme.Px(BubbleMinWidth), (int)(row.Width * 0.72));
-        var width = Math.Min(SdkTheme.Px(BubbleMaxWidth), maxWidth);
+        var preferredWidth = Math.Max(SdkTheme.Px(BubbleMinWidth), (int)(row.Width * 0.72));
+        var width = Math.Min(SdkTheme.Px(BubbleMaxWidth), preferredWidth);
         if (bubble.Width != width) bubble.Width = width;
         bubble.UpdateHeight();
         var height = bubble.Height + SdkTheme.Px(12);

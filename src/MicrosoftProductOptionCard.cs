@@ -256,10 +256,10 @@ namespace BelriLia.Sdk.Ui
             }
             // The inner dot is 8 pixels and is centred inside the ring. It is drawn only when the
             // card is selected.
-            int center = SdkTheme.Px(8);
-            Rectangle inner = new Rectangle(radioRect.X + (radioRect.Width - center) / 2,
-                                            radioRect.Y + (radioRect.Height - center) / 2,
-                                            center, center);
+            int dotSize = SdkTheme.Px(8);
+            Rectangle inner = new Rectangle(radioRect.X + (radioRect.Width - dotSize) / 2,
+                                            radioRect.Y + (radioRect.Height - dotSize) / 2,
+                                            dotSize, dotSize);
             using (GraphicsPath fill = new GraphicsPath())
             using (SolidBrush brush = new SolidBrush(SdkTheme.Brand))
             {

@@ -343,7 +343,7 @@ namespace BelriLia.Sdk.Ui
 
                 // Input dialogs render no title row, and skip the message
                 // when it repeats the field label.
-                string inputTitle = inputArgs != null && inputArgs.Length > 1
+                string placeholder = inputArgs != null && inputArgs.Length > 1
                     ? inputArgs[1]
                     : null;
                 bool isInput = inputArgs != null;
@@ -356,7 +356,7 @@ namespace BelriLia.Sdk.Ui
                     _body.Row(titleLabel);
                 }
                 if (!string.IsNullOrWhiteSpace(message)
-                    && (!isInput || !string.Equals(message, inputTitle, StringComparison.Ordinal)))
+                    && (!isInput || !string.Equals(message, placeholder, StringComparison.Ordinal)))
                 {
                     var msg = SdkUi.Text(message, "secondary", SdkTheme.PageBg);
                     msg.MaximumSize = new System.Drawing.Size(SdkTheme.Px(340), 0);
@@ -367,7 +367,7 @@ namespace BelriLia.Sdk.Ui
                 {
                     // The field is a password box only when inputArgs[0] is "1"; the label comes
                     // from inputArgs[1].
-                    _input = new SdkFieldBox(inputTitle, inputArgs.Length > 0 && inputArgs[0] == "1", 0)
+                    _input = new SdkFieldBox(placeholder, inputArgs.Length > 0 && inputArgs[0] == "1", 0)
                     {
                         Value = initial ?? string.Empty
                     };

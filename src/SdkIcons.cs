@@ -508,11 +508,11 @@ namespace BelriLia.Sdk.Ui
                 // A quadratic is raised to a cubic by placing each cubic control point two thirds
                 // of the way from an endpoint toward the quadratic control point. From (0,0) with
                 // control (3,3), the first cubic control is (2,2).
-                var qx = _x + 2f / 3f * (cx - _x);
-                var qy = _y + 2f / 3f * (cy - _y);
-                var pxx = x1 + 2f / 3f * (cx - x1);
-                var pyy = y1 + 2f / 3f * (cy - y1);
-                Path.AddBezier(Px(_x), Py(_y), Px(qx), Py(qy), Px(pxx), Py(pyy), Px(x1), Py(y1));
+                var cp1x = _x + 2f / 3f * (cx - _x);
+                var cp1y = _y + 2f / 3f * (cy - _y);
+                var cp2x = x1 + 2f / 3f * (cx - x1);
+                var cp2y = y1 + 2f / 3f * (cy - y1);
+                Path.AddBezier(Px(_x), Py(_y), Px(cp1x), Py(cp1y), Px(cp2x), Py(cp2y), Px(x1), Py(y1));
             }
 
             private void AddArcCubics(float rx, float ry, float rotationDegrees, bool largeArc, bool sweep, float x1, float y1)
@@ -576,7 +576,7 @@ namespace BelriLia.Sdk.Ui
                 var step = delta / segments;
                 // This is the standard cubic handle length for an arc piece; for a 90-degree step
                 // it is about 0.5523 times the radius.
-                var k2 = 4.0 / 3.0 * Math.Tan(step / 4.0);
+                var handle = 4.0 / 3.0 * Math.Tan(step / 4.0);
                 double px = x0;
                 double py = y0;
                 var theta = theta1;
@@ -593,10 +593,10 @@ namespace BelriLia.Sdk.Ui
                     var dy1 = -sin * rx * st1 + cos * ry * ct1;
                     var dx2 = -cos * rx * st2 - sin * ry * ct2;
                     var dy2 = -sin * rx * st2 + cos * ry * ct2;
-                    var cp1x = px + k2 * dx1;
-                    var cp1y = py + k2 * dy1;
-                    var cp2x = ex - k2 * dx2;
-                    var cp2y = ey - k2 * dy2;
+                    var cp1x = px + handle * dx1;
+                    var cp1y = py + handle * dy1;
+                    var cp2x = ex - handle * dx2;
+                    var cp2y = ey - handle * dy2;
                     Path.AddBezier(Px((float)px), Py((float)py), Px((float)cp1x), Py((float)cp1y), Px((float)cp2x), Py((float)cp2y), Px((float)ex), Py((float)ey));
                     px = ex;
                     py = ey;

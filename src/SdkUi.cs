@@ -386,8 +386,8 @@ namespace BelriLia.Sdk.Ui
                     case "danger": _fill = SdkTheme.Hex("#FDECEC"); _fore = SdkTheme.Danger; break;
                     default: _fill = SdkTheme.Hex("#EEF1F5"); _fore = SdkTheme.Hex("#4B5563"); break;
                 }
-                Size text2 = TextRenderer.MeasureText(Text, Font);
-                Size = new Size(text2.Width + SdkTheme.Px(14), text2.Height + SdkTheme.Px(6));
+                Size textSize = TextRenderer.MeasureText(Text, Font);
+                Size = new Size(textSize.Width + SdkTheme.Px(14), textSize.Height + SdkTheme.Px(6));
                 Margin = SdkTheme.Px(0, 2, 6, 2);
             }
 
