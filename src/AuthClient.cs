@@ -80,7 +80,7 @@ namespace BelriLia.Sdk
         public async Task<ApiResponse> BindAsync(string account, string code, string password)
         {
             var reply = await Post("/v1/me/identities/bind", Json.Obj("account", account, "code", code, "password", NullIfEmpty(password))).ConfigureAwait(false);
-            if (reply.IsSuccessStatusCode && NullIfEmpty(password) != null) { Update("hasPassword", true); }
+            if (reply.IsSuccessStatusCode && !string.IsNullOrEmpty(password)) { Update("hasPassword", true); }
             return reply;
         }
 
